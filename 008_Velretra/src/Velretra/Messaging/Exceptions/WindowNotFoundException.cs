@@ -1,0 +1,12 @@
+using System;
+
+namespace Velretra.Messaging.Exceptions
+{
+    [Serializable]
+    internal class WindowNotFoundException : Exception
+    {
+        public WindowNotFoundException() : base()
+        {
+        }
+    }
+}

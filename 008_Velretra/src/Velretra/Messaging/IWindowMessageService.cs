@@ -1,0 +1,9 @@
+using System;
+
+namespace Velretra.Messaging
+{
+    public interface IWindowMessageService : IDisposable
+    {
+        event EventHandler<ControlMessage> ControlMessageReceived;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Velretra.Messaging
+{
+    public interface IWindowMessageServiceFactory
+    {
+        IWindowMessageService Create(string windowName);
+    }
+}
