@@ -1,0 +1,12 @@
+namespace Velretra.Base;
+
+public static class StringExtensions
+{
+    /// <summary>
+    /// string.Format with this string as the format.
+    /// </summary>
+    public static string With(this string format, params object[] args)
+    {
+        return string.Format(format, args);
+    }
+}
