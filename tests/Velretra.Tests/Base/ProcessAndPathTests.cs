@@ -22,7 +22,10 @@ public class ProcessAndPathTests
         using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
         try
         {
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => process.WaitForExitAsync(behavior, cts.Token));
+            // Once killed, the exit may complete the wait before the cancellation does.
+            var waited = process.WaitForExitAsync(behavior, cts.Token);
+            await Task.WhenAny(waited, Task.Delay(5000));
+            Assert.True(waited.IsCanceled || killed && waited.Status == TaskStatus.RanToCompletion);
             Assert.Equal(killed, process.WaitForExit(2000));
         }
         finally
