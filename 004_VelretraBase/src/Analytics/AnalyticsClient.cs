@@ -67,7 +67,7 @@ namespace Velretra.Base.Analytics
             _requestFactory = new GoogleAnalyticsRequestFactory(TrackingId);
             // The client id is created once and stored, so hits from later runs count as the same
             // anonymous user.
-            string clientId =  settingStore.LoadGoogleAnalyticsClientId();
+            string clientId =  settingStore.LoadGoogleAnalyticsClientId(null);
             if (String.IsNullOrWhiteSpace(clientId)) {
                 clientId = Guid.NewGuid().ToString();
                 settingStore.StoreGoogleAnalyticsClientId(clientId);
