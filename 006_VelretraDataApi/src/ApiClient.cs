@@ -305,10 +305,10 @@ public sealed class ApiClient(
         // The file name is percent-escaped so non-ASCII names survive in the multipart header.
         contents.Add(new StreamContent(fileStream), "data", Uri.EscapeDataString(Path.GetFileName(filePath)));
 
-        var apiUrl = "https://velretra.com/files";
+        var apiUrl = _velretraBaseUrl + "files";
         if (isTeams)
         {
-            apiUrl = "https://velretra.com/teams/files";
+            apiUrl = _velretraBaseUrl + "teams/files";
         }
         var res = await httpClient.PostAsync(apiUrl, contents, cancellationToken);
         var resContent = await res.Content.ReadAsStringAsync();

@@ -76,7 +76,7 @@ namespace Velretra.Messaging.Infrastructure
         {
             var copydata = new Copydatastruct();
             copydata.dwData  = new IntPtr(messageType.ToMessageValue());
-            copydata.cbData  = Encoding.GetEncoding("UTF-16").GetByteCount(data)+1;
+            copydata.cbData  = Encoding.GetEncoding("UTF-16").GetByteCount(data)+2;
             copydata.lpData  = data;
             
             var ptrCopydata = Marshal.AllocHGlobal(Marshal.SizeOf(copydata));
@@ -84,6 +84,7 @@ namespace Velretra.Messaging.Infrastructure
             
             NativeMethods.SendMessage(hWnd, WmCopydata, IntPtr.Zero, ptrCopydata);
             var errorCode = Marshal.GetLastWin32Error();
+            Marshal.DestroyStructure<Copydatastruct>(ptrCopydata);
             Marshal.FreeHGlobal(ptrCopydata);
             
             if (errorCode != 0)
