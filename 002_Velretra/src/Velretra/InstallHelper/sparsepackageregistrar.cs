@@ -176,7 +176,7 @@ internal static class SparsePackageRegistrar
             }
             catch (Exception e)
             {
-                Console.WriteLine($"packageManager.DeprovisionPackageForAllUsersAsync failed. Error {e}");
+                Console.WriteLine($"packageManager.RemovePackageAsync failed. Error {e}");
             }
         }
     }
