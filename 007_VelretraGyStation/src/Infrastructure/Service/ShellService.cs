@@ -484,7 +484,7 @@ namespace Velretra.GyStation.Infrastructure.Service
                 process.StartInfo.CreateNoWindow = false;
                 process.Start();
 
-                await process.WaitForExitAsync(Velretra.Base.Utils.ProcessExtensions.CancelBehavior.ForceKill, cancellationToken);
+                await process.WaitForExitAsync(Velretra.Base.Utils.ProcessExtensions.CancelBehavior.KillProcess, cancellationToken);
             }
         }
 
@@ -525,7 +525,7 @@ namespace Velretra.GyStation.Infrastructure.Service
                 process.StartInfo.CreateNoWindow = false;
                 process.Start();
 
-                await process.WaitForExitAsync(Velretra.Base.Utils.ProcessExtensions.CancelBehavior.ForceKill, cancellationToken);
+                await process.WaitForExitAsync(Velretra.Base.Utils.ProcessExtensions.CancelBehavior.KillProcess, cancellationToken);
             }
         }
 
@@ -587,7 +587,7 @@ namespace Velretra.GyStation.Infrastructure.Service
                 return teamsExePath;
             }
             
-            if (_clientInfo.Type == ClientType.Personal)
+            if (_clientInfo.Type == ClientType.Normal)
             {
                 return personalExePath;
             }
@@ -634,7 +634,7 @@ namespace Velretra.GyStation.Infrastructure.Service
             {
                 args.Add("/ltt");
             }
-            else if (launchOrigin == LaunchOrigin.Shortcut)
+            else if (launchOrigin == LaunchOrigin.ShortcutKey)
             {
                 args.Add("/lsk");
             }

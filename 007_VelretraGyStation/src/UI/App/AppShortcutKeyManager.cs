@@ -9,6 +9,7 @@ using Velretra.ShortcutKey.Model;
 using Velretra.ShortcutKey.Model.Settings;
 using Velretra.ShortcutKey.UI;
 using DefaultShortcutKeys = Velretra.ShortcutKey.Model.DefaultShortcutKeys;
+using CaptureMode = Velretra.GyStation.Model.App.CaptureMode;
 
 namespace Velretra.GyStation.UI.App {
     /// <summary>

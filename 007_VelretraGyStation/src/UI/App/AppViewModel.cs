@@ -12,7 +12,6 @@ using Velretra.Data.Api;
 using Velretra.Error;
 using Velretra.Error.UI;
 using Velretra.GyStation.Analytics;
-using Velretra.GyStation.Infrastructure.Extensions;
 using Velretra.GyStation.Infrastructure.Service;
 using Velretra.GyStation.Model.App;
 using Velretra.GyStation.Model.CaptureHistory;

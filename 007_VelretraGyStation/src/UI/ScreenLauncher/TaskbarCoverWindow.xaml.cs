@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using Velretra.GyStation.UI.Utils;
+using LauncherLocation = Velretra.Base.Setting.ScreenLauncherLocationSetting;
 
 namespace Velretra.GyStation.UI.ScreenLauncher
 {
