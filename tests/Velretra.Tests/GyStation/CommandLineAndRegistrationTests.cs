@@ -44,7 +44,7 @@ public class CommandLineAndRegistrationTests
     [Fact]
     public void RegistrarsWriteAndRemoveTheStartupEntryMenusAndSchemes()
     {
-        using var dir = new AppDir("Gyazowin.exe", "VelretraTeams.exe");
+        using var dir = new AppDir(AppRegistrar.ExeFileNameStandard, AppRegistrar.ExeFileNameTeams);
         var startup = new StartupService();
         var menus = new ContextMenuService();
         var registrar = new AppRegistrar(menus, startup, dir, isTeams: true);

@@ -1,5 +1,6 @@
 using System.IO;
 using Velretra.Base;
+using Velretra.GyStation.UI.App;
 
 namespace Velretra.GyStation.Model.App
 {
@@ -22,8 +23,8 @@ namespace Velretra.GyStation.Model.App
         public ClientInfo(IPathProvider pathProvider)
         {
             var appDir = pathProvider.GetAssemblyContainingDirectory();
-            var isPersonalInstalled = File.Exists(Path.Combine(appDir, "Gyazowin.exe"));
-            IsTeamsInstalled = File.Exists(Path.Combine(appDir, "VelretraTeams.exe"));
+            var isPersonalInstalled = File.Exists(Path.Combine(appDir, AppRegistrar.ExeFileNameStandard));
+            IsTeamsInstalled = File.Exists(Path.Combine(appDir, AppRegistrar.ExeFileNameTeams));
             Type = !IsTeamsInstalled ? ClientType.Normal : isPersonalInstalled ? ClientType.Both : ClientType.Teams;
         }
 

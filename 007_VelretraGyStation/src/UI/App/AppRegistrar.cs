@@ -20,9 +20,9 @@ namespace Velretra.GyStation.UI.App
         private static readonly string ContextMenuAppNameTeams = "VelretraTeams";
         private static readonly string StartupAppName = "Velretra";
 
-        private static readonly string ExeFileNameStandard = "Gyazowin.exe";
-        private static readonly string ExeFileNameTeams = "VelretraTeams.exe";
-        private static readonly string ExeFileNameStation = "GyStation.exe";
+        internal static readonly string ExeFileNameStandard = "Gyazowin.exe";
+        internal static readonly string ExeFileNameTeams = "VelretraTeams.exe";
+        internal static readonly string ExeFileNameStation = "GyStation.exe";
 
         public AppRegistrar(IContextMenuService contextMenuService, IStartupService startupService, IPathProvider pathProvider, bool isTeams)
         {

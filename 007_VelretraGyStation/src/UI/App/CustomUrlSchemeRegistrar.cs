@@ -21,11 +21,11 @@ namespace Velretra.GyStation.UI.App
             _appDir = pathProvider.GetAssemblyContainingDirectory();
         }
 
-        public void RegisterPersonal() => Register(SchemePersonal, "Gyazowin.exe");
+        public void RegisterPersonal() => Register(SchemePersonal, AppRegistrar.ExeFileNameStandard);
 
-        public void RegisterTeams() => Register(SchemeTeams, "VelretraTeams.exe");
+        public void RegisterTeams() => Register(SchemeTeams, AppRegistrar.ExeFileNameTeams);
 
-        public void RegisterGyStation() => Register(SchemeGyStation, "GyStation.exe");
+        public void RegisterGyStation() => Register(SchemeGyStation, AppRegistrar.ExeFileNameStation);
 
         public void UnregisterPersonal() => Unregister(SchemePersonal);
 
