@@ -21,11 +21,11 @@ namespace Velretra.VelretraGIF.Model
 		public async Task<DeviceInfo> FetchDeviceInfo()
 		{
 			var deviceId = _settingStore.LoadVelretraId("");
-			// A blank or whitespace-only stored ID is treated like a missing one and reported as a
-			// connection error without calling the service.
+			// A blank or whitespace-only stored ID is treated like a missing one and reported as
+			// unknown without calling the service.
 			if (string.IsNullOrWhiteSpace(deviceId))
 			{
-				return DeviceInfo.ConnectionError;
+				return DeviceInfo.Unknown;
 			}
 
 			// The retryer passes useIeConfig so the request can be repeated with the system proxy
@@ -33,9 +33,8 @@ namespace Velretra.VelretraGIF.Model
 			var deviceInfo = await new AutoProxyRetryer(_settingStore)
 				.InvokeAsync<DeviceResult>(useIeConfig => _apiClient.FetchDeviceInfo(deviceId, useIeConfig));
 
-			// Only the LongVideo flag of the device details decides between Recordable and
-			// NotRecordable.
-			return deviceInfo.LongVideo ? DeviceInfo.Recordable : DeviceInfo.NotRecordable;
+			// Only the LongVideo flag of the device details decides between a pro and a normal user.
+			return deviceInfo.LongVideo ? DeviceInfo.ProUser : DeviceInfo.NormalUser;
 		}
 	}
 }

@@ -83,7 +83,7 @@ namespace Velretra.VelretraGIF.Model
 				var message = new ControlMessage(ControlMessageType.AppendCaptureHistory, json);
 				messageClient.SendControlMessage(message);
 			}
-			catch (Win32Exception) { }
+			catch (Exception) { }
 
 			return Task.CompletedTask;
 		}

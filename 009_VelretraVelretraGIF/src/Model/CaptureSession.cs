@@ -12,7 +12,6 @@ using Velretra.Base.Utils;
 using Velretra.Data.Api;
 using Velretra.Error;
 using Velretra.VelretraGIF.Analytics;
-using Velretra.VelretraGIF.Model.Api;
 using Velretra.VelretraGIF.Model.Audio;
 using Velretra.VelretraGIF.Model.Capture;
 using Velretra.VelretraGIF.UI.Capture.MicSound;

@@ -4,7 +4,6 @@ using Velretra.Base.Setting.Store;
 using Velretra.Data.Api;
 using Velretra.Error;
 using Velretra.VelretraGIF.Model.Capture;
-using Velretra.VelretraGIF.Model.Capture.HardwareEncoding;
 
 namespace Velretra.VelretraGIF.Model;
 
@@ -33,7 +32,10 @@ public class CaptureSessionFactory(
         settingStore,
         pathProvider,
         () => new ScreenRecorder(screenCapturer, new MotionJpegWriter(pathProvider)),
-        () => new HardwareEncodingScreenRecorder(settingStore, pathProvider),
+        // Issue 12 brings the hardware recorder into the build and restores this line (and its
+        // using of Model.Capture.HardwareEncoding); until then the software recorder stands in:
+        // () => new HardwareEncodingScreenRecorder(settingStore, pathProvider),
+        () => new ScreenRecorder(screenCapturer, new MotionJpegWriter(pathProvider)),
         videoEncoderFactory(),
         audioEncoder,
         apiClient,

@@ -250,7 +250,7 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
             var motionJpegWritingResult = await _motionJpegWriter.FinishWriting(_bufferStream.ElapsedTime);
 
             progress.Report(100);
-            var recordedVideo = new RecordedVideo(VideoEncodingFormat.Mjpg, motionJpegWritingResult.VideoPath, _captureArea.Width, _captureArea.Height, _captureArea.Scale, motionJpegWritingResult.ElapsedTime, motionJpegWritingResult.Fps, audioRecordingInfo.SystemAudioFilePath, audioRecordingInfo.MicAudioFilePath);
+            var recordedVideo = new RecordedVideo(VideoEncodingFormat.MotionJpeg, motionJpegWritingResult.VideoPath, _captureArea.Width, _captureArea.Height, _captureArea.Scale, motionJpegWritingResult.ElapsedTime, motionJpegWritingResult.Fps, audioRecordingInfo.SystemAudioFilePath, audioRecordingInfo.MicAudioFilePath);
 
             Reset();
 

@@ -234,14 +234,14 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
                     isTeams: _isTeams,
                     teamName: url.TeamName,
                     HistoryCaptureType.ReplayRecording,
-                    url: url.UrlForClipboard,
-                    filePath: video.FilePath,
-                    captureDate: DateTimeOffset.UtcNow,
-                    duration: video.Duration,
+                    velretraUrl: url.UrlForClipboard,
+                    videoFilePath: video.FilePath,
+                    captureTime: DateTimeOffset.UtcNow,
+                    videoDuration: video.Duration,
                     width: video.Width,
                     height: video.Height,
-                    sourceDpiScale: video.Scale.X,
-                    captureMetadata: new CaptureMetadata(
+                    scale: video.Scale.X,
+                    metadata: new CaptureMetadata(
                         metaData.TryGetValue("app", out var appName) ? appName : null,
                         metaData.TryGetValue("title", out var windowTitle) ? windowTitle : null,
                         metaData.TryGetValue("url", out var windowUrl) ? windowUrl : null));
@@ -465,7 +465,7 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
         private async Task<RecordedVideo> EncodeToMp4Async(RecordedVideo video, IProgress<int> progress, CancellationToken cancellationToken)
         {
             // Only Motion JPEG input is accepted here.
-            if (video.Format != VideoFormat.MotionJpeg)
+            if (video.Format != VideoEncodingFormat.MotionJpeg)
             {
                 throw new ArgumentException("Encoding format it not Motion JPEG");
             }

@@ -224,13 +224,23 @@ public class AudioRecordingSession(IPathProvider pathProvider)
     }
 
     /// <summary>
-    /// Stops without collecting files; it does nothing when no recorder is running.
+    /// Stops and deletes the MP3 files already written; it does nothing when no recorder is
+    /// running.
     /// </summary>
     public async Task CancelRecording()
     {
         if (_audioRecorder.IsRecordingAny)
         {
-            _ = await _audioRecorder.StopRecording();
+            foreach (var sink in (await _audioRecorder.StopRecording()).Where(x => x is { IsAvailable: true }))
+            {
+                try
+                {
+                    System.IO.File.Delete(sink.OutputPath);
+                }
+                catch (Exception)
+                {
+                }
+            }
         }
     }
 

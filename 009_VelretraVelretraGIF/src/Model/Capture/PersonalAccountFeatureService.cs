@@ -40,7 +40,7 @@ public class PersonalAccountFeatureService : IAccountFeatureService
 
         // A saved, unexpired plan expiry enables long recording at once, so it works before the
         // server answers or when offline.
-        var proExpiresAt = _settingStore.LoadProExpiresAt();
+        var proExpiresAt = _settingStore.LoadProExpiresAt(null);
 
         if (proExpiresAt != null && _timeProvder.Now() <= proExpiresAt)
         {

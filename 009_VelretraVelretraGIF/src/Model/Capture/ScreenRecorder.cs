@@ -137,7 +137,7 @@ namespace Velretra.VelretraGIF.Model.Capture
 
             var info = await _motionJpegWriter.FinishWriting(ElapsedTime);
 
-            var r = new VideoRecordingResult(VideoEncodingFormat.Mjpg, info.VideoPath, _captureArea.Width, _captureArea.Height,
+            var r = new VideoRecordingResult(VideoEncodingFormat.MotionJpeg, info.VideoPath, _captureArea.Width, _captureArea.Height,
                 _captureArea.Scale, info.ElapsedTime, info.Fps);
 
             Reset();

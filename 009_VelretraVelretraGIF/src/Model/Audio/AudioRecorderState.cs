@@ -1,0 +1,7 @@
+namespace Velretra.VelretraGIF.Model.Audio;
+
+public class AudioRecorderState
+{
+    public RecordingState RecordingState { get; set; }
+    public bool IsMuted { get; set; }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Velretra.VelretraGIF.Model.Audio;
+
+public class AudioRecorderStateUpdateEventArgs : EventArgs
+{
+    public AudioRecorderState State { get; set; }
+}

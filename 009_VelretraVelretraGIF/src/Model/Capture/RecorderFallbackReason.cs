@@ -1,0 +1,6 @@
+namespace Velretra.VelretraGIF.Model.Capture;
+
+public enum RecorderFallbackReason
+{
+    StartRecordingFailed,
+}

@@ -1,0 +1,7 @@
+namespace Velretra.VelretraGIF.Model.Capture;
+
+public enum VideoEncodingFormat
+{
+    MotionJpeg,
+    Mp4,
+}
