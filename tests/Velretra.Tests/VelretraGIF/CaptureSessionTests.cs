@@ -26,9 +26,9 @@ public class CaptureSessionTests : GifScope
         new Mp3Encoder(Paths), Api, new FixedMetadata(), new AccountFeatureServiceFactory(Api, Store, new TimeProvider()),
         new RecordingCollector(), History).Create(isTeams);
 
-    private static async Task Record(ICaptureSession session, Task served = null)
+    private static async Task Record(ICaptureSession session, Task served = null, bool systemAudio = true)
     {
-        session.Prepare(AppLaunchOrigin.ShortcutKey, recordSystemAudioOverride: true, recordMicAudioOverride: null);
+        session.Prepare(AppLaunchOrigin.ShortcutKey, recordSystemAudioOverride: systemAudio, recordMicAudioOverride: null);
         await session.StartRecording(Area, waitForLatestContractInfo: true);
         if (served != null) await served;
         // The recorder posts its time to this context frame by frame.
@@ -105,11 +105,12 @@ public class CaptureSessionTests : GifScope
 
         using (var session = NewSession())
         {
-            await Record(session);
+            await Record(session, systemAudio: false);
             var failed = FailTwice();
             await session.FinishRecording(openBrowser: false, isCameraUsed: false);
             await failed;
             Assert.IsType<CaptureSessionState.UploadFailed>(session.CurrentState);
+            Assert.False(Server.Parts().ContainsKey("audio")); // a source muted throughout has no file
             session.FinishSession();
             Assert.IsType<CaptureSessionState.Exit>(session.CurrentState);
         }

@@ -24,6 +24,7 @@ public class AudioRecorder<T> : IAudioRecorder<T>, IDisposable
     private readonly object _timelineLock = new();
     private volatile RecordingState _recordingState = RecordingState.Stopped.Instance;
     private volatile bool _isMuted;
+    private volatile bool _isWriting;
     private volatile T _bufferStream;
     private IWaveIn _capture;
     private WaveFormat _waveFormat;
@@ -67,6 +68,7 @@ public class AudioRecorder<T> : IAudioRecorder<T>, IDisposable
             _capture.DataAvailable += OnDataAvailable;
             _capture.RecordingStopped += (s, a) => _recordingStoppedSource?.TrySetResult(true);
             _nextTimestamp = PerformanceCounterUtil.GetElapsed();
+            _isWriting = !_isMuted;
             _capture.StartRecording();
         }
         catch (Exception ex)
@@ -97,9 +99,14 @@ public class AudioRecorder<T> : IAudioRecorder<T>, IDisposable
         }
     }
 
+    /// <summary>
+    /// As for the mic, nothing is written before the first unmute, so a source muted throughout
+    /// leaves no file; later mutes write silence.
+    /// </summary>
     public void SetMuted(bool isMuted)
     {
         _isMuted = isMuted;
+        _isWriting |= !isMuted;
         StateUpdated?.Invoke(this, new AudioRecorderStateUpdateEventArgs { State = State });
     }
 
@@ -135,7 +142,7 @@ public class AudioRecorder<T> : IAudioRecorder<T>, IDisposable
         CurrentSoundVolumeChanged?.Invoke(this, new VolumeEventArgs(Peak(e.Buffer, e.BytesRecorded, _waveFormat)));
 
         var bufferStream = _bufferStream;
-        if (_recordingState is not RecordingState.Recording || bufferStream == null)
+        if (_recordingState is not RecordingState.Recording || bufferStream == null || !_isWriting)
         {
             return;
         }
