@@ -4,6 +4,7 @@ using Velretra.Base.Setting.Store;
 using Velretra.Data.Api;
 using Velretra.Error;
 using Velretra.VelretraGIF.Model.Capture;
+using Velretra.VelretraGIF.Model.Capture.HardwareEncoding;
 
 namespace Velretra.VelretraGIF.Model;
 
@@ -32,10 +33,7 @@ public class CaptureSessionFactory(
         settingStore,
         pathProvider,
         () => new ScreenRecorder(screenCapturer, new MotionJpegWriter(pathProvider)),
-        // Issue 12 brings the hardware recorder into the build and restores this line (and its
-        // using of Model.Capture.HardwareEncoding); until then the software recorder stands in:
-        // () => new HardwareEncodingScreenRecorder(settingStore, pathProvider),
-        () => new ScreenRecorder(screenCapturer, new MotionJpegWriter(pathProvider)),
+        () => new HardwareEncodingScreenRecorder(settingStore, pathProvider),
         videoEncoderFactory(),
         audioEncoder,
         apiClient,

@@ -13,6 +13,7 @@ using SharpDX.Direct2D1;
 using SharpDX.Direct3D11;
 using MapFlags = SharpDX.Direct3D11.MapFlags;
 using Device = SharpDX.Direct3D11.Device;
+using Multithread = SharpDX.Direct3D11.Multithread;
 using DeviceContext = SharpDX.Direct2D1.DeviceContext;
 using Resource = SharpDX.Direct3D11.Resource;
 using Texture2DDescription = SharpDX.Direct3D11.Texture2DDescription;

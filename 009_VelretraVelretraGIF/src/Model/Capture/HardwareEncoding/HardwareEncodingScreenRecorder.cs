@@ -77,6 +77,8 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
         public async Task CancelRecording()
         {
             await StopRecording();
+            // The file is deleted, so a restart within the same second can create its path anew.
+            System.IO.File.Delete(_outputPath);
 
             IsRecording = false;
         }
@@ -218,9 +220,10 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
 
         public async Task<VideoRecordingResult> FinishRecordingAsync()
         {
+            // Cleared before stopping, so a cancel while finishing does not stop a second time.
+            IsRecording = false;
             var duration = await StopRecording();
 
-            IsRecording = false;
             // Width and height here are the capture area's, not the encoded output size.
             return new VideoRecordingResult(VideoEncodingFormat.Mp4, _outputPath, _captureArea.Width, _captureArea.Height, _captureArea.Scale, duration, (double)_recordingFrameRate.Value);
         }
