@@ -68,6 +68,16 @@ public class RecordingShell : IShellService
 
     public void LaunchInstantReplay(LaunchOrigin launchOrigin, LaunchVariant variant, bool inAppMode = false) =>
         Calls.Add($"Replay {launchOrigin} {variant} {inAppMode}");
+
+    public event EventHandler<VelretraGifLaunchingEventArgs> VelretraGifLaunching { add { } remove { } }
+
+    public void LaunchVelretraGifWarmup(LaunchVariant variant) => Calls.Add($"Warmup {variant}");
+
+    public Task SetClipboardText(string text)
+    {
+        Calls.Add($"Clipboard {text}");
+        return Task.CompletedTask;
+    }
 }
 
 public class RecordingNotifications : INotificationService
@@ -80,10 +90,15 @@ public class RecordingNotifications : INotificationService
 public class MessageClient : IWindowMessageClient
 {
     public bool Exists { get; set; }
+    public List<string> Sent { get; } = new();
 
     public bool DoesWindowMessageServiceExist() => Exists;
 
-    public void SendControlMessage(ControlMessage controlMessage) => throw new NotSupportedException();
+    public void SendControlMessage(ControlMessage controlMessage) => Sent.Add($"{controlMessage.MessageType} {controlMessage.Data}".Trim());
 
-    public bool TrySendControlMessage(ControlMessageType messageType) => throw new NotSupportedException();
+    public bool TrySendControlMessage(ControlMessageType messageType)
+    {
+        if (Exists) Sent.Add(messageType.ToString());
+        return Exists;
+    }
 }

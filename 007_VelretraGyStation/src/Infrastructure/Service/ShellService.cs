@@ -515,6 +515,17 @@ namespace Velretra.GyStation.Infrastructure.Service
                     args.Add("/fullscreen");
                 }
 
+                var launching = new VelretraGifLaunchingEventArgs
+                {
+                    Variant = Path.GetFileName(velretraGifPath) == "VelretraTeamsVideo.exe" ? LaunchVariant.Teams : LaunchVariant.Personal,
+                    Arguments = string.Join(" ", args)
+                };
+                VelretraGifLaunching?.Invoke(this, launching);
+                if (launching.Handled)
+                {
+                    return;
+                }
+
                 if (args.Count > 0)
                 {
                     process.StartInfo.Arguments = string.Join(" ", args);
@@ -526,6 +537,33 @@ namespace Velretra.GyStation.Infrastructure.Service
                 process.Start();
 
                 await process.WaitForExitAsync(Velretra.Base.Utils.ProcessExtensions.CancelBehavior.KillProcess, cancellationToken);
+            }
+        }
+
+        public event EventHandler<VelretraGifLaunchingEventArgs> VelretraGifLaunching;
+
+        /// <summary>
+        /// Does not wait for the program to exit.
+        /// </summary>
+        public void LaunchVelretraGifWarmup(LaunchVariant variant)
+        {
+            var velretraGifPath = GetLaunchExePath(
+                personalExeName: "VelretraVideo.exe",
+                teamsExeName: "VelretraTeamsVideo.exe",
+                variant
+            );
+            if (!File.Exists(velretraGifPath))
+            {
+                throw new RequiredFileNotFoundException(velretraGifPath);
+            }
+
+            using (var process = new Process())
+            {
+                process.StartInfo.Arguments = "/warmup";
+                process.StartInfo.FileName = velretraGifPath;
+                process.StartInfo.UseShellExecute = true;
+                process.StartInfo.CreateNoWindow = false;
+                process.Start();
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Velretra.GyStation.Analytics;
@@ -24,5 +25,34 @@ namespace Velretra.GyStation.Model.Service
         Task LaunchVelretraGif(LaunchOrigin launchOrigin, LaunchVariant variant, bool invertOpenBrowser = false, bool captureFullscreen = false, CancellationToken token = default);
 
         void LaunchInstantReplay(LaunchOrigin launchOrigin, LaunchVariant variant, bool inAppMode = false);
+
+        /// <summary>
+        /// Raised by LaunchVelretraGif before it starts the video program; a handler that hands the
+        /// launch to a warmed-up program sets Handled, and no other program is started.
+        /// </summary>
+        event EventHandler<VelretraGifLaunchingEventArgs> VelretraGifLaunching;
+
+        /// <summary>
+        /// Starts the variant's video program in warm-up mode (/warmup): it gets ready, hidden, and
+        /// waits for a WarmupResume or WarmupAbort message, or for this program's exit.
+        /// </summary>
+        void LaunchVelretraGifWarmup(LaunchVariant variant);
+
+        Task SetClipboardText(string text);
+    }
+
+    public class VelretraGifLaunchingEventArgs : EventArgs
+    {
+        /// <summary>
+        /// Personal or Teams: the program the launch resolved to.
+        /// </summary>
+        public LaunchVariant Variant { get; set; }
+
+        /// <summary>
+        /// The launch switches, space-separated, as the program's command line carries them.
+        /// </summary>
+        public string Arguments { get; set; }
+
+        public bool Handled { get; set; }
     }
 }

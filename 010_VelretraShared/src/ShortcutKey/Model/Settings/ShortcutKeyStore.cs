@@ -26,10 +26,27 @@ namespace Velretra.ShortcutKey.Model.Settings
         public ShortcutKey LoadCaptureFullscreenGifInverseShortcutKey() => Load("CaptureFullscreenGifInverse");
         public ShortcutKey LoadFinishAutoRecordingShortcutKey() => Load("FinishAutoRecording");
 
+        /// <summary>
+        /// Stores a shortcut under the name its load reads (e.g. "CaptureImage").
+        /// </summary>
+        public void Store(string name, ShortcutKey shortcutKey)
+        {
+            using var key = Registry.CurrentUser.CreateSubKey(RegistryPath);
+            key.SetValue(name, shortcutKey.ToString());
+        }
+
         private static ShortcutKey Load(string name)
         {
             using var key = Registry.CurrentUser.OpenSubKey(RegistryPath);
-            if (!(key?.GetValue(name) is string text))
+            return Parse(key?.GetValue(name) as string);
+        }
+
+        /// <summary>
+        /// Reads a shortcut's display form; null for null or unreadable text.
+        /// </summary>
+        public static ShortcutKey Parse(string text)
+        {
+            if (text == null)
                 return null;
 
             var parts = text.Split(new[] { " + " }, StringSplitOptions.None);

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Velretra.Analytics
+{
+    public interface IAnalyticsSender
+    {
+        void SendEvent(string eventName, Dictionary<string, object> parameters);
+    }
+}
