@@ -92,13 +92,39 @@ public class MessageClient : IWindowMessageClient
     public bool Exists { get; set; }
     public List<string> Sent { get; } = new();
 
+    /// <summary>
+    /// When set, the window that receives what is sent.
+    /// </summary>
+    public Func<MessageService> Window { get; set; }
+
     public bool DoesWindowMessageServiceExist() => Exists;
 
-    public void SendControlMessage(ControlMessage controlMessage) => Sent.Add($"{controlMessage.MessageType} {controlMessage.Data}".Trim());
+    public void SendControlMessage(ControlMessage controlMessage)
+    {
+        Sent.Add($"{controlMessage.MessageType} {controlMessage.Data}".Trim());
+        Window?.Invoke()?.Receive(controlMessage.MessageType, controlMessage.Data);
+    }
 
     public bool TrySendControlMessage(ControlMessageType messageType)
     {
-        if (Exists) Sent.Add(messageType.ToString());
+        if (Exists) SendControlMessage(new ControlMessage(messageType));
         return Exists;
     }
+}
+
+public class MessageServices : IWindowMessageServiceFactory
+{
+    public Dictionary<string, MessageService> Created { get; } = new();
+
+    public IWindowMessageService Create(string windowName) => Created[windowName] = new MessageService();
+}
+
+public class MessageService : IWindowMessageService
+{
+    public event EventHandler<ControlMessage> ControlMessageReceived;
+    public bool Disposed { get; private set; }
+
+    public void Receive(ControlMessageType type, string data = null) => ControlMessageReceived?.Invoke(this, new ControlMessage(type, data));
+
+    public void Dispose() => Disposed = true;
 }

@@ -237,7 +237,7 @@ namespace Velretra.GyStation.UI.App
             // Only the store is written here. RunAsTeamsMode and the shortcut keys are refreshed
             // by the SettingsUpdatedEvent subscription made in RunInBackground, so in modes that
             // never call RunInBackground nothing reacts to this.
-            _settingStore.StoreShortcutKeyAppVariant(runAsTeams ? ShortcutKeyAppVariant.Teams : ShortcutKeyAppVariant.Personal);
+            _settingStore.StoreShortcutKeyAppVariant(runAsTeams ? ShortcutKeyAppVariant.Teams : ShortcutKeyAppVariant.Standard);
             _eventBus.Post(new SettingsUpdatedEvent());
         }
 
@@ -312,7 +312,7 @@ namespace Velretra.GyStation.UI.App
                     // settings and this process exits, which keeps a single resident instance.
                     if (_windowMessageClient.DoesWindowMessageServiceExist())
                     {
-                        _windowMessageClient.SendControlMessage(new ControlMessage(ControlMessageType.RequestStartSetting));
+                        _windowMessageClient.SendControlMessage(new ControlMessage(ControlMessageType.LaunchSettingsWindow));
                         ShutdownApp();
                         break;
                     }
@@ -377,6 +377,12 @@ namespace Velretra.GyStation.UI.App
                 case LaunchMode.AppendCaptureHistory:
                     HandleAppendCaptureHistoryLaunchMode(launchOption.Arguments[0]);
                     break;
+                case LaunchMode.NotificationClick:
+                    // The wait gives the analytics event time to be sent before the exit.
+                    OnNotificationClick(launchOption.Arguments[0]);
+                    _analyticsEventWindowMessageHandler.HandleEventMessage(launchOption.Arguments[1]);
+                    SleepAndShutdownApp();
+                    break;
                 default:
                     // The message shows a literal '$' before the mode name, because the second '$'
                     // sits inside the interpolated string.
@@ -401,7 +407,7 @@ namespace Velretra.GyStation.UI.App
             {
                 var parentProcess = Process.GetProcessById(parentProcessId);
                 await parentProcess.WaitForExitAsync(
-                    ProcessExtensions.CancelBehavior.Cancelation);
+                    ProcessExtensions.CancelBehavior.CancelWaiting);
             }
             catch (Exception)
             { /* 親プロセスの終了までのエラーは捨てておく */ }
@@ -418,10 +424,10 @@ namespace Velretra.GyStation.UI.App
             // uploaded.
             if (_windowMessageClient.DoesWindowMessageServiceExist())
             {
-                var messageType = ControlMessageType.RequestUploadFile;
+                var messageType = ControlMessageType.UploadFile;
                 if (isTeams)
                 {
-                    messageType = ControlMessageType.RequestUploadFileTeams;
+                    messageType = ControlMessageType.UploadFileTeams;
                 }
                 _windowMessageClient.SendControlMessage(new ControlMessage(messageType, filePath));
                 ShutdownApp();
@@ -550,6 +556,14 @@ namespace Velretra.GyStation.UI.App
 
         private void RunInBackground()
         {
+            // One resident instance: when another process owns the station's message window, this
+            // start leaves the work to it and exits.
+            if (_windowMessageClient.DoesWindowMessageServiceExist())
+            {
+                ShutdownApp();
+                return;
+            }
+
             // Migration runs before ApplyCurrentSetting, so the shortcut keys are applied from
             // data already migrated.
             _oldShortcutKeyDataMigrater.MigrateIfNeeded();
@@ -660,9 +674,9 @@ namespace Velretra.GyStation.UI.App
 
         private void UpdateScreenLauncherVisibility()
         {
-            // Anything other than DoNotShow counts as visible. An unset value falls back to the
+            // Anything other than Disabled counts as visible. An unset value falls back to the
             // default location.
-            bool visible = (_settingStore.LoadScreenLauncherLocationSetting() ?? DefaultSetting.ScreenLauncherLocation) != ScreenLauncherLocationSetting.DoNotShow;
+            bool visible = (_settingStore.LoadScreenLauncherLocationSetting() ?? DefaultSetting.ScreenLauncherLocation) != ScreenLauncherLocationSetting.Disabled;
             ScreenLauncherVisibilityUpdatedEvent?.Invoke(this, new VisibilityEventArgs { IsVisible = visible });
         }
 
@@ -725,13 +739,13 @@ namespace Velretra.GyStation.UI.App
                 if (_windowMessageClientForScreenLauncher.DoesWindowMessageServiceExist())
                 {
                     _windowMessageClientForScreenLauncher.SendControlMessage(
-                        new ControlMessage(ControlMessageType.NotifyNewCaptureHistories, historiesJson)
+                        new ControlMessage(ControlMessageType.CaptureHistoryUpdated, historiesJson)
                     );
                 }
                 if (_windowMessageClientForTasktrayScreenLauncher.DoesWindowMessageServiceExist())
                 {
                     _windowMessageClientForTasktrayScreenLauncher.SendControlMessage(
-                        new ControlMessage(ControlMessageType.NotifyNewCaptureHistories, historiesJson)
+                        new ControlMessage(ControlMessageType.CaptureHistoryUpdated, historiesJson)
                     );
                 }
             }
@@ -810,6 +824,14 @@ namespace Velretra.GyStation.UI.App
 
         public void OnNotificationClick(string url)
         {
+            // A balloon's click URL is the notification click URL: its url is opened and its
+            // analytics event sent, as in the NotificationClick launch mode.
+            var clickOption = LaunchOption.Parse(new[] { url ?? "" });
+            if (clickOption.LaunchMode == LaunchMode.NotificationClick)
+            {
+                url = clickOption.Arguments[0];
+                _analyticsEventWindowMessageHandler.HandleEventMessage(clickOption.Arguments[1]);
+            }
             if (!string.IsNullOrEmpty(url))
                 _shellService.OpenUrlInBrowser(url);
         }
@@ -861,34 +883,34 @@ namespace Velretra.GyStation.UI.App
             {
                 // Another process can terminate this one through this message. It goes through the
                 // same ShutdownApp path as the tray exit.
-                case ControlMessageType.SelfTerminate:
+                case ControlMessageType.QuitApp:
                     ShutdownApp();
                     break;
                 //この処理は、他サービスからのキャプチャ画面等の中断を想定しない
-                case ControlMessageType.RequestStartSetting:
+                case ControlMessageType.LaunchSettingsWindow:
                     _navigator.NavigateToSettingsEditWindow(SettingsTabs.General);
                     break;
-                case ControlMessageType.RequestUploadFile:
+                case ControlMessageType.UploadFile:
                     OnUploadFileRequested(e.Data, false);
                     break;
-                case ControlMessageType.RequestUploadFileTeams:
+                case ControlMessageType.UploadFileTeams:
                     OnUploadFileRequested(e.Data, true);
                     break;
-                case ControlMessageType.RequestHandleEvent:
+                case ControlMessageType.AnalyticsSendEvent:
                     _analyticsEventWindowMessageHandler.HandleEventMessage(e.Data);
                     break;
-                case ControlMessageType.RequestBalloonMessage:
+                case ControlMessageType.BalloonMessage:
                     ParseAndDisplayBalloonMessage(e.Data);
                     break;
-                case ControlMessageType.RequestAppendCaptureHistory:
+                case ControlMessageType.AppendCaptureHistory:
                     ProcessAppendCaptureHistory(e.Data);
                     break;
-                case ControlMessageType.RequestNewerCaptureHistories:
+                case ControlMessageType.ScreenLauncherInitialized:
                     // The current history list is pushed on request, so a launcher that starts
                     // later receives the full list and not just later changes.
                     NotifyNewCaptureHistoriesToScreenLauncher(_captureHistoryManager.CaptureHistories.Value);
                     break;
-                case ControlMessageType.RequestRemoveCaptureHistory:
+                case ControlMessageType.RemoveCaptureHistory:
                     // A blank ID is ignored, and only non-blank data is passed to RemoveHistory.
                     if (!string.IsNullOrWhiteSpace(e.Data))
                     {
