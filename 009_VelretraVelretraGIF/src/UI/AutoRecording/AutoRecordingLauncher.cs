@@ -26,7 +26,7 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
             _viewModelFactory = viewModelFactory;
             _versionCheckHandler = versionCheckHandler;
             _mfCheckHandlerFactory = mfCheckHandlerFactory;
-            _windowMessageClient = windowMessageClientFactory(MessagingConstants.ServiceNameForEvsaLio);
+            _windowMessageClient = windowMessageClientFactory(MessagingConstants.ServiceNameForVelretraReplay);
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
             {
                 // Waits one second before sending the request to the running instance.
                 Thread.Sleep(1000);
-                var message = new ControlMessage(ControlMessageType.MakeTopMostRequest);
+                var message = new ControlMessage(ControlMessageType.MakeInstantReplayTopMost);
                 _windowMessageClient.SendControlMessage(message);
                 return false;
             }

@@ -13,7 +13,7 @@ using Velretra.VelretraGIF.Model.Capture;
 using Velretra.Base.Setting;
 using Velretra.Base.Setting.Store;
 using Velretra.VelretraGIF.Model;
-using System.Windows;
+using System.Windows.Forms;
 using Velretra.Error;
 using Velretra.Error.UI;
 using Velretra.VelretraGIF.Properties;
@@ -173,11 +173,12 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
 
         public ReactiveProperty<string> ShortcutKeyName
         {
-            // A disabled shortcut shows as an empty name.
+            // A disabled shortcut, or none yet before Initialize starts the manager, shows as an
+            // empty name.
             get
             {
                 return _shortcutKeyManager.ShortcutKeyFinish
-                    .Select(x => x.IsDisabled ? "" : x.ToString())
+                    .Select(x => x == null || x.IsDisabled ? "" : x.ToString())
                     .ToReactiveProperty()
                     .AddTo(_disposables);
             }
@@ -238,17 +239,21 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
             _shortcutKeyManager.Start();
 
             _windowMessageService =
-                _windowMessageServiceFactory.Create(MessagingConstants.ServiceNameForEvsaLio);
+                _windowMessageServiceFactory.Create(MessagingConstants.ServiceNameForVelretraReplay);
             _windowMessageService.ControlMessageReceived += WindowMessageServiceOnControlMessageReceived;
 
             // Asks only once: a null setting means the user has never answered, and the answer is
-            // stored.
+            // stored. The session was built without system audio (the unset setting), so a yes
+            // turns it on at once, which stores it too.
             if (_settingStore.LoadReplayRecordSystemAudio() == null)
             {
                 var result =
                     MessageBox.Show(Resources.ReplayRecordAudioConfirmation, "EvsaLio",
-                        MessageBoxButton.YesNo);
-                _settingStore.StoreReplayRecordSystemAudio(result == MessageBoxResult.Yes);
+                        MessageBoxButtons.YesNo);
+                if (result == DialogResult.Yes)
+                    _autoRecordingSession.ToggleSystemSound();
+                else
+                    _settingStore.StoreReplayRecordSystemAudio(false);
             }
 
             try
@@ -262,7 +267,7 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
             catch (Exception e)
             {
                 Console.WriteLine($"Failed to check InstantReplay availability : {e}");
-                MessageBox.Show(Multilingual.Search(Multilingual.Key.ErrorProxy), "EvsaLio", MessageBoxButton.OK);
+                MessageBox.Show(Multilingual.Search(Multilingual.Key.ErrorProxy), "EvsaLio", MessageBoxButtons.OK);
                 // When availability cannot be checked, the window closes instead of recording.
                 Callback.CloseWindow();
             }
@@ -272,10 +277,10 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
         {
             switch (controlMessage.MessageType)
             {
-                case ControlMessageType.ReloadCaptureSettings:
+                case ControlMessageType.SettingsUpdated:
                     _shortcutKeyManager.ReloadSettings();
                     break;
-                case ControlMessageType.MakeTopMostRequest:
+                case ControlMessageType.MakeInstantReplayTopMost:
                     Callback.MakeTopMost();
                     break;
             }
@@ -348,12 +353,12 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
                         {
                             copyUrlFormat = DefaultSetting.CopyURLFormat;
                         }
-                        // Url copies the clipboard URL and TinyUrl copies the file URL; any other
+                        // PageURL copies the clipboard URL and FileURL copies the file URL; any other
                         // value throws, which the general handler below reports.
                         var urlForCopy = copyUrlFormat switch
                         {
-                            CopyURLFormat.Url => imageUrl.UrlForClipboard,
-                            CopyURLFormat.TinyUrl => imageUrl.FileUrl,
+                            CopyURLFormat.PageURL => imageUrl.UrlForClipboard,
+                            CopyURLFormat.FileURL => imageUrl.FileUrl,
                             _ => throw new ArgumentOutOfRangeException(nameof(copyUrlFormat))
                         };
                         await _shellService.SetClipboardText(urlForCopy);
@@ -368,7 +373,7 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
                     // Other failures are reported and shown, and then the loop goes on instead of
                     // stopping.
                     await _errorCollectService.SendExceptionAsync(e);
-                    _errorDisplayer.DisplayError(e);
+                    _errorDisplayer.DisplayError(e, null);
                 }
             }
         }

@@ -75,7 +75,7 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
                 new AutoRecordingSession(
                     _autoRecorderFactory, _settingStore, _videoEncoderFactory.Invoke(), 
                     _audioEncoder, _apiClient, _metadataService, _errorCollectService, 
-                    _captureHistorySender, isTeams, launchOrigin),
+                    _captureHistorySender, isTeams, launchOrigin, null, null),
                 _shellService,
                 _settingStore,
                 _shortcutKeyManagerFactory.Invoke(),

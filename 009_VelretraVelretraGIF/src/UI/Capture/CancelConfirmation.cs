@@ -1,5 +1,6 @@
 using System;
 using System.Reactive.Concurrency;
+using Velretra.VelretraGIF.UI.Common;
 
 namespace Velretra.VelretraGIF.UI.Capture
 {

@@ -3,7 +3,6 @@ using Velretra.Error;
 using Velretra.VelretraGIF.Analytics;
 using Velretra.VelretraGIF.Model;
 using Velretra.VelretraGIF.Model.Capture;
-using Velretra.VelretraGIF.Model.Rendering;
 using Velretra.VelretraGIF.UI.Capture.Camera;
 using Velretra.VelretraGIF.UI.Init;
 using Velretra.Messaging;
@@ -137,7 +136,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                 // The area is given in the screen's own bounds at a scale of 1:1. For example, a
                 // second monitor at X=1920, Y=0, 2560x1440 gives CaptureArea(1920, 0, 2560, 1440).
                 var captureArea = new CaptureArea(currentScreenBounds.X, currentScreenBounds.Y, currentScreenBounds.Width, currentScreenBounds.Height, new Scale(1, 1));
-                await captureSession.StartRecording(captureArea, recordAllScreens: true);
+                await captureSession.StartRecording(captureArea, waitForLatestContractInfo: true);
             }
 
             return CaptureSessionLaunchResult.Launched;
@@ -149,7 +148,7 @@ namespace Velretra.VelretraGIF.UI.Capture
             {
                 var parentId = ParentProcessUtil.GetParentProcessId();
                 using var parentProcess = Process.GetProcessById(parentId);
-                await parentProcess.WaitForExitAsync(cancelBehavior: ProcessExtensions.CancelBehavior.Cancel, cancellationToken);
+                await parentProcess.WaitForExitAsync(cancelBehavior: ProcessExtensions.CancelBehavior.CancelWaiting, cancellationToken);
             }
             catch (OperationCanceledException)
             {
@@ -174,7 +173,7 @@ namespace Velretra.VelretraGIF.UI.Capture
             {
                 messageService.ControlMessageReceived += (_, msg) =>
                 {
-                    if (msg.MessageType == ControlMessageType.ResumeWarmupMode)
+                    if (msg.MessageType == ControlMessageType.WarmupResume)
                     {
                         // The message data is split on single spaces, so quoted arguments that
                         // contain spaces are not kept together. Null data gives just the
@@ -186,7 +185,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                         // later ones are ignored.
                         tcs.TrySetResult(fullArgs);
                     }
-                    if (msg.MessageType == ControlMessageType.AbortWarmupMode)
+                    if (msg.MessageType == ControlMessageType.WarmupAbort)
                     {
                         tcs.TrySetResult(null);
                     }

@@ -58,6 +58,7 @@ namespace Velretra.VelretraGIF.UI.Capture
 
         bool _invertOpenBrowser;
         Type _lastHandledStateType;
+        Type _previousHandledStateType;
 
         public interface IControlPlacer
         {
@@ -558,6 +559,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                 {
                     return;
                 }
+                _previousHandledStateType = _lastHandledStateType;
                 _lastHandledStateType = newState;
             }
             bool shouldTraceCaptureSessionChange = false;
@@ -623,8 +625,13 @@ namespace Velretra.VelretraGIF.UI.Capture
                 // again only when recording has actually begun.
                 IsRecorderControlVisible = true;
                 IsProgressBarVisible = false;
-                Camera.OnRecordingStarted();
-                MicSound.OnRecordingStarted();
+                // Only a start, not a resume after a pause, begins the camera's and mic's recording:
+                // the camera keeps whether it was used before the pause.
+                if (_previousHandledStateType == typeof(CaptureSessionState.StartingRecording))
+                {
+                    Camera.OnRecordingStarted();
+                    MicSound.OnRecordingStarted();
+                }
                 RecorderControlRecordingState = RecordingState.Recording;
                 ErrorTrailLogger.AddTrail(nameof(CaptureSessionViewModel), "CaptureSession_CurrentStateChanged Recording end");
             }
@@ -681,8 +688,8 @@ namespace Velretra.VelretraGIF.UI.Capture
                     // anything is copied.
                     var url = stateWating.CopyURLFormat switch
                     {
-                        CopyURLFormat.ViewPageURL => imageUrl.UrlForClipboard,
-                        CopyURLFormat.ShortcutURL => imageUrl.FileUrl,
+                        CopyURLFormat.PageURL => imageUrl.UrlForClipboard,
+                        CopyURLFormat.FileURL => imageUrl.FileUrl,
                         _ => throw new NotImplementedException()
                     };
                     await _shellService.SetClipboardText(url);

@@ -95,14 +95,13 @@ namespace Velretra.VelretraGIF.UI.Init
             if (_versionChecker.IsWin10OrLater())
             {
                 int buildNumber = _versionChecker.GetBuildNumber();
-                // Thresholds are compared against whatever GetBuildNumber returns; for example,
-                // 1607 matches the first branch, 1600 falls to the 1511 branch, and anything lower
-                // gets the last link.
-                if (buildNumber >= 1607)
+                // GetBuildNumber is the OS build: 14393 (version 1607) and later match the first
+                // branch, 10586 (version 1511) the second, and earlier builds get the last link.
+                if (buildNumber >= 14393)
                 {
                     return "https://www.microsoft.com/en-us/download/details.aspx?id=53356";
                 }
-                if (buildNumber >= 1511)
+                if (buildNumber >= 10586)
                 {
                     return "https://www.microsoft.com/en-us/download/details.aspx?id=49919";
                 }

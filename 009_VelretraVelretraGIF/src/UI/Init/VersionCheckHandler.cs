@@ -1,4 +1,5 @@
 using System;
+using Velretra.Error;
 using Velretra.UI.Common;
 
 namespace Velretra.VelretraGIF.UI.Init

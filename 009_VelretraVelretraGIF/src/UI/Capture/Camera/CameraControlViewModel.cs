@@ -325,9 +325,9 @@ public class CameraControlViewModel : IDisposable
     /// </summary>
     private string computeSelectedDeviceId(ImmutableList<CameraDevice> devices, string? currentDeviceId)
     {
-        // An id already in memory takes priority over the stored one, even if the stored one
-        // differs.
-        var selectedDeviceId = currentDeviceId ?? _settingStore.LoadLastCameraDeviceId();
+        // An id in memory that is still connected takes priority over the stored one, even if the
+        // stored one differs.
+        var selectedDeviceId = devices.Any(d => d.Id == currentDeviceId) ? currentDeviceId : _settingStore.LoadLastCameraDeviceId();
         if (string.IsNullOrWhiteSpace(selectedDeviceId) || !devices.Any(d => d.Id == selectedDeviceId))
         {
             return devices.First().Id;

@@ -34,7 +34,7 @@ namespace Velretra.VelretraGIF.UI.Capture.Camera
             return videoCaptureDevicesInformationDefault
                 .Concat(videoCaptureDevicesInformationOthers)
                 .Where(x => x.IsEnabled)
-                .Select(x => new CameraDevice(id: x.Id,name: x.Name))
+                .Select(x => new CameraDevice(x.Id, x.Name))
                 .ToImmutableList();
 
         }

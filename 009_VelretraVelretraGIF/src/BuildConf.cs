@@ -1,0 +1,14 @@
+using System;
+using System.IO;
+
+namespace Velretra.VelretraGIF;
+
+/// <summary>
+/// The program's variant. The Teams variants are the same programs under the Teams names
+/// (VelretraTeamsVideo.exe, VelretraTeamsReplay.exe).
+/// </summary>
+public static class BuildConf
+{
+    public static bool IsTeams { get; } =
+        Path.GetFileName(Environment.GetCommandLineArgs()[0]).StartsWith("VelretraTeams", StringComparison.OrdinalIgnoreCase);
+}

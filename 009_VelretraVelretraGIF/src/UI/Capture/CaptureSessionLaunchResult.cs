@@ -1,0 +1,9 @@
+namespace Velretra.VelretraGIF.UI.Capture
+{
+    public enum CaptureSessionLaunchResult
+    {
+        Launched,
+        Failed,
+        WarmupAborted,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Velretra.VelretraGIF.UI.Init
+{
+    public enum EnvironmentCheckResult
+    {
+        Supported,
+        Unsupported,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Velretra.VelretraGIF.UI.Service
+{
+    public enum KeyStroke
+    {
+        KeyDown,
+        KeyUp,
+    }
+}
