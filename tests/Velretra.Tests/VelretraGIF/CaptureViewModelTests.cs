@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Nito.AsyncEx;
@@ -24,55 +25,54 @@ public class CaptureViewModelTests : GifScope
     private readonly Speakers _speakers = new();
     private readonly Keyboard _keyboard = new();
     private readonly KeyHook _hook = new();
-    private readonly WindowPicker _picker = new();
+    private Task _closing;
 
-    private CaptureSessionViewModel NewViewModel()
+    /// <summary>
+    /// Launched and shown; _closing ends when the view model asks its window to close.
+    /// </summary>
+    private CaptureSessionViewModel Open(bool? systemAudio = null)
     {
         var session = new CaptureSessionFactory(Store, Paths, new PaintingCapturer(), () => Encoder, new Mp3Encoder(Paths), Api, new FixedMetadata(),
             new AccountFeatureServiceFactory(Api, Store, new TimeProvider()), new RecordingCollector(), History).Create(false);
-        var vm = new CaptureSessionViewModelFactory(Store, new ShortcutKeyStore(), _shell, _picker, _speakers, _keyboard, () => _hook).Create(session);
+        var vm = new CaptureSessionViewModelFactory(Store, new ShortcutKeyStore(), _shell, new WindowPicker(), _speakers, _keyboard, () => _hook).Create(session);
         vm.ControlPlacer = new Placer();
+        var closing = new TaskCompletionSource<bool>();
+        vm.ClosingRequest += (_, _) => closing.TrySetResult(true);
+        _closing = closing.Task;
+        vm.Prepare(AppLaunchOrigin.ShortcutKey, invertOpenBrowser: false, isFullScreenCaptureMode: false, recordSystemAudioOverride: systemAudio);
+        vm.Initialize();
         return vm;
     }
 
-    /// <summary>
-    /// Done when the view model asks its window to close (the session's end).
-    /// </summary>
-    private static Task Closing(CaptureSessionViewModel vm)
-    {
-        var closing = new TaskCompletionSource<bool>();
-        vm.ClosingRequest += (_, _) => closing.TrySetResult(true);
-        return closing.Task;
-    }
-
-    internal static async Task Until(Func<bool> condition)
+    internal static async Task Until(Func<bool> condition, [CallerLineNumber] int line = 0)
     {
         for (var i = 0; !condition(); i++)
         {
-            if (i == 400) throw new TimeoutException();
+            if (i == 400) throw new TimeoutException($"Waited in vain at line {line}.");
             await Task.Delay(25);
         }
     }
 
-    private async Task RecordAndFinish(CaptureSessionViewModel vm, bool start = true)
+    private static async Task Record(CaptureSessionViewModel vm, bool start = true)
     {
         if (start) await vm.StartCapture(Area);
         await Until(() => vm.ElapsedTime >= TimeSpan.FromSeconds(0.3));
+    }
+
+    private async Task FinishAndUpload(CaptureSessionViewModel vm)
+    {
         var served = Server.Reply(200, Link, "X-Velretra-Session-Token", "tok");
         await vm.FinishRecording();
-        await served;
+        await served.Soon();
+        await _closing.Soon();
     }
 
     [Fact]
     public void AnAreaIsRecordedPausedRestartedAndFinishedAndItsLinkGoesToTheClipboardAndTheBalloon() => AsyncContext.Run(async () =>
     {
         Store.StoreOpenBrowser(false);
-        using var vm = NewViewModel();
-        var closing = Closing(vm);
-        vm.Prepare(AppLaunchOrigin.ShortcutKey, invertOpenBrowser: false, isFullScreenCaptureMode: false, recordSystemAudioOverride: true);
-        vm.Initialize();
-        Assert.True(vm.IsCaptureAreaSelectorVisible);
-        Assert.True(_hook.IsStarted);
+        using var vm = Open(systemAudio: true);
+        Assert.True(vm.IsCaptureAreaSelectorVisible && _hook.IsStarted);
         Assert.Equal(("Ctrl + Shift + G", "Ctrl + Shift + R"), (vm.CaptureGifShortcutKeyText.Value, vm.CaptureReplayShortcutKeyText.Value));
 
         await vm.StartCapture(Area);
@@ -86,8 +86,8 @@ public class CaptureViewModelTests : GifScope
         Assert.IsType<SoundLevel.Disabled>(vm.SystemSoundLevel);
         Assert.False(Store.LoadGifRecordSystemAudio());
         await vm.RestartRecording();
-        await RecordAndFinish(vm, start: false);
-        await closing;
+        await Record(vm, start: false);
+        await FinishAndUpload(vm);
 
         Assert.Equal(new[] { $"Clipboard {Link}", $"Balloon {Resources.VideoUrlCopiedToClipboard} {Link}?token=tok" }, _shell.Calls);
         Assert.Equal(new[] { "start", "pause", "start", "stop", "upload" }, _speakers.Played);
@@ -100,14 +100,11 @@ public class CaptureViewModelTests : GifScope
         Store.StoreOpenBrowser(false);
         Store.StoreCopyURLToClipboard(false);
         Store.StorePlaySound(false);
-        using var vm = NewViewModel();
-        var closing = Closing(vm);
-        vm.Prepare(AppLaunchOrigin.TaskTray, false, false);
-        vm.Initialize();
+        using var vm = Open();
         _keyboard.CtrlHeld = true;
 
-        await RecordAndFinish(vm);
-        await closing;
+        await Record(vm);
+        await FinishAndUpload(vm);
 
         Assert.Equal(new[] { $"Browser {Link}?token=tok False" }, _shell.Calls);
         Assert.Empty(_speakers.Played);
@@ -116,17 +113,13 @@ public class CaptureViewModelTests : GifScope
     [Fact]
     public void InTheAreaSelectionSpacePicksAWindowAndEscapeCancels() => AsyncContext.Run(async () =>
     {
-        using var vm = NewViewModel();
-        var closing = Closing(vm);
-        vm.Prepare(AppLaunchOrigin.Taskbar, false, false);
-        vm.Initialize();
+        using var vm = Open();
 
         // No window picked: back to the area selection.
-        Assert.True(_hook.Raise(Key.Space, KeyStroke.KeyDown));
-        Assert.True(_hook.Raise(Key.Space, KeyStroke.KeyUp));
+        Assert.True(_hook.Raise(Key.Space, KeyStroke.KeyDown) && _hook.Raise(Key.Space, KeyStroke.KeyUp));
         await Until(() => vm.IsRecorderControlVisible && vm.IsCaptureAreaSelectorVisible);
         Assert.True(_hook.Raise(Key.Escape, KeyStroke.KeyDown));
-        await closing;
+        await _closing.Soon();
 
         Assert.Empty(Paths.Files);
     });
@@ -134,15 +127,61 @@ public class CaptureViewModelTests : GifScope
     [Fact]
     public void TheMenuLaunchesTheOtherModeBeforeThisSessionEnds() => AsyncContext.Run(async () =>
     {
-        using var vm = NewViewModel();
-        var closing = Closing(vm);
-        vm.Prepare(AppLaunchOrigin.Taskbar, false, false);
-        vm.Initialize();
+        using var vm = Open();
         vm.ClosingRequest += (_, _) => _shell.Calls.Add("Closed");
 
         await vm.ChangeToCaptureGifWithMicAudio();
-        await closing;
+        await _closing.Soon();
 
         Assert.Equal(new[] { "Video MicAudio", "Closed" }, _shell.Calls);
+    });
+
+    [Fact]
+    public void AFailedUploadTellsWhyCopiesItsDetailsAndARetryFinishes() => AsyncContext.Run(async () =>
+    {
+        Store.StorePlaySound(false);
+        using var vm = Open();
+        var progress = vm.UploadProgress;
+        await Record(vm);
+        // The proxy retryer tries once more with the other proxy choice.
+        var failed = Task.WhenAll(Server.Reply(500, "busy"), Server.Reply(500, "busy"));
+        await vm.FinishRecording();
+        await failed.Soon();
+
+        Assert.Equal((Resources.VideoUploadFailedStatus, string.Format(Resources.VideoUploadRejected, 500), true, false),
+            (progress.StatusText.Value, progress.DetailText.Value, progress.IsUploadFailed.Value, progress.IsCancelVisible.Value));
+        await progress.CopyProcessingDetails();
+        Assert.Contains("Stage: UploadFailed", _shell.Calls[0]);
+        Assert.Contains("HttpStatus: 500", _shell.Calls[0]);
+        Assert.Equal(Resources.ProcessingDetailsCopied, progress.CopyResultText.Value);
+
+        var served = Server.Reply(200, Link);
+        await progress.RetryUpload();
+        await served.Soon();
+        await _closing.Soon();
+        Assert.Equal($"Clipboard {Link}", _shell.Calls[1]);
+    });
+
+    [Fact]
+    public void ProcessingIsCancelledOnlyByASecondPress() => AsyncContext.Run(async () =>
+    {
+        using var vm = Open();
+        var progress = vm.UploadProgress;
+        await Record(vm);
+
+        // The server takes the upload and does not answer.
+        var finishing = vm.FinishRecording();
+        await Until(() => progress.StatusText.Value == Resources.VideoUploadingStatus || progress.StatusText.Value == Resources.VideoWaitingForServerStatus);
+        var uploading = progress.StatusText.Value;
+        Assert.NotNull(progress.ProgressPercent.Value);
+        await progress.Cancel();
+        Assert.Equal((Resources.ConfirmCancelVideoProcessingButton, uploading), (progress.CancelButtonText.Value, progress.StatusText.Value));
+        await progress.Cancel();
+        Assert.Equal(Resources.VideoCancellingStatus, progress.StatusText.Value);
+        await finishing.Soon();
+        await _closing.Soon();
+
+        Assert.Empty(History.Sent);
+        Assert.Empty(Paths.Files);
     });
 }

@@ -45,9 +45,11 @@ internal sealed class TempPaths : IPathProvider, IDisposable
 internal sealed class PaintingCapturer : IScreenCapturer
 {
     public int Frames;
+    public bool Watermarked;
 
     public Task CaptureScreenAsync(CaptureArea area, Bitmap destBitmap, bool drawCursor, bool drawWatermark)
     {
+        Watermarked |= drawWatermark;
         var shade = Interlocked.Increment(ref Frames) % 256;
         using (var g = Graphics.FromImage(destBitmap)) g.Clear(Color.FromArgb(shade, shade, shade));
         return Task.CompletedTask;

@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Velretra.Messaging;
+using Velretra.ShortcutKey.UI;
+using Velretra.UI.Common;
 using Velretra.VelretraGIF.Model.Capture;
 using Velretra.VelretraGIF.Model.Service;
 using Velretra.VelretraGIF.UI.AutoRecording;
@@ -69,10 +72,12 @@ internal sealed class Placer : CaptureSessionViewModel.IControlPlacer
     public void ShrinkWindowAndPlaceProgressBarAtScreenCorner() { }
 }
 
+/// <summary>
+/// The user gives up picking a window.
+/// </summary>
 internal sealed class WindowPicker : IWindowSelector
 {
-    public WindowSelectionResult Result = new(false, IntPtr.Zero);
-    public Task<WindowSelectionResult> SelectWindowAsync(CancellationToken cancellationToken) => Task.FromResult(Result);
+    public Task<WindowSelectionResult> SelectWindowAsync(CancellationToken cancellationToken) => Task.FromResult(new WindowSelectionResult(false, IntPtr.Zero));
 }
 
 /// <summary>
@@ -101,4 +106,38 @@ internal sealed class Cameras : CameraDeviceFinder
 internal sealed class Microphones : MicSoundDeviceFinder
 {
     public override IEnumerable<MicSoundDevice> FindMicSoundDevices() => new[] { new MicSoundDevice("m1", 0, "Mic 1"), new MicSoundDevice("m2", 1, "Mic 2") };
+}
+
+internal sealed class Dialogs : IDialogService
+{
+    public readonly List<string> Shown = new();
+    public void ShowErrorDialog(string message) => Shown.Add(message);
+}
+
+/// <summary>
+/// The global shortcut hook is Windows': the manager counts as started without it.
+/// </summary>
+internal static class HookFreeShortcutKeys
+{
+    private static readonly FieldInfo Hook = typeof(ShortcutKeyManager).GetField("_hook", BindingFlags.NonPublic | BindingFlags.Instance);
+
+    public static ShortcutKeyManager Started(this ShortcutKeyManager keys)
+    {
+        Hook.SetValue(keys, (IntPtr)1);
+        return keys;
+    }
+
+    public static void Unhook(this ShortcutKeyManager keys) => Hook.SetValue(keys, IntPtr.Zero);
+}
+
+internal static class Waiting
+{
+    /// <summary>
+    /// Fails instead of hanging when what the test waits for never comes.
+    /// </summary>
+    public static async Task Soon(this Task task)
+    {
+        if (await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(20))) != task) throw new TimeoutException();
+        await task;
+    }
 }

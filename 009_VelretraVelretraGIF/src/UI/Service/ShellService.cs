@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
@@ -83,7 +84,15 @@ namespace Velretra.VelretraGIF.UI.Service
                 return;
             }
             var json = JsonConvert.SerializeObject(new { Title = title, Content = message, Url = url, FilePath = (string)null, IsTeams = isTeams, Option = (string)null });
-            client.SendControlMessage(new ControlMessage(ControlMessageType.BalloonMessage, json));
+            try
+            {
+                client.SendControlMessage(new ControlMessage(ControlMessageType.BalloonMessage, json));
+            }
+            catch (Exception e)
+            {
+                // As for the capture history, a notification that cannot be handed over is dropped.
+                Console.WriteLine($"Failed to send the balloon message : {e.Message}");
+            }
         }
 
         /// <summary>

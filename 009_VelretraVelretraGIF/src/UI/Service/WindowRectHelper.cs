@@ -10,8 +10,8 @@ namespace Velretra.VelretraGIF.UI.Service
     public static class WindowRectHelper
     {
         /// <summary>
-        /// A minimised window's rectangle is 160 x 28 off every screen; smaller windows are no
-        /// recording either.
+        /// Narrower or lower windows, such as a minimised one (160 x 28, off every screen), are not
+        /// recorded.
         /// </summary>
         private const int MinimumSize = 32;
 
