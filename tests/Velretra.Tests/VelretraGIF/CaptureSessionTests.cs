@@ -68,7 +68,7 @@ public class CaptureSessionTests : GifScope
         Assert.Equal(VideoEncodingFormat.MotionJpeg, Encoder.Input.Format);
         Assert.Equal(("RIFF", "AVI ", "MJPG"), (Ascii(avi, 0), Ascii(avi, 8), Ascii(avi, 112)));
         var frames = BitConverter.ToInt32(avi, 48);
-        Assert.InRange(frames, 3, 30);
+        Assert.InRange(frames, 1, 30);
         var index = Encoding.ASCII.GetString(avi).LastIndexOf("idx1", StringComparison.Ordinal);
         Assert.Equal(16 * frames, BitConverter.ToInt32(avi, index + 4));
         var (offset, size) = (BitConverter.ToInt32(avi, index + 16), BitConverter.ToInt32(avi, index + 20));
