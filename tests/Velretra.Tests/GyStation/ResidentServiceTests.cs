@@ -184,7 +184,7 @@ public class ResidentServiceTests : RegistryScope
     [Fact]
     public async Task TheKeeperWarmsUpEachVariantResumesItWithALaunchAndAbortsOnStop()
     {
-        using var dir = new AppDir("Gyazowin.exe", "VelretraTeams.exe", "VelretraVideo.exe", "VelretraTeamsVideo.exe");
+        using var dir = new AppDir(AppRegistrar.ExeFileNameStandard, AppRegistrar.ExeFileNameTeams, "VelretraVideo.exe", "VelretraTeamsVideo.exe");
         var clients = new Dictionary<string, MessageClient>();
         IShellService shell = new ShellService(dir, new RecordingNotifications(), new SettingStore(), new ClientInfo(dir));
         using var keeper = new AggregateVideoWarmupProcessKeeper(shell, name => clients[name] = new MessageClient(), ClientType.Both);
