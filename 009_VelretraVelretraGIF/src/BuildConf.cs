@@ -9,6 +9,8 @@ namespace Velretra.VelretraGIF;
 /// </summary>
 public static class BuildConf
 {
-    public static bool IsTeams { get; } =
-        Path.GetFileName(Environment.GetCommandLineArgs()[0]).StartsWith("VelretraTeams", StringComparison.OrdinalIgnoreCase);
+    public static bool IsTeams { get; } = IsTeamsProgram(Environment.GetCommandLineArgs()[0]);
+
+    internal static bool IsTeamsProgram(string exePath) =>
+        Path.GetFileName(exePath).StartsWith("VelretraTeams", StringComparison.OrdinalIgnoreCase);
 }

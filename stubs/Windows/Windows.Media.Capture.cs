@@ -1,6 +1,8 @@
 // Stand-in for Windows.Media.Capture, the operating system's camera capture. No camera stands behind
-// it: asking for the preview format or starting a preview reports that no camera is available.
+// it: opening a camera, asking for the preview formats or starting a preview reports that no camera is
+// available.
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Windows.Media.MediaProperties;
 
@@ -11,9 +13,29 @@ public enum MediaStreamType
     VideoPreview = 1,
 }
 
-public class MediaCapture
+public enum StreamingCaptureMode
+{
+    AudioAndVideo = 0,
+    Audio = 1,
+    Video = 2,
+}
+
+public class MediaCaptureInitializationSettings
+{
+    public string VideoDeviceId { get; set; }
+    public StreamingCaptureMode StreamingCaptureMode { get; set; }
+}
+
+public class MediaCapture : IDisposable
 {
     public VideoDeviceController VideoDeviceController { get; } = new VideoDeviceController();
+
+    public Task InitializeAsync(MediaCaptureInitializationSettings mediaCaptureInitializationSettings) =>
+        throw VideoDeviceController.NoCamera();
+
+    public void Dispose()
+    {
+    }
 
     public Task StartPreviewToCustomSinkAsync(MediaEncodingProfile encodingProfile, IMediaExtension customMediaSink) =>
         throw VideoDeviceController.NoCamera();
@@ -22,6 +44,11 @@ public class MediaCapture
 public class VideoDeviceController
 {
     public IMediaEncodingProperties GetMediaStreamProperties(MediaStreamType mediaStreamType) => throw NoCamera();
+
+    public IReadOnlyList<IMediaEncodingProperties> GetAvailableMediaStreamProperties(MediaStreamType mediaStreamType) => throw NoCamera();
+
+    public Task SetMediaStreamPropertiesAsync(MediaStreamType mediaStreamType, IMediaEncodingProperties mediaEncodingProperties) =>
+        throw NoCamera();
 
     internal static Exception NoCamera() => new InvalidOperationException("No camera is available.");
 }

@@ -5,7 +5,7 @@ using System.Text;
 namespace Velretra.VelretraGIF.UI.Service
 {
     /// <summary>
-    /// The user32, dwmapi and kernel32 functions the services below the windows call.
+    /// The user32, dwmapi and kernel32 functions the services and the windows call.
     /// </summary>
     internal static class NativeMethods
     {
@@ -13,6 +13,7 @@ namespace Velretra.VelretraGIF.UI.Service
         internal const int WH_MOUSE_LL = 14;
         internal const uint GA_ROOT = 2;
         internal const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
+        internal const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
 
         internal delegate IntPtr LowLevelHookProc(int nCode, IntPtr wParam, IntPtr lParam);
 
@@ -73,5 +74,11 @@ namespace Velretra.VelretraGIF.UI.Service
         /// </summary>
         [DllImport("user32.dll")]
         internal static extern uint GetDpiForWindow(IntPtr hWnd);
+
+        /// <summary>
+        /// WDA_EXCLUDEFROMCAPTURE: Windows 10 2004 and later.
+        /// </summary>
+        [DllImport("user32.dll")]
+        internal static extern bool SetWindowDisplayAffinity(IntPtr hWnd, uint affinity);
     }
 }
