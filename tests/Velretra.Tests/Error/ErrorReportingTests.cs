@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Velretra.Base.Setting.Store;
 using Velretra.Error;
+using Velretra.Tests.DataApi;
 using Xunit;
 
 namespace Velretra.Tests.Error;
@@ -13,19 +15,17 @@ public class ErrorReportingTests : RegistryScope
     [Fact]
     public async Task SentryServiceSendsEventsWithTrailAndDeviceToTheDsn()
     {
-        using var sentry = new SentryListener();
+        using var sentry = new Listener();
         var store = new SettingStore();
-        var service = new SentryErrorCollectService($"http://pub:sec@127.0.0.1:{sentry.Port}/42", store);
+        var service = new SentryErrorCollectService($"http://pub:sec@127.0.0.1:{new Uri(sentry.Url).Port}/42", store);
 
         service.AddTrail("capture", "started");
+        var served = sentry.Reply(200, "");
         await service.SendExceptionAsync(new InvalidOperationException("upload failed", new IOException("disk full")));
-        await service.SendMessageAsync("hello");
-        await service.SendExceptionAsync(new OutOfMemoryException());
-
-        Assert.Equal(2, sentry.Received.Count);
-        var (path, auth, error) = sentry.Received[0];
-        Assert.Equal("/api/42/store/", path);
-        Assert.Contains("sentry_key=pub", auth);
+        await served;
+        var error = JObject.Parse(sentry.Body);
+        Assert.Equal("/api/42/store/", sentry.Path);
+        Assert.Contains("sentry_key=pub", sentry.Headers["X-Sentry-Auth"]);
         Assert.Equal("error", (string)error["level"]);
         Assert.Equal(new[] { "disk full", "upload failed" }, error["exception"]["values"].Select(v => (string)v["value"]));
         Assert.Equal("capture", (string)error["breadcrumbs"]["values"][0]["category"]);
@@ -36,7 +36,12 @@ public class ErrorReportingTests : RegistryScope
         Assert.NotNull(deviceId);
         Assert.Equal(deviceId, (string)error["user"]["username"]);
 
-        var message = sentry.Received[1].Body;
+        // An out-of-memory exception is not sent: the next event the server gets is the message.
+        served = sentry.Reply(200, "");
+        await service.SendExceptionAsync(new OutOfMemoryException());
+        await service.SendMessageAsync("hello");
+        await served;
+        var message = JObject.Parse(sentry.Body);
         Assert.Equal("hello", (string)message["message"]);
         Assert.Equal("info", (string)message["level"]);
         Assert.Equal(deviceId, (string)message["user"]["username"]);
