@@ -1,15 +1,14 @@
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using GoogleMeasurementProtocol;
 using Velretra.Base.Analytics;
 using Velretra.Base.Setting.Store;
+using Velretra.Tests.DataApi;
 using Xunit;
 
 namespace Velretra.Tests.Analytics;
@@ -17,9 +16,9 @@ namespace Velretra.Tests.Analytics;
 public class AnalyticsTests : RegistryScope
 {
     [Fact]
-    public void AnEventReachesTheEndpointWithTheAppDetailsAndTheStoredClientId()
+    public async Task AnEventReachesTheEndpointWithTheAppDetailsAndTheStoredClientId()
     {
-        using var collect = new CollectListener();
+        using var collect = Collect();
         var store = new SettingStore();
         AnalyticsMeasurement.SetClient(NewClient(store, new PlanSource(failFirst: false)));
         var clientId = store.LoadGoogleAnalyticsClientId(null);
@@ -27,29 +26,30 @@ public class AnalyticsTests : RegistryScope
 
         var app = "ds=app&ua=Velretra/1.2&an=Video&aid=VideoWin&av=1.2&ul=ja-JP&sr=1920x1080"
             + "&cd1=Video&cd2=standard&cd3=1.2&cd4=open&cd5=pro";
-        Assert.Equal($"v=1&tid=UA-XXXXXXX-X&t=event&cid={clientId}&{app}&ec=capture&ea=upload&el=region&ev=3", collect.Next());
+        Assert.Equal($"v=1&tid=UA-XXXXXXX-X&t=event&cid={clientId}&{app}&ec=capture&ea=upload&el=region&ev=3", await Next(collect));
 
         AnalyticsMeasurement.SetClient(NewClient(store, new PlanSource(failFirst: false)));
         AnalyticsMeasurement.SendEvent("capture", "cancel");
-        Assert.Equal($"v=1&tid=UA-XXXXXXX-X&t=event&cid={clientId}&{app}&ec=capture&ea=cancel", collect.Next());
+        Assert.Equal($"v=1&tid=UA-XXXXXXX-X&t=event&cid={clientId}&{app}&ec=capture&ea=cancel", await Next(collect));
         Assert.False(string.IsNullOrEmpty(clientId));
     }
 
     [Fact]
-    public void ThePlanIsLookedUpOncePerTenSendsAndNoFailureStopsOrEscapesASend()
+    public async Task ThePlanIsLookedUpOncePerTenSendsAndNoFailureStopsOrEscapesASend()
     {
-        using var collect = new CollectListener();
+        using var collect = Collect();
         var plans = new PlanSource(failFirst: true);
         AnalyticsMeasurement.SetClient(NewClient(new SettingStore(), plans));
         for (var i = 0; i < 11; i++) AnalyticsMeasurement.SendEvent("capture", "upload");
 
-        var hits = Enumerable.Range(0, 11).Select(_ => collect.Next()).ToList();
+        var hits = new List<string>();
+        for (var i = 0; i < 11; i++) hits.Add(await Next(collect));
         Assert.Equal(10, hits.Count(h => h.Contains("&cd5=unknown&")));
         Assert.Equal(1, hits.Count(h => h.Contains("&cd5=pro&")));
         Assert.Equal(2, plans.Fetches);
 
-        // Nothing listens on a fresh port: the post fails, is logged and is not thrown.
-        GoogleAnalyticsRequestFactory.CollectEndpoint = new Uri($"http://127.0.0.1:{FreePort()}/collect");
+        // Nothing listens once the endpoint is closed: the post fails, is logged and is not thrown.
+        collect.Dispose();
         var console = Console.Out;
         var log = TextWriter.Synchronized(new StringWriter());
         Console.SetOut(log);
@@ -69,13 +69,24 @@ public class AnalyticsTests : RegistryScope
             new AnalyticsAppInfo { Name = "Video", Version = "1.2", UserAgent = "Velretra/1.2" },
             new AnalyticsSystemInfo { PrimaryScreenResolutionWidth = 1920, PrimaryScreenResolutionHeight = 1080, UserLanguage = "ja-JP" });
 
-    private static int FreePort()
+    /// <summary>
+    /// A collect endpoint on 127.0.0.1 that the hits are posted to.
+    /// </summary>
+    private static Listener Collect()
     {
-        var socket = new TcpListener(IPAddress.Loopback, 0);
-        socket.Start();
-        var port = ((IPEndPoint)socket.LocalEndpoint).Port;
-        socket.Stop();
-        return port;
+        var collect = new Listener();
+        GoogleAnalyticsRequestFactory.CollectEndpoint = new Uri(collect.Url + "collect");
+        return collect;
+    }
+
+    /// <summary>
+    /// The next posted hit, its form decoded.
+    /// </summary>
+    private static async Task<string> Next(Listener collect)
+    {
+        var reply = collect.Reply(200, "");
+        Assert.True(await Task.WhenAny(reply, Task.Delay(10000)) == reply, "no hit reached the endpoint");
+        return Uri.UnescapeDataString(collect.Body.Replace('+', ' '));
     }
 
     /// <summary>
@@ -88,40 +99,5 @@ public class AnalyticsTests : RegistryScope
         public Task<DeviceInfo> FetchDeviceInfo() => ++Fetches == 1 && failFirst
             ? Task.FromException<DeviceInfo>(new HttpRequestException("offline"))
             : Task.FromResult(DeviceInfo.ProUser);
-    }
-
-    /// <summary>
-    /// A collect endpoint on 127.0.0.1 that keeps each posted form, decoded.
-    /// </summary>
-    private sealed class CollectListener : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        private readonly BlockingCollection<string> _hits = new();
-
-        public CollectListener()
-        {
-            var prefix = $"http://127.0.0.1:{FreePort()}/";
-            _listener.Prefixes.Add(prefix);
-            _listener.Start();
-            GoogleAnalyticsRequestFactory.CollectEndpoint = new Uri(prefix + "collect");
-            Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    var context = await _listener.GetContextAsync();
-                    using (var reader = new StreamReader(context.Request.InputStream))
-                        _hits.Add(Uri.UnescapeDataString(reader.ReadToEnd().Replace('+', ' ')));
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public string Next()
-        {
-            Assert.True(_hits.TryTake(out var hit, 10000), "no hit reached the endpoint");
-            return hit;
-        }
-
-        public void Dispose() => _listener.Close();
     }
 }
