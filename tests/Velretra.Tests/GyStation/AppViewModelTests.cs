@@ -206,13 +206,19 @@ public class AppViewModelTests : RegistryScope
         using var program = new Program();
         var notifications = new RecordingNotifications();
         IShellService shell = new ShellService(program.Dir, notifications, program.Settings, new ClientInfo(program.Dir));
-        shell.SendBalloonMessage("Uploaded", "Click to open", "https://velretra.example/a?b=c", clickAnalyticsEvent: new PendingAnalyticsEvent { EventName = "notice_click" });
-        var clickUrl = Assert.Single(notifications.Shown).ClickUrl;
+        var clickEvent = new PendingAnalyticsEvent { EventName = "notice_click" };
+        clickEvent.Parameters["id"] = "welcome";
+        // The kernel's version (below 10) stands for an older Windows here, so the balloon is used.
+        shell.SendBalloonMessage("Uploaded", "Click to open", "https://velretra.example/a?b=c", clickAnalyticsEvent: clickEvent);
+        var (title, content, icon, clickUrl) = Assert.Single(notifications.Shown);
+        Assert.Equal(("Uploaded", "Click to open", 16), (title, content, icon.Width));
+        Assert.StartsWith("gystation://notification/click?", clickUrl);
 
         var option = LaunchOption.Parse(new[] { clickUrl });
         Assert.Equal(LaunchMode.NotificationClick, option.LaunchMode);
         Assert.Equal("https://velretra.example/a?b=c", option.Arguments[0]);
-        Assert.Equal("notice_click", (string)JObject.Parse(option.Arguments[1])["EventName"]);
+        var sent = JObject.Parse(option.Arguments[1]);
+        Assert.Equal(("notice_click", "welcome"), ((string)sent["EventName"], (string)sent["Parameters"]["id"]));
 
         program.ViewModel.OnNotificationClick(clickUrl);
         program.ViewModel.OnNotificationClick("https://velretra.example/b");

@@ -1,13 +1,9 @@
 using System;
-using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Microsoft.Win32;
-using Newtonsoft.Json;
 using Velretra.Base.Exceptions;
 using Velretra.Base.Setting.Store;
-using Velretra.GyStation.Analytics;
 using Velretra.GyStation.Infrastructure.Service;
 using Velretra.GyStation.Model.App;
 using Velretra.GyStation.UI.App;
@@ -85,29 +81,5 @@ public class LaunchTests : RegistryScope, IDisposable
         Assert.Equal("VelretraTeams.exe /lsk /invert_open_browser /foreground_window", dir.Log);
         await Assert.ThrowsAsync<RequiredFileNotFoundException>(() =>
             shell.LaunchVelretra(LaunchOrigin.TaskTray, LaunchVariant.Personal, false, CaptureMode.Region, default));
-    }
-
-    [Fact]
-    public void BalloonCarriesTheClickUrlWithTheUrlAndThePendingEvent()
-    {
-        using var dir = new AppDir();
-        var notifications = new RecordingNotifications();
-        var shell = new ShellService(dir, notifications, new SettingStore(), new ClientInfo(dir));
-        var clickEvent = new PendingAnalyticsEvent { EventName = "notification_click" };
-        clickEvent.Parameters["id"] = "welcome";
-
-        // The kernel's version (below 10) stands for an older Windows here, so the balloon is used.
-        shell.SendBalloonMessage("Title", "Content", "https://velretra.example/a?b=1", null, true, null, null, clickEvent);
-
-        var (title, content, icon, clickUrl) = Assert.Single(notifications.Shown);
-        Assert.Equal(("Title", "Content"), (title, content));
-        Assert.Equal(16, icon.Width);
-        var click = new Uri(clickUrl);
-        Assert.Equal("gystation://notification/click", click.GetLeftPart(UriPartial.Path));
-        var query = click.Query.TrimStart('?').Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]));
-        Assert.Equal("https://velretra.example/a?b=1", query["url"]);
-        var sent = JsonConvert.DeserializeObject<PendingAnalyticsEvent>(Encoding.UTF8.GetString(Convert.FromBase64String(query["analyticsEvent"])));
-        Assert.Equal("notification_click", sent.EventName);
-        Assert.Equal("welcome", sent.Parameters["id"]);
     }
 }
