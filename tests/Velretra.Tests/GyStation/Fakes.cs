@@ -122,9 +122,8 @@ public class MessageServices : IWindowMessageServiceFactory
 public class MessageService : IWindowMessageService
 {
     public event EventHandler<ControlMessage> ControlMessageReceived;
-    public bool Disposed { get; private set; }
 
     public void Receive(ControlMessageType type, string data = null) => ControlMessageReceived?.Invoke(this, new ControlMessage(type, data));
 
-    public void Dispose() => Disposed = true;
+    public void Dispose() { }
 }
