@@ -7,6 +7,5 @@ namespace Velretra.GyStation.Model.Service
     {
         void RegisterApp(string appName, string exePath);
         void UnregisterApp(string appName);
-        bool IsAppRegistered(string appName, string exePath);
     }
 }
