@@ -8,8 +8,6 @@ namespace Microsoft.Toolkit.Uwp.Notifications;
 
 public enum ToastActivationType
 {
-    Foreground,
-    Background,
     Protocol
 }
 

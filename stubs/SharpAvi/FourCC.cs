@@ -34,9 +34,6 @@ namespace SharpAvi
 
     public enum BitsPerPixel
     {
-        Bpp8Grayscale = 8,
-        Bpp16 = 16,
-        Bpp24 = 24,
         Bpp32 = 32,
     }
 }

@@ -8,9 +8,9 @@ using Newtonsoft.Json;
 
 namespace SharpRaven.Data;
 
-public enum ErrorLevel { Fatal, Error, Warning, Info, Debug }
+public enum ErrorLevel { Error, Info }
 
-public enum BreadcrumbLevel { Critical, Error, Warning, Info, Debug }
+public enum BreadcrumbLevel { Info }
 
 public class SentryMessage
 {
@@ -42,7 +42,7 @@ public class Breadcrumb
     [JsonProperty("category")] internal string Category { get; }
     [JsonProperty("message")] public string Message { get; set; }
     [JsonIgnore] public BreadcrumbLevel Level { get; set; } = BreadcrumbLevel.Info;
-    [JsonProperty("level")] internal string LevelName => Level == BreadcrumbLevel.Critical ? "fatal" : Level.ToString().ToLowerInvariant();
+    [JsonProperty("level")] internal string LevelName => Level.ToString().ToLowerInvariant();
 }
 
 public class SentryUser

@@ -15,8 +15,6 @@ public enum MediaStreamType
 
 public enum StreamingCaptureMode
 {
-    AudioAndVideo = 0,
-    Audio = 1,
     Video = 2,
 }
 

@@ -12,9 +12,6 @@ namespace Windows.Media.Transcoding;
 
 public enum TranscodeFailureReason
 {
-    None,
-    Unknown,
-    InvalidProfile,
     CodecNotFound,
 }
 

@@ -9,11 +9,7 @@ namespace Windows.Storage.Streams;
 
 public enum FileOpenDisposition
 {
-    OpenExisting,
-    OpenAlways,
     CreateNew,
-    CreateAlways,
-    TruncateExisting,
 }
 
 public interface IRandomAccessStream : IDisposable
@@ -23,15 +19,13 @@ public interface IRandomAccessStream : IDisposable
 
 public sealed class FileRandomAccessStream : IRandomAccessStream
 {
-    private static readonly FileMode[] Modes = { FileMode.Open, FileMode.OpenOrCreate, FileMode.CreateNew, FileMode.Create, FileMode.Truncate };
-    private static readonly FileShare[] Shares = { FileShare.None, FileShare.Read, FileShare.ReadWrite };
     private readonly FileStream _file;
 
     private FileRandomAccessStream(FileStream file) => _file = file;
 
     public static IAsyncOperation<IRandomAccessStream> OpenAsync(string filePath, FileAccessMode accessMode, StorageOpenOptions sharingOptions, FileOpenDisposition openDisposition) =>
         new TaskOperation<IRandomAccessStream, object>(Task.Run<IRandomAccessStream>(() => new FileRandomAccessStream(new FileStream(filePath,
-            Modes[(int)openDisposition], accessMode == FileAccessMode.Read ? FileAccess.Read : FileAccess.ReadWrite, Shares[(int)sharingOptions]))));
+            FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))));
 
     public IAsyncOperation<bool> FlushAsync() =>
         new TaskOperation<bool, object>(_file.FlushAsync().ContinueWith(flush => { flush.GetAwaiter().GetResult(); return true; }));

@@ -3,13 +3,10 @@ namespace Windows.Storage;
 
 public enum FileAccessMode
 {
-    Read,
     ReadWrite,
 }
 
 public enum StorageOpenOptions
 {
     None,
-    AllowOnlyReaders,
-    AllowReadersAndWriters,
 }

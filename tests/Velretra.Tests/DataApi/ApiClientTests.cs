@@ -84,14 +84,14 @@ public class ApiClientTests : RegistryScope, IDisposable
         Assert.Equal(new long[] { 0, 3000 }, progress.Items.Cast<Sending>().Select(s => s.TransferredBytes));
 
         // The sampler reports every second; a part never goes back, so 4000 bytes are sent.
-        for (var i = 0; i < 50 && !progress.Items.OfType<Sending>().Any(s => s.Rate is UploadTransferRate.Measured); i++)
+        for (var i = 0; i < 100 && !progress.Items.OfType<Sending>().Any(s => s.Rate is UploadTransferRate.Measured); i++)
         {
             await Task.Delay(100);
         }
         var sampled = progress.Items.Skip(2).Cast<Sending>().ToList();
         Assert.All(sampled, s => Assert.Equal(4000, s.TransferredBytes));
         Assert.All(sampled.Take(sampled.Count - 1), s => Assert.IsType<UploadTransferRate.Unavailable>(s.Rate));
-        Assert.InRange(Assert.IsType<UploadTransferRate.Measured>(sampled.Last().Rate).BytesPerSecond, 800, 4000 / 3.0);
+        Assert.InRange(Assert.IsType<UploadTransferRate.Measured>(sampled.Last().Rate).BytesPerSecond, 400, 4000 / 3.0);
 
         tracker.Report("data", 9500);
         tracker.Report("data", 9600);

@@ -32,7 +32,7 @@ public class CaptureSessionTests : GifScope
         await session.StartRecording(Area, waitForLatestContractInfo: true);
         if (served != null) await served;
         // The recorder posts its time to this context frame by frame.
-        while (session.ElapsedTime < TimeSpan.FromSeconds(0.4)) await Task.Delay(50);
+        await CaptureViewModelTests.Until(() => session.ElapsedTime >= TimeSpan.FromSeconds(0.4));
     }
 
     private async Task FailTwice()

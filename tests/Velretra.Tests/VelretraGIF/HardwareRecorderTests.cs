@@ -37,7 +37,7 @@ public class HardwareRecorderTests : GifScope
 
         session.Prepare(AppLaunchOrigin.ShortcutKey, recordSystemAudioOverride: false, recordMicAudioOverride: false);
         await session.StartRecording(Area, waitForLatestContractInfo: true);
-        while (session.ElapsedTime < TimeSpan.FromSeconds(0.3)) await Task.Delay(50);
+        await CaptureViewModelTests.Until(() => session.ElapsedTime >= TimeSpan.FromSeconds(0.3));
         var served = Server.Reply(200, "https://velretra.test/v/1");
         await session.FinishRecording(openBrowser: false, isCameraUsed: false);
         await served;

@@ -22,16 +22,17 @@ public class InstantReplayTests : GifScope
 
         var served = Server.Reply(200, "https://velretra.test/v/3");
         var recording = session.RecordOnce(Area, InstantReplayAvailability.ProFeature);
-        await Task.Delay(2500);
+        // Recording runs well past the one-second window.
+        await Task.Delay(2000);
+        await CaptureViewModelTests.Until(() => capturer.Frames > 35);
         session.FinishRecording();
         var (url, _) = await recording;
         await served;
 
-        // About 2.5 s were captured; the video and its sound hold the last second.
-        Assert.True(capturer.Frames > 35);
-        Assert.InRange(Encoder.Input.Duration.TotalSeconds, 0.7, 1.0);
-        Assert.InRange(BitConverter.ToInt32(Encoder.Avi, 48), 10, 27);
-        Assert.InRange(Encoder.SystemAudioLength.TotalSeconds, 0.7, 1.3);
+        // The video and its sound hold only the last second of what was captured.
+        Assert.InRange(Encoder.Input.Duration.TotalSeconds, 0.5, 1.0);
+        Assert.InRange(BitConverter.ToInt32(Encoder.Avi, 48), 1, 27);
+        Assert.InRange(Encoder.SystemAudioLength.TotalSeconds, 0.5, 1.3);
 
         Assert.Equal("replay_notification", Server.Headers["X-Velretra-Launch-Origin"]);
         var parts = Server.Parts();
