@@ -125,6 +125,20 @@ public class CaptureViewModelTests : GifScope
     });
 
     [Fact]
+    public void CancellingWhileRecordingClosesTheWindowAndLeavesNoFile() => AsyncContext.Run(async () =>
+    {
+        Store.StorePlaySound(false);
+        using var vm = Open();
+        await Record(vm);
+
+        await vm.CancelRecording();
+        await _closing.Soon();
+
+        Assert.Empty(Paths.Files);
+        Assert.Empty(History.Sent);
+    });
+
+    [Fact]
     public void TheMenuLaunchesTheOtherModeBeforeThisSessionEnds() => AsyncContext.Run(async () =>
     {
         using var vm = Open();
