@@ -9,6 +9,7 @@ using Velretra.Base.Exceptions;
 using Velretra.Base.Setting.Store;
 using Velretra.Data;
 using Velretra.Data.Api;
+using Velretra.Tests.VelretraGIF;
 using Xunit;
 using Sending = Velretra.Data.Api.VideoUploadProgress.Sending;
 using WaitingForResponse = Velretra.Data.Api.VideoUploadProgress.WaitingForResponse;
@@ -18,14 +19,14 @@ namespace Velretra.Tests.DataApi;
 public class ApiClientTests : RegistryScope, IDisposable
 {
     private readonly Listener _server = new();
-    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+    private readonly TempPaths _temp = new();
 
     private ApiClient Client(string baseUrl) => new(new HttpMessageHandlerFactory(), baseUrl,
         _server.Url + "gif/upload", _server.Url + "teams/upload", "VelretraTests/1.0");
 
     private string WriteFile(string name, string content)
     {
-        var path = Path.Combine(_dir, name);
+        var path = Path.Combine(_temp.Dir, name);
         File.WriteAllText(path, content);
         return path;
     }
@@ -33,7 +34,7 @@ public class ApiClientTests : RegistryScope, IDisposable
     public new void Dispose()
     {
         _server.Dispose();
-        Directory.Delete(_dir, true);
+        _temp.Dispose();
         base.Dispose();
     }
 
@@ -84,10 +85,7 @@ public class ApiClientTests : RegistryScope, IDisposable
         Assert.Equal(new long[] { 0, 3000 }, progress.Items.Cast<Sending>().Select(s => s.TransferredBytes));
 
         // The sampler reports every second; a part never goes back, so 4000 bytes are sent.
-        for (var i = 0; i < 100 && !progress.Items.OfType<Sending>().Any(s => s.Rate is UploadTransferRate.Measured); i++)
-        {
-            await Task.Delay(100);
-        }
+        await Waiting.Until(() => progress.Items.OfType<Sending>().Any(s => s.Rate is UploadTransferRate.Measured));
         var sampled = progress.Items.Skip(2).Cast<Sending>().ToList();
         Assert.All(sampled, s => Assert.Equal(4000, s.TransferredBytes));
         Assert.All(sampled.Take(sampled.Count - 1), s => Assert.IsType<UploadTransferRate.Unavailable>(s.Rate));

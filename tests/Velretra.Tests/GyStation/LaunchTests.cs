@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Microsoft.Win32;
@@ -13,24 +12,14 @@ using Xunit;
 
 namespace Velretra.Tests.GyStation;
 
-public class LaunchTests : RegistryScope, IDisposable
+public class LaunchTests : RegistryScope
 {
-    private const string ShortcutKeys = @"Software\Velretra\Velretra\ShortcutKeys";
-
-    public LaunchTests() => Registry.CurrentUser.DeleteSubKeyTree(ShortcutKeys, false);
-
-    public new void Dispose()
-    {
-        base.Dispose();
-        Registry.CurrentUser.DeleteSubKeyTree(ShortcutKeys, false);
-    }
-
     [Fact]
     public void ShortcutsLaunchTheirCaptureUnlessAGuardIsOn()
     {
         var settings = new SettingStore();
         settings.StoreLaunchByPrintScreen(true);
-        using (var key = Registry.CurrentUser.CreateSubKey(ShortcutKeys))
+        using (var key = Registry.CurrentUser.CreateSubKey(ShortcutKeysKey))
         {
             key.SetValue("CaptureActiveWindowInverse", "Alt + W");
             key.SetValue("CaptureFullscreen", "Alt + F");

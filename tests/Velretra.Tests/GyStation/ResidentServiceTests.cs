@@ -87,25 +87,16 @@ public class ResidentServiceTests : RegistryScope
     [Fact]
     public void OldShortcutsAreMovedOnce()
     {
-        const string shortcutKeys = @"Software\Velretra\Velretra\ShortcutKeys";
-        Registry.CurrentUser.DeleteSubKeyTree(shortcutKeys, false);
-        try
-        {
-            using (var settings = Registry.CurrentUser.CreateSubKey(SettingsKey)) settings.SetValue("CaptureGif", "Ctrl + Alt + G");
-            var store = new ShortcutKeyStore();
-            var migrater = new OldShortcutKeyDataMigrater(store);
-            migrater.MigrateIfNeeded();
-            Assert.Equal("Ctrl + Alt + G", store.LoadCaptureGifShortcutKey().ToString());
-            using (var settings = Registry.CurrentUser.OpenSubKey(SettingsKey)) Assert.Null(settings.GetValue("CaptureGif"));
+        using (var settings = Registry.CurrentUser.CreateSubKey(SettingsKey)) settings.SetValue("CaptureGif", "Ctrl + Alt + G");
+        var store = new ShortcutKeyStore();
+        var migrater = new OldShortcutKeyDataMigrater(store);
+        migrater.MigrateIfNeeded();
+        Assert.Equal("Ctrl + Alt + G", store.LoadCaptureGifShortcutKey().ToString());
+        using (var settings = Registry.CurrentUser.OpenSubKey(SettingsKey)) Assert.Null(settings.GetValue("CaptureGif"));
 
-            store.Store("CaptureGif", ShortcutKeyStore.Parse("Shift + F9"));
-            migrater.MigrateIfNeeded();
-            Assert.Equal("Shift + F9", store.LoadCaptureGifShortcutKey().ToString());
-        }
-        finally
-        {
-            Registry.CurrentUser.DeleteSubKeyTree(shortcutKeys, false);
-        }
+        store.Store("CaptureGif", ShortcutKeyStore.Parse("Shift + F9"));
+        migrater.MigrateIfNeeded();
+        Assert.Equal("Shift + F9", store.LoadCaptureGifShortcutKey().ToString());
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Windows.Input;
 using Microsoft.Win32;
@@ -10,17 +9,11 @@ using Shortcut = Velretra.ShortcutKey.Model.ShortcutKey;
 
 namespace Velretra.Tests.Shared;
 
-public class ShortcutKeyTests : IDisposable
+public class ShortcutKeyTests : RegistryScope
 {
-    private const string StoreKey = @"Software\Velretra\Velretra\ShortcutKeys";
-
-    public ShortcutKeyTests() => Dispose();
-
-    public void Dispose() => Registry.CurrentUser.DeleteSubKeyTree(StoreKey, false);
-
     private static void Write(string name, string value)
     {
-        using var key = Registry.CurrentUser.CreateSubKey(StoreKey);
+        using var key = Registry.CurrentUser.CreateSubKey(ShortcutKeysKey);
         key.SetValue(name, value);
     }
 

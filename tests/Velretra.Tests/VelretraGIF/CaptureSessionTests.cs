@@ -6,10 +6,8 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using Nito.AsyncEx;
-using Velretra.Base;
 using Velretra.Base.Setting;
 using Velretra.Model;
-using Velretra.Tests.Error;
 using Velretra.VelretraGIF.Model;
 using Velretra.VelretraGIF.Model.Capture;
 using Xunit;
@@ -22,24 +20,13 @@ namespace Velretra.Tests.VelretraGIF;
 /// </summary>
 public class CaptureSessionTests : GifScope
 {
-    private ICaptureSession NewSession(bool isTeams = false) => new CaptureSessionFactory(Store, Paths, new PaintingCapturer(), () => Encoder,
-        new Mp3Encoder(Paths), Api, new FixedMetadata(), new AccountFeatureServiceFactory(Api, Store, new TimeProvider()),
-        new RecordingCollector(), History).Create(isTeams);
-
     private static async Task Record(ICaptureSession session, Task served = null, bool systemAudio = true)
     {
         session.Prepare(AppLaunchOrigin.ShortcutKey, recordSystemAudioOverride: systemAudio, recordMicAudioOverride: null);
         await session.StartRecording(Area, waitForLatestContractInfo: true);
         if (served != null) await served;
         // The recorder posts its time to this context frame by frame.
-        await CaptureViewModelTests.Until(() => session.ElapsedTime >= TimeSpan.FromSeconds(0.4));
-    }
-
-    private async Task FailTwice()
-    {
-        // The proxy retryer tries once more with the other proxy choice.
-        await Server.Reply(500, "busy");
-        await Server.Reply(500, "busy");
+        await Waiting.Until(() => session.ElapsedTime >= TimeSpan.FromSeconds(0.4));
     }
 
     [Fact]

@@ -1,17 +1,15 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Nito.AsyncEx;
-using Velretra.Base;
 using Velretra.ShortcutKey.Model.Settings;
-using Velretra.Tests.Error;
 using Velretra.VelretraGIF.Model;
 using Velretra.VelretraGIF.Model.Capture;
 using Velretra.VelretraGIF.Properties;
 using Velretra.VelretraGIF.UI.Capture;
 using Velretra.VelretraGIF.UI.Service;
 using Xunit;
+using static Velretra.Tests.VelretraGIF.Waiting;
 
 namespace Velretra.Tests.VelretraGIF;
 
@@ -32,9 +30,7 @@ public class CaptureViewModelTests : GifScope
     /// </summary>
     private CaptureSessionViewModel Open(bool? systemAudio = null)
     {
-        var session = new CaptureSessionFactory(Store, Paths, new PaintingCapturer(), () => Encoder, new Mp3Encoder(Paths), Api, new FixedMetadata(),
-            new AccountFeatureServiceFactory(Api, Store, new TimeProvider()), new RecordingCollector(), History).Create(false);
-        var vm = new CaptureSessionViewModelFactory(Store, new ShortcutKeyStore(), _shell, new WindowPicker(), _speakers, _keyboard, () => _hook).Create(session);
+        var vm = new CaptureSessionViewModelFactory(Store, new ShortcutKeyStore(), _shell, new WindowPicker(), _speakers, _keyboard, () => _hook).Create(NewSession());
         vm.ControlPlacer = new Placer();
         var closing = new TaskCompletionSource<bool>();
         vm.ClosingRequest += (_, _) => closing.TrySetResult(true);
@@ -42,15 +38,6 @@ public class CaptureViewModelTests : GifScope
         vm.Prepare(AppLaunchOrigin.ShortcutKey, invertOpenBrowser: false, isFullScreenCaptureMode: false, recordSystemAudioOverride: systemAudio);
         vm.Initialize();
         return vm;
-    }
-
-    internal static async Task Until(Func<bool> condition, [CallerLineNumber] int line = 0)
-    {
-        for (var i = 0; !condition(); i++)
-        {
-            if (i == 400) throw new TimeoutException($"Waited in vain at line {line}.");
-            await Task.Delay(25);
-        }
     }
 
     private static async Task Record(CaptureSessionViewModel vm, bool start = true)
@@ -157,8 +144,7 @@ public class CaptureViewModelTests : GifScope
         using var vm = Open();
         var progress = vm.UploadProgress;
         await Record(vm);
-        // The proxy retryer tries once more with the other proxy choice.
-        var failed = Task.WhenAll(Server.Reply(500, "busy"), Server.Reply(500, "busy"));
+        var failed = FailTwice();
         await vm.FinishRecording();
         await failed.Soon();
 

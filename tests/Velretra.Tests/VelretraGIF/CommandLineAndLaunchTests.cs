@@ -36,9 +36,9 @@ public class CommandLineAndLaunchTests : RegistryScope
             await tray.LaunchVelretraGif(origin, LaunchVariant.Personal, false, false, default);
         var video = new VideoShell(dir, isTeams: true);
         video.LaunchVelretraGif(AudioRecordingSource.MicAudio);
-        await CaptureViewModelTests.Until(() => dir.Log.Split('\n').Length == 6);
+        await Waiting.Until(() => dir.Log.Split('\n').Length == 6);
         video.LaunchVelretraGif(AudioRecordingSource.None);
-        await CaptureViewModelTests.Until(() => dir.Log.Split('\n').Length == 7);
+        await Waiting.Until(() => dir.Log.Split('\n').Length == 7);
 
         var launches = dir.Log.Split('\n').Select(Parse).ToList();
         var (first, second) = (launches[0].Options, launches[1].Options);

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
 using Nito.AsyncEx;
-using Velretra.Base;
 using Velretra.Base.Setting;
-using Velretra.Tests.Error;
 using Velretra.VelretraGIF.Model;
 using Velretra.VelretraGIF.Model.Capture;
 using Velretra.VelretraGIF.Model.Capture.HardwareEncoding;
@@ -25,9 +23,7 @@ public class HardwareRecorderTests : GifScope
     public void WhereTheSystemSupportsItTheSessionTriesTheHardwareRecorderFirstAndFallsBackToMotionJpegKeepingTheReason() => AsyncContext.Run(async () =>
     {
         Store.StoreUseNewVideoEncoder(true);
-        using var session = OnWindows10(() => new CaptureSessionFactory(Store, Paths, new PaintingCapturer(), () => Encoder,
-            new Mp3Encoder(Paths), Api, new FixedMetadata(), new AccountFeatureServiceFactory(Api, Store, new TimeProvider()),
-            new RecordingCollector(), History).Create(isTeams: false));
+        using var session = OnWindows10(() => NewSession());
         var selections = new List<RecorderSelection>();
         session.PropertyChanged += (_, e) =>
         {
@@ -37,7 +33,7 @@ public class HardwareRecorderTests : GifScope
 
         session.Prepare(AppLaunchOrigin.ShortcutKey, recordSystemAudioOverride: false, recordMicAudioOverride: false);
         await session.StartRecording(Area, waitForLatestContractInfo: true);
-        await CaptureViewModelTests.Until(() => session.ElapsedTime >= TimeSpan.FromSeconds(0.3));
+        await Waiting.Until(() => session.ElapsedTime >= TimeSpan.FromSeconds(0.3));
         var served = Server.Reply(200, "https://velretra.test/v/1");
         await session.FinishRecording(openBrowser: false, isCameraUsed: false);
         await served;

@@ -24,7 +24,7 @@ public class InstantReplayTests : GifScope
         var recording = session.RecordOnce(Area, InstantReplayAvailability.ProFeature);
         // Recording runs well past the one-second window.
         await Task.Delay(2000);
-        await CaptureViewModelTests.Until(() => capturer.Frames > 35);
+        await Waiting.Until(() => capturer.Frames > 35);
         session.FinishRecording();
         var (url, _) = await recording;
         await served;

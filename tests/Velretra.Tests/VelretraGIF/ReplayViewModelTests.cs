@@ -10,28 +10,26 @@ using Velretra.Messaging;
 using Velretra.ShortcutKey.Model.Settings;
 using Velretra.ShortcutKey.UI;
 using Velretra.Tests.Error;
+using Velretra.Tests.GyStation;
 using Velretra.VelretraGIF.Model;
 using Velretra.VelretraGIF.Model.AutoRecording;
 using Velretra.VelretraGIF.Model.Capture;
 using Velretra.VelretraGIF.UI.AutoRecording;
 using Xunit;
-using static Velretra.Tests.VelretraGIF.CaptureViewModelTests;
+using static Velretra.Tests.VelretraGIF.Waiting;
 
 namespace Velretra.Tests.VelretraGIF;
 
 /// <summary>
 /// The replay program's window logic over a real session, as the start wires them.
 /// </summary>
-public class ReplayViewModelTests : GifScope, AutoRecordingViewModel.ICallback, IDisposable
+public class ReplayViewModelTests : GifScope, AutoRecordingViewModel.ICallback
 {
-    private const string ShortcutKeys = @"Software\Velretra\Velretra\ShortcutKeys";
     private int _madeTopMost;
 
     public CaptureArea GetMainDisplayArea() => Area;
     public void MakeTopMost() => _madeTopMost++;
     public void CloseWindow() => throw new InvalidOperationException("closed");
-
-    public ReplayViewModelTests() => Registry.CurrentUser.DeleteSubKeyTree(ShortcutKeys, false);
 
     [Fact]
     public void TheReplayRecordsUntilTheShortcutUploadsWithThePlansAvailabilityAndGoesOn() => AsyncContext.Run(async () =>
@@ -39,7 +37,7 @@ public class ReplayViewModelTests : GifScope, AutoRecordingViewModel.ICallback, 
         Store.StoreVelretraId("dev1");
         Store.StoreReplayRecordSystemAudio(false);
         var capturer = new PaintingCapturer();
-        var (shell, speakers, windows, dialogs) = (new DesktopShell(), new Speakers(), new MessageWindows(), new Dialogs());
+        var (shell, speakers, windows, dialogs) = (new DesktopShell(), new Speakers(), new MessageServices(), new Dialogs());
         var keys = new ShortcutKeyManager().Started();
         var vm = new AutoRecordingViewModelFactory(new AutoRecorderFactory(capturer, Paths), Store, () => Encoder, new Mp3Encoder(Paths), Api,
             new FixedMetadata(), shell, () => new AutoRecordingShortcutKeyManager(new ShortcutKeyStore(), keys), new RecordingCollector(), History,
@@ -54,7 +52,7 @@ public class ReplayViewModelTests : GifScope, AutoRecordingViewModel.ICallback, 
             var plan = Server.Reply(200, "{\"long_video\":false}");
             await vm.Initialize();
             await plan.Soon();
-            Assert.Equal(("/devices/dev1", MessagingConstants.ServiceNameForVelretraReplay), (Server.Path, windows.Name));
+            Assert.Equal(("/devices/dev1", MessagingConstants.ServiceNameForVelretraReplay), (Server.Path, Assert.Single(windows.Created).Key));
             Assert.Equal("Ctrl + Shift + R", shortcutText.Value);
             await Recording(status);
 
@@ -67,9 +65,9 @@ public class ReplayViewModelTests : GifScope, AutoRecordingViewModel.ICallback, 
             Assert.True(capturer.Watermarked); // the free plan's replay
 
             // The tray program asks for the window and announces new settings.
-            windows.Receive(ControlMessageType.MakeInstantReplayTopMost);
-            using (var key = Registry.CurrentUser.CreateSubKey(ShortcutKeys)) key.SetValue("FinishAutoRecording", "Alt + F");
-            windows.Receive(ControlMessageType.SettingsUpdated);
+            windows.Created[MessagingConstants.ServiceNameForVelretraReplay].Receive(ControlMessageType.MakeInstantReplayTopMost);
+            using (var key = Registry.CurrentUser.CreateSubKey(ShortcutKeysKey)) key.SetValue("FinishAutoRecording", "Alt + F");
+            windows.Created[MessagingConstants.ServiceNameForVelretraReplay].Receive(ControlMessageType.SettingsUpdated);
             Assert.Equal((1, "Alt + F"), (_madeTopMost, shortcutText.Value));
 
             // A cancel while the next clip uploads (the server keeps it waiting) drops it, and the
@@ -96,11 +94,5 @@ public class ReplayViewModelTests : GifScope, AutoRecordingViewModel.ICallback, 
     {
         await Until(() => status.Value == AutoRecordingViewModel.Status.Recording);
         await Task.Delay(300);
-    }
-
-    public new void Dispose()
-    {
-        base.Dispose();
-        Registry.CurrentUser.DeleteSubKeyTree(ShortcutKeys, false);
     }
 }

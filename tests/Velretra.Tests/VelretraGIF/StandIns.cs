@@ -10,6 +10,7 @@ using Velretra.Base;
 using Velretra.Base.Setting.Store;
 using Velretra.Data.Api;
 using Velretra.Tests.DataApi;
+using Velretra.Tests.Error;
 using Velretra.Model;
 using Velretra.VelretraGIF.Model;
 using Velretra.VelretraGIF.Model.Audio;
@@ -160,6 +161,17 @@ public abstract class GifScope : RegistryScope, IDisposable
         Api = new(new HttpMessageHandlerFactory(), Server.Url, Server.Url + "upload", Server.Url + "teams/upload", "VelretraTests/1.0");
         TempPaths.LinkLame();
         ToneCapture.Install();
+    }
+
+    internal ICaptureSession NewSession(bool isTeams = false) => new CaptureSessionFactory(Store, Paths, new PaintingCapturer(), () => Encoder,
+        new Mp3Encoder(Paths), Api, new FixedMetadata(), new AccountFeatureServiceFactory(Api, Store, new TimeProvider()),
+        new RecordingCollector(), History).Create(isTeams);
+
+    internal async Task FailTwice()
+    {
+        // The proxy retryer tries once more with the other proxy choice.
+        await Server.Reply(500, "busy");
+        await Server.Reply(500, "busy");
     }
 
     public new void Dispose()

@@ -22,7 +22,7 @@ public class StartTests
     {
         using var dir = new AppDir("VelretraVideo.exe", "VelretraTeamsVideo.exe", "VelretraReplay.exe", "VelretraTeamsReplay.exe");
         var tray = new TrayShell(dir, new RecordingNotifications(), new SettingStore(), new ClientInfo(dir));
-        Task Launched(int count) => CaptureViewModelTests.Until(() => dir.Log.Split('\n').Length == count);
+        Task Launched(int count) => Waiting.Until(() => dir.Log.Split('\n').Length == count);
         await tray.LaunchVelretraGif(LaunchOrigin.TaskTray, LaunchVariant.Personal, false, true, default);
         tray.LaunchVelretraGifWarmup(LaunchVariant.Teams);
         await Launched(2);

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Velretra.Messaging;
 using Velretra.ShortcutKey.UI;
 using Velretra.UI.Common;
 using Velretra.VelretraGIF.Model.Capture;
@@ -81,18 +81,6 @@ internal sealed class WindowPicker : IWindowSelector
 }
 
 /// <summary>
-/// The message window: the test raises what another program would send.
-/// </summary>
-internal sealed class MessageWindows : IWindowMessageServiceFactory, IWindowMessageService
-{
-    public string Name;
-    public event EventHandler<ControlMessage> ControlMessageReceived;
-    public IWindowMessageService Create(string windowName) { Name = windowName; return this; }
-    public void Receive(ControlMessageType type, string data = null) => ControlMessageReceived?.Invoke(this, new ControlMessage(type, data));
-    public void Dispose() { }
-}
-
-/// <summary>
 /// The cameras found on each search, in turn.
 /// </summary>
 internal sealed class Cameras : CameraDeviceFinder
@@ -139,5 +127,14 @@ internal static class Waiting
     {
         if (await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(20))) != task) throw new TimeoutException();
         await task;
+    }
+
+    internal static async Task Until(Func<bool> condition, [CallerLineNumber] int line = 0)
+    {
+        for (var i = 0; !condition(); i++)
+        {
+            if (i == 400) throw new TimeoutException($"Waited in vain at line {line}.");
+            await Task.Delay(25);
+        }
     }
 }
