@@ -16,11 +16,6 @@ namespace Velretra.VelretraGIF.Model.Audio;
 /// </summary>
 public sealed class StereoConvertingMP3Writer : IDisposable
 {
-    /// <summary>
-    /// ChannelConverter keeps the sample rate up to this, and resamples above it.
-    /// </summary>
-    private const int MaxSampleRate = 48000;
-
     private readonly WaveFormat _inputFormat;
     private readonly ChannelConverter _channelConverter = new();
     private readonly byte[] _pcmBuffer = new byte[16384];
@@ -37,8 +32,9 @@ public sealed class StereoConvertingMP3Writer : IDisposable
             throw new RequiredFileNotFoundException(lameExePath);
         }
 
-        // Raw little-endian 16-bit stereo from standard input; the rate is given in kHz.
-        var sampleRateKhz = Math.Min(inputFormat.SampleRate, MaxSampleRate) / 1000.0;
+        // Raw little-endian 16-bit stereo from standard input, at the rate ChannelConverter gives;
+        // the rate is given in kHz.
+        var sampleRateKhz = Math.Min(inputFormat.SampleRate, ChannelConverter.MaxSupportedSampleRate) / 1000.0;
         _lame.StartInfo.FileName = lameExePath;
         _lame.StartInfo.Arguments = string.Format(CultureInfo.InvariantCulture,
             "--quiet -r -s {0} --bitwidth 16 --signed --little-endian -b {1} - \"{2}\"", sampleRateKhz, bitRateKbps, outputPath);
@@ -50,11 +46,12 @@ public sealed class StereoConvertingMP3Writer : IDisposable
 
     public void Write(byte[] buffer, int offset, int count)
     {
-        var stereo = _channelConverter.CreateStereoWaveProvider(new MemoryStream(buffer, offset, count, false), _inputFormat);
-        if (stereo.WaveFormat.Encoding != WaveFormatEncoding.Pcm || stereo.WaveFormat.BitsPerSample != 16)
-        {
-            stereo = new SampleToWaveProvider16(stereo.ToSampleProvider());
-        }
+        var converted = _channelConverter.CreateStereoWaveProvider(new MemoryStream(buffer, offset, count, false), _inputFormat);
+        // A resampler holds a native transform: released with each chunk.
+        using var release = converted as IDisposable;
+        var stereo = converted.WaveFormat.Encoding != WaveFormatEncoding.Pcm || converted.WaveFormat.BitsPerSample != 16
+            ? new SampleToWaveProvider16(converted.ToSampleProvider())
+            : converted;
 
         int read;
         while ((read = stereo.Read(_pcmBuffer, 0, _pcmBuffer.Length)) > 0)

@@ -9,7 +9,7 @@ namespace Velretra.VelretraGIF.Model.Capture;
 /// </summary>
 public class ChannelConverter
 {
-    private const int MaxSupportedSampleRate = 48000;
+    internal const int MaxSupportedSampleRate = 48000;
 
     public IWaveProvider CreateStereoWaveProvider(MemoryStream sourceStream, WaveFormat sourceFormat)
     {
