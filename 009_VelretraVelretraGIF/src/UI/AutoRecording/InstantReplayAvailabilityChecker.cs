@@ -1,7 +1,8 @@
 using System.Threading.Tasks;
+using Velretra.Base.Analytics;
 using Velretra.Base.Setting.Store;
-using Velretra.Base.Utils;
 using Velretra.Data.Api;
+using Velretra.VelretraGIF.Model;
 using Velretra.VelretraGIF.Model.AutoRecording;
 
 namespace Velretra.VelretraGIF.UI.AutoRecording
@@ -33,14 +34,8 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
             {
                 return InstantReplayAvailability.ProFeature;
             }
-            var velretraId = _settingStore.LoadVelretraId("");
-            if (string.IsNullOrWhiteSpace(velretraId))
-            {
-                return InstantReplayAvailability.FreeFeature;
-            }
-            var retryer = new AutoProxyRetryer(_settingStore);
-            var device = await retryer.InvokeAsync(useIeProxy => _apiClient.FetchDeviceInfo(velretraId, useIeProxy));
-            return device.LongVideo ? InstantReplayAvailability.ProFeature : InstantReplayAvailability.FreeFeature;
+            var device = await new AnalyticsDeviceInfoSource(_apiClient, _settingStore).FetchDeviceInfo();
+            return device == DeviceInfo.ProUser ? InstantReplayAvailability.ProFeature : InstantReplayAvailability.FreeFeature;
         }
     }
 }
