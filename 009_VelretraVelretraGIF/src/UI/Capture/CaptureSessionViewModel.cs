@@ -58,7 +58,6 @@ namespace Velretra.VelretraGIF.UI.Capture
 
         bool _invertOpenBrowser;
         Type _lastHandledStateType;
-        Type _previousHandledStateType;
 
         public interface IControlPlacer
         {
@@ -559,7 +558,6 @@ namespace Velretra.VelretraGIF.UI.Capture
                 {
                     return;
                 }
-                _previousHandledStateType = _lastHandledStateType;
                 _lastHandledStateType = newState;
             }
             bool shouldTraceCaptureSessionChange = false;
@@ -627,7 +625,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                 IsProgressBarVisible = false;
                 // Only a start, not a resume after a pause, begins the camera's and mic's recording:
                 // the camera keeps whether it was used before the pause.
-                if (_previousHandledStateType == typeof(CaptureSessionState.StartingRecording))
+                if (RecorderControlRecordingState != RecordingState.Paused)
                 {
                     Camera.OnRecordingStarted();
                     MicSound.OnRecordingStarted();
