@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Forms;
 using Velretra.VelretraGIF.Model.Capture;
 using Velretra.VelretraGIF.UI.AutoRecording.Icon;
-using MessageBox = System.Windows.MessageBox;
 
 namespace Velretra.VelretraGIF.UI.AutoRecording
 {
@@ -99,23 +98,8 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
 
         private void Settings_Click(object sender, RoutedEventArgs e) => _viewModel.OnSettingIconClick();
 
-        /// <summary>
-        /// A sound that cannot be recorded tells why instead of turning on.
-        /// </summary>
-        private void SystemSound_Click(object sender, RoutedEventArgs e)
-        {
-            if (SystemSoundIcon.ShouldDisplayError(out var error))
-                MessageBox.Show(error.Message, Title);
-            else
-                _viewModel.ToggleSystemSound();
-        }
+        private void SystemSound_Click(object sender, RoutedEventArgs e) => SystemSoundIcon.ToggleOrShowError(_viewModel.ToggleSystemSound, Title);
 
-        private void MicSound_Click(object sender, RoutedEventArgs e)
-        {
-            if (MicSoundIcon.ShouldDisplayError(out var error))
-                MessageBox.Show(error.Message, Title);
-            else
-                _viewModel.ToggleMicSound();
-        }
+        private void MicSound_Click(object sender, RoutedEventArgs e) => MicSoundIcon.ToggleOrShowError(_viewModel.ToggleMicSound, Title);
     }
 }

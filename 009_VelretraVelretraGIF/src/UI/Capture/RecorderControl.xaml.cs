@@ -72,24 +72,9 @@ namespace Velretra.VelretraGIF.UI.Capture
 
         private void Settings_Click(object sender, RoutedEventArgs e) => ViewModel.OnSettingsButtonClick();
 
-        /// <summary>
-        /// A sound that cannot be recorded tells why instead of turning on.
-        /// </summary>
-        private void SystemSound_Click(object sender, RoutedEventArgs e)
-        {
-            if (SystemSoundIcon.ShouldDisplayError(out var error))
-                MessageBox.Show(error.Message, "Velretra");
-            else
-                ViewModel.ToggleSystemSound();
-        }
+        private void SystemSound_Click(object sender, RoutedEventArgs e) => SystemSoundIcon.ToggleOrShowError(ViewModel.ToggleSystemSound, "Velretra");
 
-        private void MicSound_Click(object sender, RoutedEventArgs e)
-        {
-            if (MicSoundIcon.ShouldDisplayError(out var error))
-                MessageBox.Show(error.Message, "Velretra");
-            else
-                ViewModel.ToggleMicSound();
-        }
+        private void MicSound_Click(object sender, RoutedEventArgs e) => MicSoundIcon.ToggleOrShowError(ViewModel.ToggleMicSound, "Velretra");
 
         private void MicSettings_Click(object sender, RoutedEventArgs e) => ViewModel.MicSound.OnMicSettingsButtonClick();
 

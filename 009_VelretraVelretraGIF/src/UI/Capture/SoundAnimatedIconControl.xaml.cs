@@ -36,7 +36,16 @@ namespace Velretra.VelretraGIF.UI.Capture
             set => SetValue(LevelProperty, value);
         }
 
-        public bool ShouldDisplayError(out Exception exception) => _viewModel.ShouldDisplayError(out exception);
+        /// <summary>
+        /// A sound that cannot be recorded tells why instead of turning on.
+        /// </summary>
+        public void ToggleOrShowError(Action toggle, string title)
+        {
+            if (_viewModel.ShouldDisplayError(out var error))
+                MessageBox.Show(error.Message, title);
+            else
+                toggle();
+        }
 
         private void Update() => _viewModel.Update(IconPathsForSoundEnabled, IconPathForSoundDisabled, Level ?? SoundLevel.Disabled.Instance);
     }

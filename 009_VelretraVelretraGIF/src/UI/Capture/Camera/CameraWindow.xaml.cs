@@ -33,7 +33,11 @@ namespace Velretra.VelretraGIF.UI.Capture.Camera
             Width = _settingStore.LoadCameraWindowWidth() ?? DefaultWidth;
             Height = Width * 3 / 4;
             SizeChanged += (_, e) => Height = e.NewSize.Width * 3 / 4;
-            _followTimer.Tick += (_, _) => MoveToScreenPixels(System.Windows.Forms.Cursor.Position.X + ScreenMargin, System.Windows.Forms.Cursor.Position.Y + ScreenMargin);
+            _followTimer.Tick += (_, _) =>
+            {
+                var cursor = System.Windows.Forms.Cursor.Position;
+                MoveToScreenPixels(cursor.X + ScreenMargin, cursor.Y + ScreenMargin);
+            };
         }
 
         /// <summary>
