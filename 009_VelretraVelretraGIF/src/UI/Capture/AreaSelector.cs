@@ -50,13 +50,17 @@ namespace Velretra.VelretraGIF.UI.Capture
         {
             _dragStart = e.GetPosition(this);
             CaptureMouse();
-            DragStarted?.Invoke(this, EventArgs.Empty);
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
         {
             if (_dragStart != null)
             {
+                // The first move with the button held begins the drag; a click alone draws no frame.
+                if (_frame.Visibility == Visibility.Collapsed)
+                {
+                    DragStarted?.Invoke(this, EventArgs.Empty);
+                }
                 Frame(_dragStart.Value, e.GetPosition(this));
             }
         }

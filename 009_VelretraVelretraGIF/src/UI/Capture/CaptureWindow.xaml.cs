@@ -42,7 +42,12 @@ namespace Velretra.VelretraGIF.UI.Capture
             _areaSubscription = _viewModel.SelectedCaptureArea.Subscribe(area =>
             {
                 if (area != null)
+                {
                     Selector.ShowArea(area.X, area.Y, area.Width, area.Height);
+                    // A camera window placed while the area was being chosen moves to the area.
+                    if (_viewModel.Camera.WindowState.Value is CameraWindowVisible visible)
+                        _cameraWindow?.Place(visible.Position, area);
+                }
             });
             _viewModel.Camera.CameraToggleNoDevicesErrorEvent += (_, _) => MessageBox.Show(this, Properties.Resources.RecorderControlNoDevicesFound, Title);
             _viewModel.Camera.UnsupportedOsVersionEvent += (_, _) => MessageBox.Show(this, Properties.Resources.RecorderControlUnsupportedOsVersion, Title);
