@@ -364,7 +364,16 @@ public sealed class CaptureSession : ICaptureSession, INotifyPropertyChanged, ID
             _screenRecorder = _swScreenRecorder;
             _recorderSelection = new RecorderSelection.Fallback(originalKind, _screenRecorder.Kind, RecorderFallbackReason.StartRecordingFailed);
 
-            initialFrameTimestamp = await _screenRecorder.StartRecording(area, MaxRecordingTime);
+            try
+            {
+                initialFrameTimestamp = await _screenRecorder.StartRecording(area, MaxRecordingTime);
+            }
+            catch (Exception)
+            {
+                // With no screen recording the sound already started is stopped and its files go.
+                await _audioRecordingSession.CancelRecording();
+                throw;
+            }
         }
 
         // Audio is aligned to the timestamp of the first video frame.

@@ -13,6 +13,10 @@ namespace Velretra.Tests.VelretraGIF;
 public class AudioTests
 {
     [Fact]
+    public async Task AMicThatNeverStartedStopsWithNoSink() =>
+        Assert.Null(await new MicRecorder<MP3BufferSink>((format, source) => null).StopRecording());
+
+    [Fact]
     public void TheReplayBufferKeepsOnlyItsWindow()
     {
         var stream = new LimitedDurationBufferStream<TimeBuffer>(TimeSpan.FromSeconds(3));

@@ -6,8 +6,10 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using Nito.AsyncEx;
+using Velretra.Base;
 using Velretra.Base.Setting;
 using Velretra.Model;
+using Velretra.Tests.Error;
 using Velretra.VelretraGIF.Model;
 using Velretra.VelretraGIF.Model.Capture;
 using Xunit;
@@ -118,6 +120,28 @@ public class CaptureSessionTests : GifScope
         Assert.IsType<CaptureSessionState.Exit>(session.CurrentState);
         Assert.Empty(Paths.Files);
         Assert.Empty(History.Sent);
+    });
+
+    [Fact]
+    public void WhenNoRecorderStartsTheSoundStopsAndAFailedFrameLeavesTheWriterReady() => AsyncContext.Run(async () =>
+    {
+        var writer = new MotionJpegWriter(Paths);
+        writer.StartWriting(new SimpleBufferStream<TimeBuffer>());
+        using var session = new CaptureSession(Store, Paths, () => new ScreenRecorder(new PaintingCapturer(), writer), null, Encoder, new Mp3Encoder(Paths),
+            Api, new FixedMetadata(), new AccountFeatureServiceFactory(Api, Store, new TimeProvider()).Create(false), new RecordingCollector(), History, false);
+        var running = ToneCapture.Running;
+        session.Prepare(AppLaunchOrigin.ShortcutKey, recordSystemAudioOverride: true, recordMicAudioOverride: false);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.StartRecording(Area, waitForLatestContractInfo: false));
+        Assert.Equal(running, ToneCapture.Running);
+
+        // A frame of another size fails, and so does the writing that holds it, which then ends.
+        using (var frame = new Bitmap(64, 48)) await writer.AddFrameAsync(frame);
+        using (var frame = new Bitmap(32, 32)) await Assert.ThrowsAsync<ArgumentException>(() => writer.AddFrameAsync(frame));
+        await Assert.ThrowsAsync<ArgumentException>(() => writer.FinishWriting(TimeSpan.FromSeconds(1)));
+        writer.StartWriting(new SimpleBufferStream<TimeBuffer>());
+        using (var frame = new Bitmap(32, 32)) await Assert.ThrowsAsync<ArgumentException>(() => writer.AddFrameAsync(frame));
+        await writer.CancelWriting();
+        writer.StartWriting(new SimpleBufferStream<TimeBuffer>());
     });
 
     private static string Ascii(byte[] bytes, int index) => Encoding.ASCII.GetString(bytes, index, 4);

@@ -24,6 +24,9 @@ public class InstantReplayTests : GifScope
         var recording = session.RecordOnce(Area, InstantReplayAvailability.ProFeature);
         // Recording runs well past the one-second window.
         await Task.Delay(2000);
+        // A second recording is refused and leaves this one running.
+        await Assert.ThrowsAsync<Exception>(() => session.RecordOnce(Area, InstantReplayAvailability.ProFeature));
+        Assert.Equal(AutoRecordingSession.RecordingStatus.Recording, session.Status.Value);
         await Waiting.Until(() => capturer.Frames > 35);
         session.FinishRecording();
         var (url, _) = await recording;

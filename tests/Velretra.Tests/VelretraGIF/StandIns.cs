@@ -108,6 +108,7 @@ internal sealed class HistoryRecorder : CaptureHistorySender
 internal sealed class ToneCapture : IWaveIn
 {
     private CancellationTokenSource _stop;
+    internal static int Running;
     public WaveFormat WaveFormat { get; set; } = new(44100, 16, 1);
     public event EventHandler<WaveInEventArgs> DataAvailable;
     public event EventHandler<StoppedEventArgs> RecordingStopped;
@@ -124,6 +125,7 @@ internal sealed class ToneCapture : IWaveIn
     public void StartRecording()
     {
         _stop = new CancellationTokenSource();
+        Interlocked.Increment(ref Running);
         Task.Run(async () =>
         {
             var chunk = new byte[WaveFormat.AverageBytesPerSecond / 50];
@@ -134,6 +136,7 @@ internal sealed class ToneCapture : IWaveIn
                 DataAvailable?.Invoke(this, new WaveInEventArgs(chunk, chunk.Length));
                 await Task.Delay(20);
             }
+            Interlocked.Decrement(ref Running);
             RecordingStopped?.Invoke(this, new StoppedEventArgs());
         });
     }

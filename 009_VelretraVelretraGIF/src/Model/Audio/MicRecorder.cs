@@ -99,7 +99,7 @@ namespace Velretra.VelretraGIF.Model.Audio
             _bufferStream = _audioBufferStreamFactory(waveFormat, AudioSource.Mic);
 
             _waveInEvent.DataAvailable += WaveInEventOnDataAvailable;
-            _waveInEvent.RecordingStopped += (s, a) => { _recordingStoppedSource?.SetResult(true); };
+            _waveInEvent.RecordingStopped += (s, a) => { _isRecordingStated = false; _recordingStoppedSource?.SetResult(true); };
 
             // When muted at start, the device is opened but not started; SetMuted(false) starts it
             // later, tracked by _isRecordingStated.
@@ -192,7 +192,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                 {
                     // The source must exist before StopRecording is called, because the
                     // RecordingStopped handler completes it and that callback can arrive before
-                    // the await.
+                    // the await. A device that stopped on its own has already cleared the flag.
                     _recordingStoppedSource = new TaskCompletionSource<bool>();
                     _waveInEvent.StopRecording();
                     await _recordingStoppedSource.Task;
@@ -210,7 +210,10 @@ namespace Velretra.VelretraGIF.Model.Audio
             // that is being finalized.
             var bufferStream = _bufferStream;
             _bufferStream = null;
-            await bufferStream.Finalize();
+            if (bufferStream != null)
+            {
+                await bufferStream.Finalize();
+            }
             UpdateRecordingState(RecordingState.Stopped.Instance);
 
             return bufferStream;
@@ -274,7 +277,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                     }
 
                     _waveInEvent.DataAvailable += WaveInEventOnDataAvailable;
-                    _waveInEvent.RecordingStopped += (s, a) => { _recordingStoppedSource?.SetResult(true); };
+                    _waveInEvent.RecordingStopped += (s, a) => { _isRecordingStated = false; _recordingStoppedSource?.SetResult(true); };
 
                     if (!wasMuted)
                     {

@@ -428,8 +428,8 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
 
         /// <summary>
         /// This is async void, so it is not awaited. Callers wait on the TaskCompletionSource,
-        /// which completes true or false; the rethrow then surfaces as an unobserved async void
-        /// exception.
+        /// which completes true or false; a frame that failed is not rethrown here, where nothing
+        /// could catch it, but fails FinishWriting.
         /// </summary>
         private async void RunWriteLoop(TaskCompletionSource<bool> tfs)
         {
@@ -500,7 +500,6 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
             catch (Exception)
             {
                 tfs.SetResult(false);
-                throw;
             }
         }
 

@@ -191,18 +191,18 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
         public async Task<(ImageUrl imageUrl, bool downloadTokenRemain)> RecordOnce(
             CaptureArea captureArea, InstantReplayAvailability availability)
         {
-            Progress.Value = 0;
-            Status.Value = RecordingStatus.Preparing;
-
-            var keepRecordingPeriod = GetKeepRecordingPeriod(availability);
             // Only one RecordOnce may run at a time. The token source is cleared in finally, so a
             // second call while one is in flight throws here.
             if (_cancellationTokenSource != null)
             {
-                // Thrown before the try block, so the running session's token source and files are
-                // left alone.
+                // Thrown before the try block and before any state changes, so the running
+                // session's status, progress, token source and files are left alone.
                 throw new Exception("tokenSource is not null");
             }
+            Progress.Value = 0;
+            Status.Value = RecordingStatus.Preparing;
+
+            var keepRecordingPeriod = GetKeepRecordingPeriod(availability);
             _cancellationTokenSource = new CancellationTokenSource();
             var cancellationToken = _cancellationTokenSource.Token;
 

@@ -140,11 +140,14 @@ namespace Velretra.VelretraGIF.Model.Capture
                 }
             });
 
-            await _addFrameTask;
-
-            // Not reset when the encode throws, so after a failed frame every later call throws
-            // "Adding frame".
-            _addingFrame = false;
+            try
+            {
+                await _addFrameTask;
+            }
+            finally
+            {
+                _addingFrame = false;
+            }
         }
 
         public async Task<RecordingInfo> FinishWriting(TimeSpan elapsedTime)
@@ -157,12 +160,22 @@ namespace Velretra.VelretraGIF.Model.Capture
             // Blocks new frames before counting, so the count used for the frame rate stays fixed.
             _canAddFrame = false;
 
+            // Waits for an in-flight frame so that it is also written to the file and counted. A
+            // failed frame fails the writing, which still ends so that writing can start again.
+            try
+            {
+                await _addFrameTask;
+            }
+            catch (Exception)
+            {
+                ResetStates();
+                _writing = false;
+                throw;
+            }
+
             // Average rate, e.g. 250 buffers over 10 seconds gives 25 fps; zero elapsed time gives
             // infinity or NaN.
             double fps = _bufferStream.BufferCount / elapsedTime.TotalSeconds;
-
-            // Waits for an in-flight frame so that it is also written to the file.
-            await _addFrameTask;
 
             string videoFilePath = _pathProvider.GetTempFilePath("avi");
             await Task.Run(() =>
@@ -212,7 +225,14 @@ namespace Velretra.VelretraGIF.Model.Capture
 
             _canAddFrame = false;
 
-            await _addFrameTask;
+            try
+            {
+                await _addFrameTask;
+            }
+            catch (Exception)
+            {
+                // A frame that failed is discarded with the others.
+            }
 
             ResetStates();
             _writing = false;

@@ -73,7 +73,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                                             NativeMethods.BitBlt(hdc, 0, 0, mask.Width, mask.Width, hdc2, 0, 0, 0x00660046u);
                                             bg.ReleaseHdc(hdc);
                                         }
-                                        NativeMethods.DeleteDC(NativeMethods.SelectObject(hdc2, obm1));
+                                        NativeMethods.SelectObject(hdc2, obm1);
                                         NativeMethods.DeleteDC(hdc2);
                                         NativeMethods.DeleteObject(hbm1);
                                         dg.ReleaseHdc(hdc1);
@@ -103,7 +103,8 @@ namespace Velretra.VelretraGIF.UI.Capture
 
         private Graphics DrawWatermark(Graphics g, int areaWidth, int areaHeight)
         {
-            var watermark = Properties.Resources.Watermark;
+            // Each read of the resource gives a new bitmap, so this one is released after drawing.
+            using var watermark = Properties.Resources.Watermark;
             var watermarkWidth = watermark.Width;
             var watermarkHeight = watermark.Height;
             var padding = 16;

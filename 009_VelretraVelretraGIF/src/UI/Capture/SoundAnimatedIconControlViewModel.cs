@@ -127,8 +127,8 @@ namespace Velretra.VelretraGIF.UI.Capture
         private void _timer_Tick(object sender, EventArgs e)
         {
             // An Unavailable level never starts the timer, so only Disabled and a missing list
-            // need guarding here.
-            if (_currentSoundLevel is SoundLevel.Disabled || this._svgPathsForSoundEnabled == null)
+            // need guarding here; a single frame has nothing to animate.
+            if (_currentSoundLevel is SoundLevel.Disabled || this._svgPathsForSoundEnabled == null || this._svgPathsForSoundEnabled.Count < 2)
             {
                 return;
             }
@@ -172,8 +172,6 @@ namespace Velretra.VelretraGIF.UI.Capture
                     }
                     break;
             }
-            // A list with a single frame makes the first branch step to -1, and the lookup here
-            // then throws.
             this.CurrentIconPath.Value = this._svgPathsForSoundEnabled[this._currentEnabledImageIndex];
 
         }

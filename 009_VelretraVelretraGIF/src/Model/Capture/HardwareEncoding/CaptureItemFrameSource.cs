@@ -31,7 +31,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
         private bool _isClosed;
         private TimeSpan _initialFrameTime = TimeSpan.Zero;
         /// <summary>
-        /// Completed once, from Starting; a second start of the stream would make SetResult throw.
+        /// Completed once, from Starting, or cancelled when capture ends before the first frame.
         /// </summary>
         private TaskCompletionSource<TimeSpan> _initialFrameTimeCompletionSource = new();
         private TimeSpan _totalPausePeriod = TimeSpan.Zero;
@@ -86,12 +86,14 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
         public Task Pause()
         {
             // A second Pause before a frame arrives shares the pending task rather than replacing
-            // it, so earlier callers still complete.
+            // it, so earlier callers still complete; a Pause while already paused is done.
+            if (_resumeState != null)
+                return Task.CompletedTask;
             var taskCompletionSource = _pauseRequest;
             if (taskCompletionSource != null)
                 return taskCompletionSource.Task;
-            _pauseRequest = new();
-            return _pauseRequest.Task;
+            _pauseRequest = taskCompletionSource = new();
+            return taskCompletionSource.Task;
         }
 
         /// <summary>
@@ -128,6 +130,10 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
         {
             _captureFrameWait.Dispose();
 
+            // Waiters for the first frame or for a pause end with the stream.
+            _initialFrameTimeCompletionSource.TrySetCanceled();
+            _pauseRequest?.TrySetResult(null);
+
             // A request parked by Pause gets a null sample so the stream ends instead of hanging
             // on an open deferral.
             var s = _resumeState;
@@ -162,6 +168,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                         {
                             // End of stream
                             args.Request.Sample = null;
+                            resumeState?.Deferral.Complete();
                             DisposeInternal();
                             return;
                         }
@@ -208,12 +215,14 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                 catch (Exception)
                 {
                     args.Request.Sample = null;
+                    resumeState?.Deferral.Complete();
                     DisposeInternal();
                 }
             }
             else
             {
                 args.Request.Sample = null;
+                resumeState?.Deferral.Complete();
                 DisposeInternal();
             }
         }
@@ -221,12 +230,17 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
         private void OnMediaStreamSourceStarting(MediaStreamSource sender, MediaStreamSourceStartingEventArgs args)
         {
             // Blocks the start of the stream until the first frame is rendered, which sets the
-            // start position; a null frame here would throw.
+            // start position; a null frame means capture ended first, which cancels the waiters.
             using (var frame = _captureFrameWait.WaitForNewFrame())
             {
+                if (frame == null)
+                {
+                    DisposeInternal();
+                    return;
+                }
                 args.Request.SetActualStartPosition(frame.SystemRelativeTime);
                 _initialFrameTime = frame.SystemRelativeTime;
-                _initialFrameTimeCompletionSource.SetResult(frame.SystemRelativeTime);
+                _initialFrameTimeCompletionSource.TrySetResult(frame.SystemRelativeTime);
             }
         }
 

@@ -125,8 +125,8 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
         private uint LoadRecordingFrameRate()
         {
             var settingValue = _settingStore.LoadVideoFrameRate();
-            // A missing value, or one outside 0 to 120, falls back to 30 fps.
-            if (!settingValue.HasValue || settingValue.Value < 0 || settingValue.Value > MaxRecordingFrameRate)
+            // A missing value, or one outside 1 to 120, falls back to 30 fps.
+            if (!settingValue.HasValue || settingValue.Value <= 0 || settingValue.Value > MaxRecordingFrameRate)
                 return 30;
             return (uint)settingValue.Value;
         }
