@@ -107,7 +107,7 @@ namespace Velretra.GyStation.Infrastructure.Service
         /// <summary>
         /// async void, so callers cannot await it or observe its exceptions. Without a url, or on
         /// Windows before 10, it falls back to the plain notification service; otherwise it builds
-        /// a toast with optional inline image and edit button.
+        /// a toast with optional inline image and edit button, and falls back if the toast fails.
         /// </summary>
         public async void SendBalloonMessage(string title, string content, string url, string urlButtonLabel, bool? isTeams, string option, string inlineImagePath, PendingAnalyticsEvent clickAnalyticsEvent)
         {
@@ -215,7 +215,7 @@ namespace Velretra.GyStation.Infrastructure.Service
             }
             catch (Exception e)
             {
-                // ignored
+                _notificationService.Notify(title, content, icon, clickCustomSchemeUrl);
             }
         }
 
@@ -274,7 +274,7 @@ namespace Velretra.GyStation.Infrastructure.Service
                 var thumbnailPath = Path.Combine(Path.GetTempPath(), $"velretra_thumb_{Guid.NewGuid()}.png");
                 using (var originalImage = Image.FromFile(originalImagePath))
                 {
-                    var thumbnail = ResizeImageMaintainAspect(originalImage, 364, 180);
+                    using var thumbnail = ResizeImageMaintainAspect(originalImage, 364, 180);
                     thumbnail.Save(thumbnailPath, System.Drawing.Imaging.ImageFormat.Png);
                 }
                 return thumbnailPath;

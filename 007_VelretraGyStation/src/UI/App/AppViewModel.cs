@@ -280,6 +280,7 @@ namespace Velretra.GyStation.UI.App
                         _windowMessageService = null;
                     }
                     _gameProcessDetector.Dispose();
+                    SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
                 }
 
                 // _disposables is cleared even when disposing is false. No finalizer calls this,
@@ -608,7 +609,7 @@ namespace Velretra.GyStation.UI.App
             ApplyVideoFastStartupSetting(restartWarmupProcess: false);
             PrefetchDeviceInfoAfterDelay();
 
-            // This static SystemEvents handler is never removed in Dispose.
+            // This static SystemEvents handler is removed in Dispose.
             SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
 
             _analyticsSender.SendEvent("session_start", new Dictionary<string, object>());

@@ -28,7 +28,7 @@ namespace Velretra.GyStation.UI.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return new NotImplementedException();
+            throw new NotImplementedException();
         }
     }
 
@@ -106,7 +106,9 @@ namespace Velretra.GyStation.UI.Converters
         {
             // GetHbitmap allocates a GDI bitmap that the caller owns. It is freed below once WPF
             // has made its own copy.
-            var handle = icon.ToBitmap().GetHbitmap();
+            var bitmap = icon.ToBitmap();
+            var handle = bitmap.GetHbitmap();
+            bitmap.Dispose();
 
             var imageSource =
                 Imaging.CreateBitmapSourceFromHBitmap(

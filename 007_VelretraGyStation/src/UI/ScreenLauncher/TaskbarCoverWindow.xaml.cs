@@ -114,10 +114,9 @@ namespace Velretra.GyStation.UI.ScreenLauncher
                     Height = TaskbarOverlayedWindowThickness;
 
                     Left = screenBounds.Left;
-                    // ActualHeight is the size from the last layout pass, not the Height just set.
-                    // The bottom and right cases therefore rely on the window already having been
-                    // laid out.
-                    Top = screenBounds.Bottom - ActualHeight;
+                    // Height just set, not ActualHeight, which still holds the last layout pass's
+                    // size (the screen's height after a left/right placement, or 0 before layout).
+                    Top = screenBounds.Bottom - Height;
                     break;
 
                 case LauncherLocation.Left:
@@ -132,7 +131,7 @@ namespace Velretra.GyStation.UI.ScreenLauncher
                     Width = TaskbarOverlayedWindowThickness;
                     Height = screenBounds.Height;
 
-                    Left = screenBounds.Right - ActualWidth;
+                    Left = screenBounds.Right - Width;
                     Top = screenBounds.Top;
                     break;
             }

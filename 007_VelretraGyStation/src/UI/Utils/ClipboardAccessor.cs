@@ -51,7 +51,7 @@ namespace Velretra.GyStation.UI.Utils
             {
                 // The image is loaded once, before any attempt, so every retry puts the same image
                 // on the clipboard.
-                var image = System.Drawing.Image.FromFile(imagePath);
+                using var image = System.Drawing.Image.FromFile(imagePath);
                 for (var i = 0; i < ClipboardRetryCount; i++)
                 {
                     try

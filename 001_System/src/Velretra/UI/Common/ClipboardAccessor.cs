@@ -57,7 +57,7 @@ public class ClipboardAccessor
         {
             // A missing or unreadable file throws here and is caught by the outer handler, giving
             // false without any retry.
-            var image = Image.FromFile(imagePath);
+            using var image = Image.FromFile(imagePath);
 
             for (var retryCount = 0; retryCount < ClipboardRetryCount; retryCount++)
             {
