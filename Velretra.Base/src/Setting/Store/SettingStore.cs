@@ -76,7 +76,7 @@ namespace Velretra.Base.Setting.Store
         /// <summary>
         /// Used when dev mode is off or unset.
         /// </summary>
-        private readonly FileStore _stdModefileStore;
+        private readonly FileStore _stdModeFileStore;
         /// <summary>
         /// Chosen once at construction, so changing the token environment takes effect only for a
         /// new SettingStore.
@@ -86,7 +86,7 @@ namespace Velretra.Base.Setting.Store
         public SettingStore()
         {
             _registry = new RegistryAccessor(VelretraRegistrySettingPath);
-            _stdModefileStore = new FileStore(@"id.txt", null);
+            _stdModeFileStore = new FileStore(@"id.txt", null);
             // The token environment is read before the id file stores exist, which is why this
             // call only touches the registry.
             var devModeTokenEnv = LoadDevModeTokenEnv();
@@ -105,7 +105,7 @@ namespace Velretra.Base.Setting.Store
         {
             // An unset dev mode flag counts as off.
             var devModeEnabled = LoadDevModeEnabled() ?? false;
-            return devModeEnabled ? _devModeFileStore : _stdModefileStore;
+            return devModeEnabled ? _devModeFileStore : _stdModeFileStore;
         }
         /// <summary>
         /// VelretraIDを ファイルから読み込みます
