@@ -30,7 +30,7 @@ public class VideoFeatureAvailabilityChecker
     public bool IsExcludeFromCaptureSupported => _osVersion.Major is 10 && _osVersion.Build >= 19041;
 
     /// <summary>
-    /// ImgFlip3DのGrabVideoFrames の仕組みを使ってリアルタイムエンコードが可能かどうか
+    /// Direct3D11CaptureFramePoolのCreateFreeThreaded の仕組みを使ってリアルタイムエンコードが可能かどうか
     /// </summary>
     /// \see https://learn.microsoft.com/ja-jp/uwp/api/windows.graphics.capture.direct3d11captureframepool.createfreethreaded?view=winrt-22621#windows-graphics-capture-direct3d11captureframepool-createfreethreaded(windows-graphics-directx-direct3d11-idirect3ddevice-windows-graphics-directx-directxpixelformat-system-int32-windows-graphics-sizeint32)
     public bool IsRealtimeEncodingSupported => _osVersion.Major is 10 && _osVersion.Build >= 19041;
