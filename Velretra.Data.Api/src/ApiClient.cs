@@ -364,8 +364,7 @@ public sealed class ApiClient(
         {
             try
             {
-                var jsonDateTimeText = ret.ProExpiry;
-                proExpiresAt = DateTime.Parse(jsonDateTimeText, CultureInfo.InvariantCulture);
+                proExpiresAt = DateTime.Parse(ret.ProExpiry, CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {
