@@ -15,14 +15,4 @@ namespace System.Runtime.CompilerServices
             this.Version = @as;
         }
     }
-
-    /// <summary>
-    /// Declared locally so the compiler can mark read-only references on this target framework.
-    /// </summary>
-    internal sealed class IsReadOnlyAttribute : Attribute
-    { 
-        public IsReadOnlyAttribute() 
-        { 
-        } 
-    }
 }
