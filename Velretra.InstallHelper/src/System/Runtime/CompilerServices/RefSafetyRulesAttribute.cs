@@ -10,9 +10,9 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int @as)
+        public RefSafetyRulesAttribute(int version)
         {
-            this.Version = @as;
+            this.Version = version;
         }
     }
 }
