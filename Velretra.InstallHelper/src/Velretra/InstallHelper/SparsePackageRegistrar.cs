@@ -66,8 +66,8 @@ internal static class SparsePackageRegistrar
     {
         // The entry assembly's folder is the install folder, so the package files must sit beside
         // this helper.
-        var assemblyDir = Assembly.GetEntryAssembly()!.Location;
-        var installationDir = Path.GetDirectoryName(assemblyDir);
+        var assemblyPath = Assembly.GetEntryAssembly()!.Location;
+        var installationDir = Path.GetDirectoryName(assemblyPath);
 
         // Packages register one at a time, and the first failure throws, leaving later packages
         // unregistered and the shell un-notified.

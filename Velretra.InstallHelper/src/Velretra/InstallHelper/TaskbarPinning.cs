@@ -25,8 +25,8 @@ namespace Velretra.InstallHelper
         {
             // Assumes the entry assembly sits in the install folder next to the programs being
             // pinned.
-            var bi = Assembly.GetEntryAssembly().Location;
-            var installationDir = Path.GetDirectoryName(bi);
+            var assemblyPath = Assembly.GetEntryAssembly().Location;
+            var installationDir = Path.GetDirectoryName(assemblyPath);
 
             // Only executables actually present in the install folder are launched, so an install
             // without some of the programs just skips those names.
