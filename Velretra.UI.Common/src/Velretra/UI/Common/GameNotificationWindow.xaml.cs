@@ -111,10 +111,10 @@ public partial class GameNotificationWindow
     /// Total visible time is 1.8 s plus the display duration, e.g. 1.8 + 3 = 4.8 s before fade-out
     /// begins with the default.
     /// </summary>
-    private async void SleepAndClose(TimeSpan sleepDuratoin)
+    private async void SleepAndClose(TimeSpan sleepDuration)
     {
         await Task.Delay(AnimationDuration);
-        await Task.Delay(sleepDuratoin);
+        await Task.Delay(sleepDuration);
         AnimateClose();
     }
 
