@@ -45,7 +45,7 @@ namespace Velretra.Error.UI
             }
             else if(ex is RequiredFileNotFoundException)
             {
-                result = BuildNecessaryFileNotFoundExceptionErrorMessage((RequiredFileNotFoundException)ex, message);
+                result = BuildRequiredFileNotFoundExceptionErrorMessage((RequiredFileNotFoundException)ex, message);
             }
             else if(ex is VelretraIdStoreException)
             {
@@ -126,7 +126,7 @@ namespace Velretra.Error.UI
             return sb.ToString();
         }
 
-        private string BuildNecessaryFileNotFoundExceptionErrorMessage(RequiredFileNotFoundException ex, string message)
+        private string BuildRequiredFileNotFoundExceptionErrorMessage(RequiredFileNotFoundException ex, string message)
         {
             // Only the file name is shown, not the full path.
             var str = (String.IsNullOrEmpty(message) ? "" : message + "\r\n\r\n")
