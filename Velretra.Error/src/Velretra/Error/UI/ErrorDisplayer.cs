@@ -67,13 +67,11 @@ namespace Velretra.Error.UI
         {
             // Only an exact "" message appends the full ex.ToString(); a null message leaves out
             // both the message and the stack trace.
-            var str = (String.IsNullOrEmpty(message) ? "" : message + "\r\n\r\n")
+            return (String.IsNullOrEmpty(message) ? "" : message + "\r\n\r\n")
                 + "Error: " + ex.Message
                 + (ex.InnerException != null ? "\r\nInnerError: " + ex.InnerException.Message : "")
                 + "\r\nVersion: " + _userAgent
                 + (message != "" ? "" : "\r\n\r\n" + ex.ToString());
-
-            return str;
         }
 
         private string BuildAggregateExceptionErrorMessage(AggregateException aex, string message)
@@ -129,25 +127,21 @@ namespace Velretra.Error.UI
         private string BuildRequiredFileNotFoundExceptionErrorMessage(RequiredFileNotFoundException ex, string message)
         {
             // Only the file name is shown, not the full path.
-            var str = (String.IsNullOrEmpty(message) ? "" : message + "\r\n\r\n")
+            return (String.IsNullOrEmpty(message) ? "" : message + "\r\n\r\n")
                 + "File not found : " + Path.GetFileName(ex.FilePath) + "\r\n"
                 + Multilingual.Search(Multilingual.Key.ErrorRequiredFileNotFound) + "\r\n\r\n"
                 + _userAgent;
-
-            return str;
         }
 
         private string BuildVelretraIdStoreExceptionErrorMessage(VelretraIdStoreException ex, string message)
         {
             // A null or empty message is replaced by the localized "failed to save device ID"
             // text.
-            var str = (String.IsNullOrEmpty(message) ? Multilingual.Search(Multilingual.Key.ErrorVelretraIdStoreFailed) : message)
+            return (String.IsNullOrEmpty(message) ? Multilingual.Search(Multilingual.Key.ErrorVelretraIdStoreFailed) : message)
                 + "\r\n\r\n"
                 + ex.Message
                 + "\r\n" + Multilingual.Search(Multilingual.Key.SaveLocation) + ": " + ex.SaveDirectory
                 + "\r\n" + _userAgent;
-
-            return str;
         }
     }
 }
