@@ -63,8 +63,7 @@ namespace Velretra.Messaging.Infrastructure
                 var copydata = (Copydatastruct) Marshal.PtrToStructure(lParam, typeof(Copydatastruct));
                 if (MessageMap.TryGetValue((int) copydata.dwData, out var messageType))
                 {
-                    var info = copydata.lpData;
-                    ControlMessageReceived?.Invoke(this, new ControlMessage(messageType, info));
+                    ControlMessageReceived?.Invoke(this, new ControlMessage(messageType, copydata.lpData));
                     handled = true;
                 }
             }

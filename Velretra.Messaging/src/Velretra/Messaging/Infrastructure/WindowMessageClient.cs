@@ -95,8 +95,7 @@ namespace Velretra.Messaging.Infrastructure
 
         private IntPtr FindVelretraMessageReceiveWindow()
         {
-            var hWnd = NativeMethods.FindWindow(null, _serviceWindowName);
-            return hWnd;
+            return NativeMethods.FindWindow(null, _serviceWindowName);
         }
 
         // ReSharper disable once ClassNeverInstantiated.Local

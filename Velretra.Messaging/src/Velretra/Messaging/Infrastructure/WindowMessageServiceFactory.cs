@@ -4,8 +4,7 @@ namespace Velretra.Messaging.Infrastructure
     {
         public IWindowMessageService Create(string windowName)
         {
-            var messageReceiveWindow = new VelretraMessageReceiveWindow(windowName);
-            return messageReceiveWindow;
+            return new VelretraMessageReceiveWindow(windowName);
         }
     }
 }
