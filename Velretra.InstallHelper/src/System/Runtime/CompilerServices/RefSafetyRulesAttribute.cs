@@ -10,19 +10,9 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int @as)
+        public RefSafetyRulesAttribute(int version)
         {
-            this.Version = @as;
+            this.Version = version;
         }
-    }
-
-    /// <summary>
-    /// Declared locally so the compiler can mark read-only references on this target framework.
-    /// </summary>
-    internal sealed class IsReadOnlyAttribute : Attribute
-    { 
-        public IsReadOnlyAttribute() 
-        { 
-        } 
     }
 }
