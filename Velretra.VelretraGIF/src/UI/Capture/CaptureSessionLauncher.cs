@@ -29,12 +29,12 @@ namespace Velretra.VelretraGIF.UI.Capture
         private readonly IWindowMessageServiceFactory _windowMessageServiceFactory;
 
         public CaptureSessionLauncher(
-            CaptureSessionFactory captureSessionFactory, CaptureSessionViewModelFactory captureSessionCaptureSessionViewModelFactory,
+            CaptureSessionFactory captureSessionFactory, CaptureSessionViewModelFactory captureSessionViewModelFactory,
             VersionCheckHandler versionCheckHandler, Func<MediaFoundationCheckHandler> mfCheckHandlerFactory, 
             CameraWindowFactory cameraWindowFactory, IWindowMessageServiceFactory windowMessageServiceFactory)
         {
             _captureSessionFactory = captureSessionFactory;
-            _captureSessionViewModelFactory = captureSessionCaptureSessionViewModelFactory;
+            _captureSessionViewModelFactory = captureSessionViewModelFactory;
             _versionCheckHandler = versionCheckHandler;
             _mfCheckHandlerFactory = mfCheckHandlerFactory;
             _cameraWindowFactory = cameraWindowFactory;
