@@ -192,7 +192,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                 };
                 // This delay never ends by itself; it only finishes when the token is cancelled,
                 // which lets the wait below stop.
-                var cancellationTask = Task.Delay(-1, cancellationToken);
+                var cancellationTask = Task.Delay(Timeout.Infinite, cancellationToken);
                 var doneTask = await Task.WhenAny(tcs.Task, cancellationTask);
                 if (doneTask == cancellationTask)
                 {
