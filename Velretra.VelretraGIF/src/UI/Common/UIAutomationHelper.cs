@@ -22,7 +22,7 @@ namespace Velretra.VelretraGIF.UI.Common
         {
             // The `as` cast gives null rather than throwing if the COM object lacks the interface,
             // which the check below turns into a null result.
-            var automationObj = (IUIAutomation)(new CUIAutomation() as IUIAutomation);
+            var automationObj = new CUIAutomation() as IUIAutomation;
             if (automationObj == null)
             {
                 return null;
