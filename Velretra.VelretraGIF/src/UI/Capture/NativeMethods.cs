@@ -16,7 +16,7 @@ namespace Velretra.VelretraGIF.UI.Capture
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        internal struct Cursorinfo
+        internal struct CURSORINFO
         {
             public int cbSize;
             public int flags;
@@ -25,7 +25,7 @@ namespace Velretra.VelretraGIF.UI.Capture
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        internal struct Iconinfo
+        internal struct ICONINFO
         {
             public bool fIcon;
             public int xHotspot;
@@ -35,13 +35,13 @@ namespace Velretra.VelretraGIF.UI.Capture
         }
 
         [DllImport("user32.dll")]
-        internal static extern bool GetCursorInfo(out Cursorinfo pci);
+        internal static extern bool GetCursorInfo(out CURSORINFO pci);
 
         [DllImport("user32.dll")]
         internal static extern IntPtr CopyIcon(IntPtr hIcon);
 
         [DllImport("user32.dll")]
-        internal static extern bool GetIconInfo(IntPtr hIcon, out Iconinfo piconinfo);
+        internal static extern bool GetIconInfo(IntPtr hIcon, out ICONINFO piconinfo);
 
         [DllImport("user32.dll")]
         internal static extern IntPtr GetDesktopWindow();

@@ -37,8 +37,8 @@ namespace Velretra.VelretraGIF.UI.Capture
 
         private Graphics DrawCursor(Graphics g, int screenX, int screenY)
         {
-            var cursorInfo = new NativeMethods.Cursorinfo();
-            cursorInfo.cbSize = Marshal.SizeOf(typeof(NativeMethods.Cursorinfo));
+            var cursorInfo = new NativeMethods.CURSORINFO();
+            cursorInfo.cbSize = Marshal.SizeOf(typeof(NativeMethods.CURSORINFO));
             // Drawing happens only when the flags value equals 1.
             if (NativeMethods.GetCursorInfo(out cursorInfo) && cursorInfo.flags == 1)
             {
@@ -47,7 +47,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                 var cursor = NativeMethods.CopyIcon(cursorInfo.hCursor);
                 if (cursor != IntPtr.Zero)
                 {
-                    NativeMethods.Iconinfo ii;
+                    NativeMethods.ICONINFO ii;
                     if (NativeMethods.GetIconInfo(cursor, out ii))
                     {
                         using (var mask = Bitmap.FromHbitmap(ii.hbmMask))
