@@ -47,40 +47,40 @@ namespace Velretra.VelretraGIF.UI.Capture
                 var cursor = NativeMethods.CopyIcon(cursorInfo.hCursor);
                 if (cursor != IntPtr.Zero)
                 {
-                    NativeMethods.ICONINFO ii;
-                    if (NativeMethods.GetIconInfo(cursor, out ii))
+                    NativeMethods.ICONINFO iconInfo;
+                    if (NativeMethods.GetIconInfo(cursor, out iconInfo))
                     {
-                        using (var mask = Bitmap.FromHbitmap(ii.hbmMask))
+                        using (var mask = Bitmap.FromHbitmap(iconInfo.hbmMask))
                         {
                             // A mask twice as tall as it is wide holds an AND half on top and an
                             // XOR half below.
                             if (mask.Height == mask.Width * 2)
                             {
-                                using (var b = new Bitmap(mask.Width, mask.Width))
+                                using (var cursorBitmap = new Bitmap(mask.Width, mask.Width))
                                 {
-                                    using (var dg = Graphics.FromHwnd(NativeMethods.GetDesktopWindow()))
+                                    using (var desktopGraphics = Graphics.FromHwnd(NativeMethods.GetDesktopWindow()))
                                     {
-                                        IntPtr hdc1 = dg.GetHdc();
-                                        IntPtr hdc2 = NativeMethods.CreateCompatibleDC(hdc1);
-                                        IntPtr hbm1 = mask.GetHbitmap();
-                                        IntPtr obm1 = NativeMethods.SelectObject(hdc2, hbm1);
-                                        using (var bg = Graphics.FromImage(b))
+                                        IntPtr desktopDc = desktopGraphics.GetHdc();
+                                        IntPtr maskDc = NativeMethods.CreateCompatibleDC(desktopDc);
+                                        IntPtr maskHbitmap = mask.GetHbitmap();
+                                        IntPtr previousObject = NativeMethods.SelectObject(maskDc, maskHbitmap);
+                                        using (var cursorGraphics = Graphics.FromImage(cursorBitmap))
                                         {
-                                            IntPtr hdc = bg.GetHdc();
+                                            IntPtr hdc = cursorGraphics.GetHdc();
                                             // SRCCOPY
-                                            NativeMethods.BitBlt(hdc, 0, 0, mask.Width, mask.Width, hdc2, 0, mask.Width, 0x00CC0020u);
+                                            NativeMethods.BitBlt(hdc, 0, 0, mask.Width, mask.Width, maskDc, 0, mask.Width, 0x00CC0020u);
                                             // SRCINVERT
-                                            NativeMethods.BitBlt(hdc, 0, 0, mask.Width, mask.Width, hdc2, 0, 0, 0x00660046u);
-                                            bg.ReleaseHdc(hdc);
+                                            NativeMethods.BitBlt(hdc, 0, 0, mask.Width, mask.Width, maskDc, 0, 0, 0x00660046u);
+                                            cursorGraphics.ReleaseHdc(hdc);
                                         }
-                                        NativeMethods.SelectObject(hdc2, obm1);
-                                        NativeMethods.DeleteDC(hdc2);
-                                        NativeMethods.DeleteObject(hbm1);
-                                        dg.ReleaseHdc(hdc1);
+                                        NativeMethods.SelectObject(maskDc, previousObject);
+                                        NativeMethods.DeleteDC(maskDc);
+                                        NativeMethods.DeleteObject(maskHbitmap);
+                                        desktopGraphics.ReleaseHdc(desktopDc);
                                         // White is made transparent so only the cursor's pixels
                                         // appear over the capture.
-                                        b.MakeTransparent(Color.White);
-                                        g.DrawImage(b, new Point(cursorInfo.ptScreenPos.x - screenX, cursorInfo.ptScreenPos.y - screenY));
+                                        cursorBitmap.MakeTransparent(Color.White);
+                                        g.DrawImage(cursorBitmap, new Point(cursorInfo.ptScreenPos.x - screenX, cursorInfo.ptScreenPos.y - screenY));
                                     }
                                 }
                             }
@@ -92,8 +92,8 @@ namespace Velretra.VelretraGIF.UI.Capture
                             }
                         }
                         // GetIconInfo creates both bitmaps, and each must be deleted here.
-                        NativeMethods.DeleteObject(ii.hbmColor);
-                        NativeMethods.DeleteObject(ii.hbmMask);
+                        NativeMethods.DeleteObject(iconInfo.hbmColor);
+                        NativeMethods.DeleteObject(iconInfo.hbmMask);
                     }
                     NativeMethods.DestroyIcon(cursor);
                 }
