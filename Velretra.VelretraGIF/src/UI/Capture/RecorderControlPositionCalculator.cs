@@ -120,15 +120,15 @@ namespace Velretra.VelretraGIF.UI.Capture
             {
                 return new CalculateResult { Rect = positionWhenRightTopOutside };
             }
-            var positionWhenLeftBottomOutSide = new Rectangle(dragRectLeftBottomPoint + new Size(-controlSize.Width - margin, -controlSize.Height), controlSize);
-            if (SomeScreenWorkingAreaContainRect(positionWhenLeftBottomOutSide))
+            var positionWhenLeftBottomOutside = new Rectangle(dragRectLeftBottomPoint + new Size(-controlSize.Width - margin, -controlSize.Height), controlSize);
+            if (SomeScreenWorkingAreaContainRect(positionWhenLeftBottomOutside))
             {
-                return new CalculateResult { Rect = positionWhenLeftBottomOutSide };
+                return new CalculateResult { Rect = positionWhenLeftBottomOutside };
             }
-            var positionWhenLeftTopOutSide = new Rectangle(dragRectLeftTopPoint + new Size(-controlSize.Width - margin, 0), controlSize);
-            if (SomeScreenWorkingAreaContainRect(positionWhenLeftTopOutSide))
+            var positionWhenLeftTopOutside = new Rectangle(dragRectLeftTopPoint + new Size(-controlSize.Width - margin, 0), controlSize);
+            if (SomeScreenWorkingAreaContainRect(positionWhenLeftTopOutside))
             {
-                return new CalculateResult { Rect = positionWhenLeftTopOutSide };
+                return new CalculateResult { Rect = positionWhenLeftTopOutside };
             }
             // Every outside candidate failed, so the control overlaps the region's bottom-right
             // corner, inset by the margin.
@@ -136,8 +136,8 @@ namespace Velretra.VelretraGIF.UI.Capture
             var positionWhenRightBottomInside = new Rectangle(controlLocationWhenRightBottom + new Size(-margin, -margin), controlSize);
             // This 1x1 rectangle at the control's bottom-right pixel picks the monitor that corner
             // lies on.
-            var controlRightBottomMiniRect13 = new Rectangle(controlLocationWhenRightBottom + new Size(controlSize.Width - 1, controlSize.Height - 1), new Size(1, 1));
-            var screen = Screen.AllScreens.Where(s => s.Bounds.IntersectsWith(controlRightBottomMiniRect13)).FirstOrDefault();
+            var controlRightBottomMiniRect = new Rectangle(controlLocationWhenRightBottom + new Size(controlSize.Width - 1, controlSize.Height - 1), new Size(1, 1));
+            var screen = Screen.AllScreens.Where(s => s.Bounds.IntersectsWith(controlRightBottomMiniRect)).FirstOrDefault();
             // When no monitor contains that pixel, the position is left unadjusted.
             if (screen != null)
             {
