@@ -13,14 +13,14 @@ namespace Velretra.VelretraGIF.UI.Capture
     public class SoundAnimatedIconControlViewModel : IDisposable
     {
         /// <summary>
-        /// サウンドが有効の時のSVGのパス
+        /// サウンドが有効の時のアイコンのパス
         /// </summary>
-        private List<string> _svgPathsForSoundEnabled;
+        private List<string> _iconPathsForSoundEnabled;
 
         /// <summary>
-        /// サウンドが無効の時のSVGのパス
+        /// サウンドが無効の時のアイコンのパス
         /// </summary>
-        private string _svgPathForSoundDisabled;
+        private string _iconPathForSoundDisabled;
 
         /// <summary>
         /// 現在表示するアイコンのパス
@@ -83,18 +83,18 @@ namespace Velretra.VelretraGIF.UI.Capture
         /// <summary>
         /// サウンドの状態を更新する
         /// </summary>
-        /// <param name="svgPathsForSoundEnabled"></param>
-        /// <param name="svgPathForSoundDisabled"></param>
+        /// <param name="iconPathsForSoundEnabled"></param>
+        /// <param name="iconPathForSoundDisabled"></param>
         /// <param name="soundLevel"></param>
-        public void Update(List<string> svgPathsForSoundEnabled, string svgPathForSoundDisabled, SoundLevel soundLevel)
+        public void Update(List<string> iconPathsForSoundEnabled, string iconPathForSoundDisabled, SoundLevel soundLevel)
         {
             // インターバルスケジューラーを停止
             _timer.Stop();
 
             // The list is held by reference, not copied, so the tick handler reads whatever the
             // caller later puts in it.
-            _svgPathsForSoundEnabled = svgPathsForSoundEnabled;
-            _svgPathForSoundDisabled = svgPathForSoundDisabled;
+            _iconPathsForSoundEnabled = iconPathsForSoundEnabled;
+            _iconPathForSoundDisabled = iconPathForSoundDisabled;
             _currentSoundLevel = soundLevel;
 
             switch (soundLevel)
@@ -102,14 +102,14 @@ namespace Velretra.VelretraGIF.UI.Capture
                 case SoundLevel.Disabled _:
                     _lastEnabledImageIndex = 0;
                     _currentEnabledImageIndex = 0;
-                    this.CurrentIconPath.Value = svgPathForSoundDisabled;
+                    this.CurrentIconPath.Value = iconPathForSoundDisabled;
                     this.IsErrorVisible.Value = false;
                     return;
 
                 case SoundLevel.Unavailable _:
                     _lastEnabledImageIndex = 0;
                     _currentEnabledImageIndex = 0;
-                    this.CurrentIconPath.Value = svgPathForSoundDisabled;
+                    this.CurrentIconPath.Value = iconPathForSoundDisabled;
                     this.IsErrorVisible.Value = true;
                     return;
             }
@@ -117,7 +117,7 @@ namespace Velretra.VelretraGIF.UI.Capture
             // Keeps the index from the previous update, so switching between enabled levels
             // continues the animation rather than restarting at the first frame; this throws if
             // the list is null or shorter than that index.
-            this.CurrentIconPath.Value = svgPathsForSoundEnabled[this._currentEnabledImageIndex];
+            this.CurrentIconPath.Value = iconPathsForSoundEnabled[this._currentEnabledImageIndex];
             this.IsErrorVisible.Value = false;
 
             // インターバルスケジューラーを開始
@@ -128,7 +128,7 @@ namespace Velretra.VelretraGIF.UI.Capture
         {
             // An Unavailable level never starts the timer, so only Disabled and a missing list
             // need guarding here; a single frame has nothing to animate.
-            if (_currentSoundLevel is SoundLevel.Disabled || this._svgPathsForSoundEnabled == null || this._svgPathsForSoundEnabled.Count < 2)
+            if (_currentSoundLevel is SoundLevel.Disabled || this._iconPathsForSoundEnabled == null || this._iconPathsForSoundEnabled.Count < 2)
             {
                 return;
             }
@@ -147,7 +147,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                     break;
                 default:
                     // 最終リソースから逆再生
-                    if (this._currentEnabledImageIndex >= this._svgPathsForSoundEnabled.Count - 1)
+                    if (this._currentEnabledImageIndex >= this._iconPathsForSoundEnabled.Count - 1)
                     {
                         this._lastEnabledImageIndex = this._currentEnabledImageIndex;
                         this._currentEnabledImageIndex -= 1;
@@ -172,7 +172,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                     }
                     break;
             }
-            this.CurrentIconPath.Value = this._svgPathsForSoundEnabled[this._currentEnabledImageIndex];
+            this.CurrentIconPath.Value = this._iconPathsForSoundEnabled[this._currentEnabledImageIndex];
 
         }
 
