@@ -677,14 +677,14 @@ namespace Velretra.VelretraGIF.UI.Capture
                 // session is finished last, so the clipboard write and the sound complete before
                 // exit.
                 ErrorTrailLogger.AddTrail(nameof(CaptureSessionViewModel), "CaptureSession_CurrentStateChanged WatingForFinish start");
-                var stateWating = (CaptureSessionState.WatingForFinish)state;
-                var imageUrl = stateWating.ImageUrl;
-                var openBrowser = stateWating.OpenBrowser;
-                if (stateWating.CopyURLToClipboard)
+                var waitingState = (CaptureSessionState.WatingForFinish)state;
+                var imageUrl = waitingState.ImageUrl;
+                var openBrowser = waitingState.OpenBrowser;
+                if (waitingState.CopyURLToClipboard)
                 {
                     // Only the two known formats map to a URL; any other value throws before
                     // anything is copied.
-                    var url = stateWating.CopyURLFormat switch
+                    var url = waitingState.CopyURLFormat switch
                     {
                         CopyURLFormat.PageURL => imageUrl.UrlForClipboard,
                         CopyURLFormat.FileURL => imageUrl.FileUrl,
@@ -701,7 +701,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                 {
                     // Without a browser, the balloon tells the user whether the link is already on
                     // the clipboard.
-                    var message = stateWating.CopyURLToClipboard ? Resources.VideoUrlCopiedToClipboard : Resources.VideoUploaded;
+                    var message = waitingState.CopyURLToClipboard ? Resources.VideoUrlCopiedToClipboard : Resources.VideoUploaded;
                     _shellService.SendBalloonMessage("Velretra", message, imageUrl.UrlForBrowser, BuildConf.IsTeams);
                 }
                 _captureSession.FinishSession();
