@@ -553,12 +553,12 @@ namespace Velretra.VelretraGIF.UI.Capture
             {
                 // A null state has a null type, so it is deduplicated against a previous null the
                 // same way as any other state.
-                var newState = _captureSession.CurrentState?.GetType();
-                if (newState == _lastHandledStateType)
+                var newStateType = _captureSession.CurrentState?.GetType();
+                if (newStateType == _lastHandledStateType)
                 {
                     return;
                 }
-                _lastHandledStateType = newState;
+                _lastHandledStateType = newStateType;
             }
             bool shouldTraceCaptureSessionChange = false;
             if (e.PropertyName == "CurrentState" || e.PropertyName == "MaxRecordingTime")
