@@ -344,7 +344,7 @@ namespace Velretra.VelretraGIF.UI.Capture
             // collapsing that pair into (X, X).
             Camera.Status
                 .DistinctUntilChanged()
-                .Scan((acc: (CameraStatus?)null, current: Camera.Status.Value), (acc, current) => (acc: (CameraStatus?)acc.current, current: current))
+                .Scan((previous: (CameraStatus?)null, current: Camera.Status.Value), (acc, current) => (previous: (CameraStatus?)acc.current, current: current))
                 .Subscribe(status =>
                 {
                     // Enabling the camera turns the mic on only if it is disabled. The auto flag
@@ -357,7 +357,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                     // The mic is turned off only on a real ENABLED to DISABLED change, and only if
                     // it was switched on automatically. A mic that the user enabled stays on when
                     // the camera goes off.
-                    if (status.current == CameraStatus.DISABLED && status.acc == CameraStatus.ENABLED && !(_captureSession.MicSoundLevel is SoundLevel.Disabled) && _captureSession.IsMicEnabledAutomatically)
+                    if (status.current == CameraStatus.DISABLED && status.previous == CameraStatus.ENABLED && !(_captureSession.MicSoundLevel is SoundLevel.Disabled) && _captureSession.IsMicEnabledAutomatically)
                     {
                         _captureSession.SetMicEnabled(false, auto: true);
                     }
