@@ -183,7 +183,7 @@ public class CameraControlViewModel : IDisposable
                 {
                     // Keeps the current choice if still connected, else the stored one, else the
                     // first device.
-                    var selectedDeviceId = computeSelectedDeviceId(newDevices, _state.Value.SelectedDeviceId);
+                    var selectedDeviceId = ComputeSelectedDeviceId(newDevices, _state.Value.SelectedDeviceId);
                     _state.Value = _state.Value with
                     {
                         Status = CameraStatus.ENABLED,
@@ -237,7 +237,7 @@ public class CameraControlViewModel : IDisposable
         }
         else
         {
-            var selectedDeviceId = computeSelectedDeviceId(newDevices, _state.Value.SelectedDeviceId);
+            var selectedDeviceId = ComputeSelectedDeviceId(newDevices, _state.Value.SelectedDeviceId);
             // Status is left unchanged, so an enabled overlay may switch to the recomputed device.
             _state.Value = _state.Value with
             {
@@ -323,7 +323,7 @@ public class CameraControlViewModel : IDisposable
     /// <summary>
     /// Precondition: devices must not be empty, or First throws.
     /// </summary>
-    private string computeSelectedDeviceId(ImmutableList<CameraDevice> devices, string? currentDeviceId)
+    private string ComputeSelectedDeviceId(ImmutableList<CameraDevice> devices, string? currentDeviceId)
     {
         // An id in memory that is still connected takes priority over the stored one, even if the
         // stored one differs.
