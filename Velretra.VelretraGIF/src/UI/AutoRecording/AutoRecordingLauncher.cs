@@ -57,8 +57,7 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
             {
                 // Waits one second before sending the request to the running instance.
                 Thread.Sleep(1000);
-                var message = new ControlMessage(ControlMessageType.MakeInstantReplayTopMost);
-                _windowMessageClient.SendControlMessage(message);
+                _windowMessageClient.SendControlMessage(new ControlMessage(ControlMessageType.MakeInstantReplayTopMost));
                 return false;
             }
 

@@ -110,8 +110,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                     return CaptureSessionLaunchResult.WarmupAborted;
                 }
 
-                var parser = new CommandLineParser();
-                captureOptions = parser.Parse(commandLineArgs);
+                captureOptions = new CommandLineParser().Parse(commandLineArgs);
                 launchOrigin = new AppLaunchOriginGuesser().Guess(commandLineArgs);
             }
 
