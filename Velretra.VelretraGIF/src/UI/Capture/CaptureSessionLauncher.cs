@@ -29,12 +29,12 @@ namespace Velretra.VelretraGIF.UI.Capture
         private readonly IWindowMessageServiceFactory _windowMessageServiceFactory;
 
         public CaptureSessionLauncher(
-            CaptureSessionFactory captureSessionFactory, CaptureSessionViewModelFactory captureSessionCaptureSessionViewModelFactory,
+            CaptureSessionFactory captureSessionFactory, CaptureSessionViewModelFactory captureSessionViewModelFactory,
             VersionCheckHandler versionCheckHandler, Func<MediaFoundationCheckHandler> mfCheckHandlerFactory, 
             CameraWindowFactory cameraWindowFactory, IWindowMessageServiceFactory windowMessageServiceFactory)
         {
             _captureSessionFactory = captureSessionFactory;
-            _captureSessionViewModelFactory = captureSessionCaptureSessionViewModelFactory;
+            _captureSessionViewModelFactory = captureSessionViewModelFactory;
             _versionCheckHandler = versionCheckHandler;
             _mfCheckHandlerFactory = mfCheckHandlerFactory;
             _cameraWindowFactory = cameraWindowFactory;
@@ -110,8 +110,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                     return CaptureSessionLaunchResult.WarmupAborted;
                 }
 
-                var parser = new CommandLineParser();
-                captureOptions = parser.Parse(commandLineArgs);
+                captureOptions = new CommandLineParser().Parse(commandLineArgs);
                 launchOrigin = new AppLaunchOriginGuesser().Guess(commandLineArgs);
             }
 
@@ -192,7 +191,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                 };
                 // This delay never ends by itself; it only finishes when the token is cancelled,
                 // which lets the wait below stop.
-                var cancellationTask = Task.Delay(-1, cancellationToken);
+                var cancellationTask = Task.Delay(Timeout.Infinite, cancellationToken);
                 var doneTask = await Task.WhenAny(tcs.Task, cancellationTask);
                 if (doneTask == cancellationTask)
                 {

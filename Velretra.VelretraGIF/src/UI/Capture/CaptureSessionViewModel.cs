@@ -344,7 +344,7 @@ namespace Velretra.VelretraGIF.UI.Capture
             // collapsing that pair into (X, X).
             Camera.Status
                 .DistinctUntilChanged()
-                .Scan((acc: (CameraStatus?)null, current: Camera.Status.Value), (acc, current) => (acc: (CameraStatus?)acc.current, current: current))
+                .Scan((previous: (CameraStatus?)null, current: Camera.Status.Value), (acc, current) => (previous: (CameraStatus?)acc.current, current: current))
                 .Subscribe(status =>
                 {
                     // Enabling the camera turns the mic on only if it is disabled. The auto flag
@@ -357,7 +357,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                     // The mic is turned off only on a real ENABLED to DISABLED change, and only if
                     // it was switched on automatically. A mic that the user enabled stays on when
                     // the camera goes off.
-                    if (status.current == CameraStatus.DISABLED && status.acc == CameraStatus.ENABLED && !(_captureSession.MicSoundLevel is SoundLevel.Disabled) && _captureSession.IsMicEnabledAutomatically)
+                    if (status.current == CameraStatus.DISABLED && status.previous == CameraStatus.ENABLED && !(_captureSession.MicSoundLevel is SoundLevel.Disabled) && _captureSession.IsMicEnabledAutomatically)
                     {
                         _captureSession.SetMicEnabled(false, auto: true);
                     }
@@ -553,12 +553,12 @@ namespace Velretra.VelretraGIF.UI.Capture
             {
                 // A null state has a null type, so it is deduplicated against a previous null the
                 // same way as any other state.
-                var newState = _captureSession.CurrentState?.GetType();
-                if (newState == _lastHandledStateType)
+                var newStateType = _captureSession.CurrentState?.GetType();
+                if (newStateType == _lastHandledStateType)
                 {
                     return;
                 }
-                _lastHandledStateType = newState;
+                _lastHandledStateType = newStateType;
             }
             bool shouldTraceCaptureSessionChange = false;
             if (e.PropertyName == "CurrentState" || e.PropertyName == "MaxRecordingTime")
@@ -677,14 +677,14 @@ namespace Velretra.VelretraGIF.UI.Capture
                 // session is finished last, so the clipboard write and the sound complete before
                 // exit.
                 ErrorTrailLogger.AddTrail(nameof(CaptureSessionViewModel), "CaptureSession_CurrentStateChanged WatingForFinish start");
-                var stateWating = (CaptureSessionState.WatingForFinish)state;
-                var imageUrl = stateWating.ImageUrl;
-                var openBrowser = stateWating.OpenBrowser;
-                if (stateWating.CopyURLToClipboard)
+                var waitingState = (CaptureSessionState.WatingForFinish)state;
+                var imageUrl = waitingState.ImageUrl;
+                var openBrowser = waitingState.OpenBrowser;
+                if (waitingState.CopyURLToClipboard)
                 {
                     // Only the two known formats map to a URL; any other value throws before
                     // anything is copied.
-                    var url = stateWating.CopyURLFormat switch
+                    var url = waitingState.CopyURLFormat switch
                     {
                         CopyURLFormat.PageURL => imageUrl.UrlForClipboard,
                         CopyURLFormat.FileURL => imageUrl.FileUrl,
@@ -701,7 +701,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                 {
                     // Without a browser, the balloon tells the user whether the link is already on
                     // the clipboard.
-                    var message = stateWating.CopyURLToClipboard ? Resources.VideoUrlCopiedToClipboard : Resources.VideoUploaded;
+                    var message = waitingState.CopyURLToClipboard ? Resources.VideoUrlCopiedToClipboard : Resources.VideoUploaded;
                     _shellService.SendBalloonMessage("Velretra", message, imageUrl.UrlForBrowser, BuildConf.IsTeams);
                 }
                 _captureSession.FinishSession();
