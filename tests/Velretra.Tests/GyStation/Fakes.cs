@@ -47,10 +47,10 @@ public class RecordingShell : IShellService
 
     public void OpenUrlInBrowser(string url) => Calls.Add($"Open {url}");
 
-    public void SendBalloonMessage(string title, string content, string url, string urlButtonLabel = null, bool? isTeams = null, string timeout = null, string inlineImagePath = null, PendingAnalyticsEvent clickAnalyticsEvent = null) =>
+    public void SendBalloonMessage(string title, string content, string url, string urlButtonLabel = null, bool? isTeams = null, string option = null, string inlineImagePath = null, PendingAnalyticsEvent clickAnalyticsEvent = null) =>
         Calls.Add($"Balloon {title}");
 
-    public void SendBalloonMessageWithThumbnail(string title, string content, string url, string urlButtonLabel = null, bool? isTeams = null, string timeout = null, string filePath = null, PendingAnalyticsEvent clickAnalyticsEvent = null) =>
+    public void SendBalloonMessageWithThumbnail(string title, string content, string url, string urlButtonLabel = null, bool? isTeams = null, string option = null, string filePath = null, PendingAnalyticsEvent clickAnalyticsEvent = null) =>
         Calls.Add($"Thumbnail {title}");
 
     public Task LaunchVelretra(LaunchOrigin launchOrigin, LaunchVariant variant, bool invertOpenBrowser = false, CaptureMode mode = CaptureMode.Region, CancellationToken token = default)

@@ -14,11 +14,11 @@ namespace Velretra.GyStation.Model.Service
         void OpenUrlInBrowser(string url);
 
         /// <summary>
-        /// timeout carries the balloon's option ("draw" or "trim" adds the edit button).
+        /// option: "draw" or "trim" adds the edit button.
         /// </summary>
-        void SendBalloonMessage(string title, string content, string url, string urlButtonLabel = null, bool? isTeams = null, string timeout = null, string inlineImagePath = null, PendingAnalyticsEvent clickAnalyticsEvent = null);
+        void SendBalloonMessage(string title, string content, string url, string urlButtonLabel = null, bool? isTeams = null, string option = null, string inlineImagePath = null, PendingAnalyticsEvent clickAnalyticsEvent = null);
 
-        void SendBalloonMessageWithThumbnail(string title, string content, string url, string urlButtonLabel = null, bool? isTeams = null, string timeout = null, string filePath = null, PendingAnalyticsEvent clickAnalyticsEvent = null);
+        void SendBalloonMessageWithThumbnail(string title, string content, string url, string urlButtonLabel = null, bool? isTeams = null, string option = null, string filePath = null, PendingAnalyticsEvent clickAnalyticsEvent = null);
 
         Task LaunchVelretra(LaunchOrigin launchOrigin, LaunchVariant variant, bool invertOpenBrowser = false, CaptureMode mode = CaptureMode.Region, CancellationToken token = default);
 

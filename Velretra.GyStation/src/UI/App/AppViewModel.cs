@@ -508,7 +508,7 @@ namespace Velretra.GyStation.UI.App
             var balloonMessage = BalloonMessage.Parse(rawMessage);
             if (balloonMessage != null)
             {
-                // A file path selects the thumbnail variant. Option is passed on as the timeout.
+                // A file path selects the thumbnail variant.
                 if (balloonMessage.FilePath != null)
                 {
                     _shellService.SendBalloonMessageWithThumbnail(
@@ -516,7 +516,7 @@ namespace Velretra.GyStation.UI.App
                         balloonMessage.Content,
                         balloonMessage.Url,
                         isTeams: balloonMessage.IsTeams,
-                        timeout: balloonMessage.Option,
+                        option: balloonMessage.Option,
                         filePath: balloonMessage.FilePath);
                 }
                 else
@@ -526,7 +526,7 @@ namespace Velretra.GyStation.UI.App
                         balloonMessage.Content,
                         balloonMessage.Url,
                         isTeams: balloonMessage.IsTeams,
-                        timeout: balloonMessage.Option);
+                        option: balloonMessage.Option);
                 }
             }
         }
