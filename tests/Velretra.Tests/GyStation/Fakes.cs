@@ -66,8 +66,8 @@ public class RecordingShell : IShellService
         return Task.CompletedTask;
     }
 
-    public void LaunchInstantReplay(LaunchOrigin launchOrigin, LaunchVariant variant, bool inAppMode = false) =>
-        Calls.Add($"Replay {launchOrigin} {variant} {inAppMode}");
+    public void LaunchInstantReplay(LaunchOrigin launchOrigin, LaunchVariant variant, bool isBackground = false) =>
+        Calls.Add($"Replay {launchOrigin} {variant} {isBackground}");
 
     public event EventHandler<VelretraGifLaunchingEventArgs> VelretraGifLaunching { add { } remove { } }
 

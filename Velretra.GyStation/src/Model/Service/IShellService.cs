@@ -24,7 +24,7 @@ namespace Velretra.GyStation.Model.Service
 
         Task LaunchVelretraGif(LaunchOrigin launchOrigin, LaunchVariant variant, bool invertOpenBrowser = false, bool captureFullscreen = false, CancellationToken token = default);
 
-        void LaunchInstantReplay(LaunchOrigin launchOrigin, LaunchVariant variant, bool inAppMode = false);
+        void LaunchInstantReplay(LaunchOrigin launchOrigin, LaunchVariant variant, bool isBackground = false);
 
         /// <summary>
         /// Raised by LaunchVelretraGif before it starts the video program; a handler that hands the

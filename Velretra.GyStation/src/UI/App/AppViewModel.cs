@@ -770,7 +770,7 @@ namespace Velretra.GyStation.UI.App
 
         public void OnStartVelretraReplayNotificationLaunchClick()
         {
-            _shellService.LaunchInstantReplay(LaunchOrigin.ReplayNotification, LaunchVariant.Auto, inAppMode: true);
+            _shellService.LaunchInstantReplay(LaunchOrigin.ReplayNotification, LaunchVariant.Auto, isBackground: true);
         }
 
         public void OnStartVelretraReplayNotificationOptionClick()
