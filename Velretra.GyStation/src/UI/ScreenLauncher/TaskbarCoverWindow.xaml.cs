@@ -61,13 +61,13 @@ namespace Velretra.GyStation.UI.ScreenLauncher
         {
             try
             {
-                var compositionTarget = PresentationSource.FromVisual(this);
+                var presentationSource = PresentationSource.FromVisual(this);
 
-                _deviceToDipScaleX = compositionTarget.CompositionTarget.TransformFromDevice.M11;
-                _deviceToDipScaleY = compositionTarget.CompositionTarget.TransformFromDevice.M22;
+                _deviceToDipScaleX = presentationSource.CompositionTarget.TransformFromDevice.M11;
+                _deviceToDipScaleY = presentationSource.CompositionTarget.TransformFromDevice.M22;
 
-                _dipToDeviceScaleX = compositionTarget.CompositionTarget.TransformToDevice.M11;
-                _dipToDeviceScaleY = compositionTarget.CompositionTarget.TransformToDevice.M22;
+                _dipToDeviceScaleX = presentationSource.CompositionTarget.TransformToDevice.M11;
+                _dipToDeviceScaleY = presentationSource.CompositionTarget.TransformToDevice.M22;
             }
             catch (Exception)
             {
