@@ -81,7 +81,6 @@ namespace Velretra.GyStation.UI.ScreenLauncher
             // MousePosition and Screen bounds are in device pixels. The screen is matched in
             // device space and only converted to DIPs afterwards.
             var mouseDevicePos = System.Windows.Forms.Control.MousePosition;
-            var mouseDipPos = new Point(DeviceToDipX(mouseDevicePos.X), DeviceToDipY(mouseDevicePos.Y));
 
             var screen = System.Windows.Forms.Screen.AllScreens.FirstOrDefault(s => s.Bounds.ContainsInclusive(mouseDevicePos));
 
@@ -93,7 +92,6 @@ namespace Velretra.GyStation.UI.ScreenLauncher
             }
 
             var screenBounds = DeviceRectangleToDipRect(screen.Bounds);
-            var screenWorkingArea = DeviceRectangleToDipRect(screen.WorkingArea);
 
             // One DIP thick: the window only marks the edge and covers almost nothing of the
             // screen.
