@@ -237,8 +237,7 @@ namespace Velretra.GyStation.Infrastructure.Service
 
             builder.Query = q.ToString();
 
-            var clickCustomSchemeUrlWithAnalytics = builder.ToString();
-            return clickCustomSchemeUrlWithAnalytics;
+            return builder.ToString();
         }
 
         /// <summary>
