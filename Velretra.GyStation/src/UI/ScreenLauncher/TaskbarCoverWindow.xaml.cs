@@ -61,13 +61,13 @@ namespace Velretra.GyStation.UI.ScreenLauncher
         {
             try
             {
-                var compositionTarget = PresentationSource.FromVisual(this);
+                var presentationSource = PresentationSource.FromVisual(this);
 
-                _deviceToDipScaleX = compositionTarget.CompositionTarget.TransformFromDevice.M11;
-                _deviceToDipScaleY = compositionTarget.CompositionTarget.TransformFromDevice.M22;
+                _deviceToDipScaleX = presentationSource.CompositionTarget.TransformFromDevice.M11;
+                _deviceToDipScaleY = presentationSource.CompositionTarget.TransformFromDevice.M22;
 
-                _dipToDeviceScaleX = compositionTarget.CompositionTarget.TransformToDevice.M11;
-                _dipToDeviceScaleY = compositionTarget.CompositionTarget.TransformToDevice.M22;
+                _dipToDeviceScaleX = presentationSource.CompositionTarget.TransformToDevice.M11;
+                _dipToDeviceScaleY = presentationSource.CompositionTarget.TransformToDevice.M22;
             }
             catch (Exception)
             {
@@ -81,7 +81,6 @@ namespace Velretra.GyStation.UI.ScreenLauncher
             // MousePosition and Screen bounds are in device pixels. The screen is matched in
             // device space and only converted to DIPs afterwards.
             var mouseDevicePos = System.Windows.Forms.Control.MousePosition;
-            var mouseDipPos = new Point(DeviceToDipX(mouseDevicePos.X), DeviceToDipY(mouseDevicePos.Y));
 
             var screen = System.Windows.Forms.Screen.AllScreens.FirstOrDefault(s => s.Bounds.ContainsInclusive(mouseDevicePos));
 
@@ -93,7 +92,6 @@ namespace Velretra.GyStation.UI.ScreenLauncher
             }
 
             var screenBounds = DeviceRectangleToDipRect(screen.Bounds);
-            var screenWorkingArea = DeviceRectangleToDipRect(screen.WorkingArea);
 
             // One DIP thick: the window only marks the edge and covers almost nothing of the
             // screen.
