@@ -19,7 +19,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
     public class CaptureItemFrameSource : IDisposable
     {
         /// <summary>
-        /// GraphicsCaptureItem  ã‹ã‚‰ãƒ•ãƒ¬ãƒ¼ãƒ ã‚’é€ã‚Šå‡ºã—ã¾ã™ã€‚
+        /// GraphicsCaptureItem  からフレームを送り出します。
         /// </summary>
         private readonly CaptureItemFrameWaiter _captureFrameWait;
 
@@ -68,9 +68,9 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
         }
 
         /// <summary>
-        /// æœ€åˆã®ãƒ•ãƒ¬ãƒ¼ãƒ ãŒé€ã‚‰ã‚Œã¦ããŸæ‰‹ã§çµæžœã‚’è¿”ã—ã¾ã™ã€‚
-        /// ã™ã§ã«ãƒ•ãƒ¬ãƒ¼ãƒ ãŒé€ã‚‰ã‚Œã¦ã„ãŸå ´åˆã¯å³æ™‚è¿”ã‚Šã¾ã™ã€‚
-        /// ã¾ã é€ã‚‰ã‚Œã¦ã„ãªã„å ´åˆã¯æœ€åˆã®ãƒ•ãƒ¬ãƒ¼ãƒ ã®é€ã‚‰ã‚Œã¦ãã‚‹ã™ã‚“ã§ã®ã¨ã“ã‚ã§è¿”ã—ã¾ã™ã€‚
+        /// 最初のフレームが送られてきた手で結果を返します。
+        /// すでにフレームが送られていた場合は即時返ります。
+        /// まだ送られていない場合は最初のフレームの送られてくるすんでのところで返します。
         /// </summary>
         /// <returns></returns>
         public Task<TimeSpan> WaitForInitialFrame()
@@ -79,8 +79,8 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
         }
 
         /// <summary>
-        /// å†ç”Ÿç­‰ã‚’ä¸€æ™‚åœæ­¢ã—ã¾ã™ã€‚
-        /// æ¬¡ã®ãƒ•ãƒ¬ãƒ¼ãƒ ãŒé€ã‚‰ã‚Œã¦ãã‚‹ã‹ã€Resumeã‚’å‘¼ã³å‡ºã™ã¾ã§æˆ»ã‚Šã¾ã›ã‚“ã€‚
+        /// 再生等を一時停止します。
+        /// 次のフレームが送られてくるか、Resumeを呼び出すまで戻りません。
         /// </summary>
         /// <returns></returns>
         public Task Pause()
@@ -97,7 +97,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
         }
 
         /// <summary>
-        /// <see cref="Pause"/> ã§ä¸€æ™‚åœæ­¢ã—ãŸå†ç”Ÿç­‰ã‚’å†æ¬¡é–‹å§‹ã—ã¾ã™ã€‚
+        /// <see cref="Pause"/> で一時停止した再生等を再次開始します。
         /// </summary>
         /// <returns></returns>
         public void Resume()

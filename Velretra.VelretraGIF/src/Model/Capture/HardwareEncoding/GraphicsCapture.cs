@@ -231,7 +231,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
             // Several frames can be drained by one earlier event, leaving later events with an
             // empty queue.
             if (discardedFrames.Count == 0)
-                // ãªã‚“ã‚‚ãªã‹ã£ãŸæ™‚ã®ä¸è¦è¡Œã‚’æ¶ˆã™ãƒ‘ãƒƒãƒ
+                // なんもなかった時の不要行を消すパッチ
                 return state;
 
             var sumFrame = discardedFrames.Last();
@@ -240,14 +240,14 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                 discardedFrames.RemoveAt(discardedFrames.Count - 1);
                 foreach (var item in discardedFrames)
                 {
-                    // ä½¿ç”¨ã—ãªã„ãƒ•ãƒ¬ãƒ¼ãƒ ã‚’æŽƒé™¤
+                    // 使用しないフレームを掃除
                     item.Dispose();
                 }
                 // With no pending request the newest frame is dropped too (disposed in finally);
                 // the next arrival brings a fresher one.
                 if (!state.IsFrameRequested)
                 {
-                    // å–ã‚Œã‚‹ã‘ã©å˜å˜ã«æ¨ã¦ã¦ã„ã‚‹ã®ã§æ–°ã—ã„ãƒ•ãƒ¬ãƒ¼ãƒ ãŒæ¬²ã—ã„ã ã‘
+                    // 取れるけど単単に捨てているので新しいフレームが欲しいだけ
                     return state;
                 }
 
@@ -274,7 +274,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                     outputTextureDescription.Width = outputSize.Width; // scale width
                     outputTextureDescription.Height = outputSize.Height; // scale height
 
-                    // å¤‰æ›´ãŒå…¥ã‚‹éš›ã€è¨˜æ†¶åŸŸã‚’ä½¿ç”¨ç ´æ£„ã™ã‚‹
+                    // 変更が入る際、記憶域を使用破棄する
                     if(reusableTextures.CropTexture?.Description.Width != croppedTextureDescription.Width
                         || reusableTextures.CropTexture?.Description.Height != croppedTextureDescription.Height)
                     {
@@ -288,7 +288,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                         reusableTextures.OutputTexture = new Texture2D(d3dDevice, outputTextureDescription);
                     }
 
-                    // æç”»åˆæœŸåŒ–
+                    // 描画初期化
                     var cropBox = new ResourceRegion(
                         cropArea.X,
                         cropArea.Y,
