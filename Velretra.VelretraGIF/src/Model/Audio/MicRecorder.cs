@@ -24,7 +24,7 @@ namespace Velretra.VelretraGIF.Model.Audio
 
         private volatile WaveInEvent _waveInEvent;
 
-        private volatile bool _isRecordingStated;
+        private volatile bool _isRecordingStarted;
 
         private volatile TaskCompletionSource<bool> _recordingStoppedSource;
 
@@ -99,16 +99,16 @@ namespace Velretra.VelretraGIF.Model.Audio
             _bufferStream = _audioBufferStreamFactory(waveFormat, AudioSource.Mic);
 
             _waveInEvent.DataAvailable += WaveInEventOnDataAvailable;
-            _waveInEvent.RecordingStopped += (s, a) => { _isRecordingStated = false; _recordingStoppedSource?.SetResult(true); };
+            _waveInEvent.RecordingStopped += (s, a) => { _isRecordingStarted = false; _recordingStoppedSource?.SetResult(true); };
 
             // When muted at start, the device is opened but not started; SetMuted(false) starts it
-            // later, tracked by _isRecordingStated.
+            // later, tracked by _isRecordingStarted.
             if (!_isMuted)
             {
                 try
                 {
                     _waveInEvent.StartRecording();
-                    _isRecordingStated = true;
+                    _isRecordingStarted = true;
                 }
                 catch (Exception ex)
                 {
@@ -119,7 +119,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                     // return early afterwards.
                     _waveInEvent?.Dispose();
                     _waveInEvent = null;
-                    _isRecordingStated = false;
+                    _isRecordingStarted = false;
 
                     var exception = new AudioRecordingException("[MicRecorder] _waveInEvent.StartRecording failed", ex);
                     UpdateRecordingState(new RecordingState.Unavailable(exception));
@@ -158,12 +158,12 @@ namespace Velretra.VelretraGIF.Model.Audio
             {
                 // The device is started only on the first unmute while Recording or Paused; muting
                 // again does not stop it, as later chunks are zeroed in the data handler.
-                if (!_isRecordingStated && !isMuted)
+                if (!_isRecordingStarted && !isMuted)
                 {
                     try
                     {
                         _waveInEvent.StartRecording();
-                        _isRecordingStated = true;
+                        _isRecordingStarted = true;
                     }
                     catch (Exception ex)
                     {
@@ -171,7 +171,7 @@ namespace Velretra.VelretraGIF.Model.Audio
 
                         _waveInEvent?.Dispose();
                         _waveInEvent = null;
-                        _isRecordingStated = false;
+                        _isRecordingStarted = false;
 
                         var exception = new AudioRecordingException("[MicRecorder] _waveInEvent.StartRecording failed", ex);
                         UpdateRecordingState(new RecordingState.Unavailable(exception));
@@ -188,7 +188,7 @@ namespace Velretra.VelretraGIF.Model.Audio
         {
             if (_recordingState is RecordingState.Recording || _recordingState is RecordingState.Paused)
             {
-                if (_isRecordingStated)
+                if (_isRecordingStarted)
                 {
                     // The source must exist before StopRecording is called, because the
                     // RecordingStopped handler completes it and that callback can arrive before
@@ -198,7 +198,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                     await _recordingStoppedSource.Task;
 
                     _recordingStoppedSource = null;
-                    _isRecordingStated = false;
+                    _isRecordingStarted = false;
                 }
             }
 
@@ -237,14 +237,14 @@ namespace Velretra.VelretraGIF.Model.Audio
             {
                 try
                 {
-                    if (_isRecordingStated)
+                    if (_isRecordingStarted)
                     {
                         _recordingStoppedSource = new TaskCompletionSource<bool>();
                         _waveInEvent.StopRecording();
                         await _recordingStoppedSource.Task;
 
                         _recordingStoppedSource = null;
-                        _isRecordingStated = false;
+                        _isRecordingStarted = false;
                     }
 
                     // The data handler is detached before disposal so the old device cannot write
@@ -277,19 +277,19 @@ namespace Velretra.VelretraGIF.Model.Audio
                     }
 
                     _waveInEvent.DataAvailable += WaveInEventOnDataAvailable;
-                    _waveInEvent.RecordingStopped += (s, a) => { _isRecordingStated = false; _recordingStoppedSource?.SetResult(true); };
+                    _waveInEvent.RecordingStopped += (s, a) => { _isRecordingStarted = false; _recordingStoppedSource?.SetResult(true); };
 
                     if (!wasMuted)
                     {
                         _waveInEvent.StartRecording();
-                        _isRecordingStated = true;
+                        _isRecordingStarted = true;
                     }
                 }
                 catch (Exception ex)
                 {
                     _waveInEvent?.Dispose();
                     _waveInEvent = null;
-                    _isRecordingStated = false;
+                    _isRecordingStarted = false;
 
                     var exception = new AudioRecordingException($"[MicRecorder] Failed to start recording on new device {newDeviceNumber}", ex);
                     UpdateRecordingState(new RecordingState.Unavailable(exception));
@@ -314,14 +314,14 @@ namespace Velretra.VelretraGIF.Model.Audio
                 {
                     // Dividing by 32768 maps a sample to roughly -1..1; the event reports the
                     // largest absolute value in this chunk as the volume.
-                    var num = waveBuffer.ShortBuffer[i] / 32768f;
-                    if (num < 0f)
+                    var sample = waveBuffer.ShortBuffer[i] / 32768f;
+                    if (sample < 0f)
                     {
-                        num = -num;
+                        sample = -sample;
                     }
-                    if (num > volume)
+                    if (sample > volume)
                     {
-                        volume = num;
+                        volume = sample;
                     }
                 }
                 CurrentSoundVolumeChanged?.Invoke(this, new VolumeEventArgs(volume));
