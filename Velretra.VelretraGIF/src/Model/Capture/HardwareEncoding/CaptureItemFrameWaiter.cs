@@ -18,7 +18,7 @@ public sealed partial class CaptureItemFrameWaiter : IDisposable
         (_device, _item, _captureArea) = (device, item, captureArea);
         // Filled by the capture threads and the main thread, drained by the renderer loop in
         // arrival order.
-        _rendererEventQeueue = new BlockingCollection<Renderer.Event>();
+        _rendererEventQueue = new BlockingCollection<Renderer.Event>();
         _frameQueue = new ConcurrentQueue<Direct3D11CaptureFrame>();
         RectInt32 captureRegion = new()
         {
@@ -46,7 +46,7 @@ public sealed partial class CaptureItemFrameWaiter : IDisposable
 
 
         (_renderLoopTask, _renderedFrameQueue) =
-            Renderer.RunInBackground(device, captureRegion, outputSize, _rendererEventQeueue, _frameQueue);
+            Renderer.RunInBackground(device, captureRegion, outputSize, _rendererEventQueue, _frameQueue);
     }
 
     private readonly IDirect3DDevice _device;
@@ -54,7 +54,7 @@ public sealed partial class CaptureItemFrameWaiter : IDisposable
     private GraphicsCaptureSession _session;
     private Direct3D11CaptureFramePool _framePool;
     private readonly CaptureArea _captureArea;
-    private readonly BlockingCollection<Renderer.Event> _rendererEventQeueue;
+    private readonly BlockingCollection<Renderer.Event> _rendererEventQueue;
     private readonly ConcurrentQueue<Direct3D11CaptureFrame> _frameQueue;
     private readonly OutputFrameBlockingQueue _renderedFrameQueue;
     private readonly Task _renderLoopTask;
@@ -97,7 +97,7 @@ public sealed partial class CaptureItemFrameWaiter : IDisposable
     {
         // One output frame per request; the calling thread blocks until the renderer hands it
         // back.
-        _rendererEventQeueue.Add(Renderer.Event.OutputFrameRequested);
+        _rendererEventQueue.Add(Renderer.Event.OutputFrameRequested);
         return _renderedFrameQueue.Take();
     }
 
@@ -122,7 +122,7 @@ public sealed partial class CaptureItemFrameWaiter : IDisposable
         // InputFrameArrived.
         Direct3D11CaptureFrame frame = sender.TryGetNextFrame();
         _frameQueue.Enqueue(frame);
-        _rendererEventQeueue.Add(Renderer.Event.InputFrameArrived);
+        _rendererEventQueue.Add(Renderer.Event.InputFrameArrived);
     }
 
     /// <summary>
@@ -135,6 +135,6 @@ public sealed partial class CaptureItemFrameWaiter : IDisposable
 
     private void RequestRendererToStopLoop()
     {
-        _rendererEventQeueue.Add(Renderer.Event.Close);
+        _rendererEventQueue.Add(Renderer.Event.Close);
     }
 }
