@@ -21,7 +21,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
         /// <summary>
         /// GraphicsCaptureItem  からフレームを送り出します。
         /// </summary>
-        private readonly CaptureItemFrameWaiter _captureFrameWait;
+        private readonly CaptureItemFrameWaiter _captureFrameWaiter;
 
         /// <summary>
         /// Samples are pulled by the stream through SampleRequested; Starting must see a first
@@ -55,7 +55,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
 
         public CaptureItemFrameSource(IDirect3DDevice device, GraphicsCaptureItem item, CaptureArea captureArea, SizeInt32 outputSize)
         {
-            _captureFrameWait = new(device, item, captureArea, outputSize);
+            _captureFrameWaiter = new(device, item, captureArea, outputSize);
 
             VideoStreamDescriptor videoProperties = new(VideoEncodingProperties.CreateUncompressed(MediaEncodingSubtypes.Bgra8,(uint)outputSize.Width, (uint)outputSize.Height));
             _mediaStreamSource = new(videoProperties);
@@ -128,7 +128,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
         /// <inheritdoc cref="Dispose"/>
         private void DisposeInternal()
         {
-            _captureFrameWait.Dispose();
+            _captureFrameWaiter.Dispose();
 
             // Waiters for the first frame or for a pause end with the stream.
             _initialFrameTimeCompletionSource.TrySetCanceled();
@@ -162,7 +162,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                 {
                     // Blocks until a rendered frame exists; null means the renderer stopped or its
                     // queue was cancelled.
-                    using (var nextSurface = _captureFrameWait.WaitForNewFrame())
+                    using (var nextSurface = _captureFrameWaiter.WaitForNewFrame())
                     {
                         if (nextSurface == null)
                         {
@@ -231,7 +231,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
         {
             // Blocks the start of the stream until the first frame is rendered, which sets the
             // start position; a null frame means capture ended first, which cancels the waiters.
-            using (var frame = _captureFrameWait.WaitForNewFrame())
+            using (var frame = _captureFrameWaiter.WaitForNewFrame())
             {
                 if (frame == null)
                 {
