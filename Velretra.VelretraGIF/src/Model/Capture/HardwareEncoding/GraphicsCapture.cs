@@ -234,7 +234,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                 // なんもなかった時の不要行を消すパッチ
                 return state;
 
-            var sumFrame = discardedFrames.Last();
+            var latestFrame = discardedFrames.Last();
             try
             {
                 discardedFrames.RemoveAt(discardedFrames.Count - 1);
@@ -251,14 +251,14 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                     return state;
                 }
 
-                var sysoutput = new SurfaceWithTimestamp()
+                var outputFrame = new SurfaceWithTimestamp()
                 {
-                    SystemRelativeTime = sumFrame.SystemRelativeTime,
+                    SystemRelativeTime = latestFrame.SystemRelativeTime,
                 };
 
                 // Source texture wraps the captured frame, which is disposed in finally after the
                 // copy, so the output must not reference it.
-                using (var source = Direct3D11Helpers.CreateSharpDXTexture2D(sumFrame.Surface))
+                using (var source = Direct3D11Helpers.CreateSharpDXTexture2D(latestFrame.Surface))
                 {
                     var croppedTextureDescription = source.Description;
                     // Default usage with shader-resource and render-target binding lets Direct2D
@@ -293,8 +293,8 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                         cropArea.X,
                         cropArea.Y,
                         0,
-                        Clamp(cropArea.X + cropArea.Width, 0, sumFrame.Surface.Description.Width),
-                        Clamp(cropArea.Y + cropArea.Height, 0, sumFrame.Surface.Description.Height),
+                        Clamp(cropArea.X + cropArea.Width, 0, latestFrame.Surface.Description.Width),
+                        Clamp(cropArea.Y + cropArea.Height, 0, latestFrame.Surface.Description.Height),
                         1);
                     d3dDevice.ImmediateContext.CopySubresourceRegion(source, 0, cropBox, reusableTextures.CropTexture, 0, 0, 0, 0);
 
@@ -317,13 +317,13 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                         d2dContext.EndDraw();
                         // The output texture is reused, so this surface shows new content once the
                         // next frame is drawn into it.
-                        sysoutput.Surface = Direct3D11Helpers.CreateDirect3DSurfaceFromSharpDXTexture(reusableTextures.OutputTexture);
+                        outputFrame.Surface = Direct3D11Helpers.CreateDirect3DSurfaceFromSharpDXTexture(reusableTextures.OutputTexture);
                     }
                 }
 
                 // Only one frame is added per request, so the output queue holds at most one
                 // pending frame.
-                outputFrameQueue.Add(sysoutput);
+                outputFrameQueue.Add(outputFrame);
 
                 // Clearing the request means later input frames are dropped until the consumer
                 // asks again.
@@ -334,7 +334,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
             }
             finally
             {
-                sumFrame.Dispose();
+                latestFrame.Dispose();
             }
         }
 
