@@ -145,17 +145,17 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
             // Picks the monitor with the largest overlap. Rectangle.Intersect gives an empty
             // rectangle (area 0) when there is no overlap. On a tie the earlier monitor wins,
             // since OrderByDescending is stable. No monitors at all makes First() throw.
-            var intersectingArea = monitorRects
+            var intersectingMonitorIndex = monitorRects
                 .Select(x => Rectangle.Intersect(x, captureAreaRect))
                 .Select(x => x.Width * x.Height).Select((i, index) => new { Area = i, Index = index })
                 .OrderByDescending(x => x.Area).First().Index;
-            var intersectingMonitorRect = monitorRects[intersectingArea];
+            var intersectingMonitorRect = monitorRects[intersectingMonitorIndex];
             // An area that spans two monitors is rejected here instead of being clipped.
             if (!intersectingMonitorRect.Contains(captureAreaRect))
             {
                 throw new ArgumentException("CaptureArea must be within the monitor area.");
             }
-            return monitorList[intersectingArea];
+            return monitorList[intersectingMonitorIndex];
         }
 
         private SizeInt32 CalcOutputSize(CaptureArea captureArea)
