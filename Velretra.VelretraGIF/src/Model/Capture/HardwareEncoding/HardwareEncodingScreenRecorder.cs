@@ -127,7 +127,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
             var settingValue = _settingStore.LoadVideoFrameRate();
             // A missing value, or one outside 1 to 120, falls back to 30 fps.
             if (!settingValue.HasValue || settingValue.Value <= 0 || settingValue.Value > MaxRecordingFrameRate)
-                return 30;
+                return DefaultSetting.VideoFrameRate;
             return (uint)settingValue.Value;
         }
 
