@@ -431,7 +431,7 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
         /// which completes true or false; a frame that failed is not rethrown here, where nothing
         /// could catch it, but fails FinishWriting.
         /// </summary>
-        private async void RunWriteLoop(TaskCompletionSource<bool> tfs)
+        private async void RunWriteLoop(TaskCompletionSource<bool> tcs)
         {
             var area = _captureArea;
 
@@ -495,11 +495,11 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
             try
             {
                 await task;
-                tfs.SetResult(true);
+                tcs.SetResult(true);
             }
             catch (Exception)
             {
-                tfs.SetResult(false);
+                tcs.SetResult(false);
             }
         }
 
