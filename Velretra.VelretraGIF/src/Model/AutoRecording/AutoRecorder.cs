@@ -264,10 +264,10 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
             var expectedStartTimestamp = stopTimestamp - this._keepRecordingPeriod;
             // This peeks rather than reads, so the frame stays in the stream for FinishWriting. If
             // no frame was ever captured, this depends on what PeekNextBuffer returns when empty.
-            var bufferStream0StartTimestamp = this._bufferStream.PeekNextBuffer().Timestamp;
+            var firstBufferTimestamp = this._bufferStream.PeekNextBuffer().Timestamp;
 
-            if (expectedStartTimestamp < bufferStream0StartTimestamp)
-                return bufferStream0StartTimestamp;
+            if (expectedStartTimestamp < firstBufferTimestamp)
+                return firstBufferTimestamp;
             else
                 return expectedStartTimestamp;
         }
