@@ -356,10 +356,10 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
                         var channelConverter = new ChannelConverter();
                         var waveProvider = channelConverter.CreateStereoWaveProvider(rawStream, audioBufferStream.WaveFormat);
 
-                        const int sampleRate = 1000;
+                        const int framesPerRead = 1000;
 
                         // Each read covers 1000 sample frames of the stereo output.
-                        int bufferSize = waveProvider.WaveFormat.BlockAlign * sampleRate;
+                        int bufferSize = waveProvider.WaveFormat.BlockAlign * framesPerRead;
 
                         var buf = new byte[bufferSize];
                         using (var writer = new WaveFileWriter(tempFilePath, waveProvider.WaveFormat))
