@@ -150,9 +150,9 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
                             };
                             systemAudioRecorder.StateUpdated += (s, e) =>
                             {
-                                if (e.State.RecordingState is RecordingState.Unavailable x)
+                                if (e.State.RecordingState is RecordingState.Unavailable unavailable)
                                 {
-                                    this.SystemSoundLevel = new SoundLevel.Unavailable(x.Error);
+                                    this.SystemSoundLevel = new SoundLevel.Unavailable(unavailable.Error);
                                 }
                             };
                             _audioRecorder.AddAudioRecorder(systemAudioRecorder);
@@ -178,9 +178,9 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
                             };
                             micRecorder.StateUpdated += (s, e) =>
                             {
-                                if (e.State.RecordingState is RecordingState.Unavailable y)
+                                if (e.State.RecordingState is RecordingState.Unavailable unavailable)
                                 {
-                                    this.MicSoundLevel = new SoundLevel.Unavailable(y.Error);
+                                    this.MicSoundLevel = new SoundLevel.Unavailable(unavailable.Error);
                                 }
                             };
                             _audioRecorder.AddAudioRecorder(micRecorder);
