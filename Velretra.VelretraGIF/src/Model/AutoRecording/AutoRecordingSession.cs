@@ -206,7 +206,7 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
             _cancellationTokenSource = new CancellationTokenSource();
             var cancellationToken = _cancellationTokenSource.Token;
 
-            RecordedVideo rowRecordedVideo = null;
+            RecordedVideo rawRecordedVideo = null;
             RecordedVideo video = null;
             try
             {
@@ -217,12 +217,12 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
                 // One reporter is split into finalize, encode and upload phases that all feed the
                 // single Progress property.
                 var replayProgress = new ReplayProgress(newProgress => Progress.Value = newProgress);
-                rowRecordedVideo = await RecordUntilDone(captureArea, keepRecordingPeriod, drawWatermark, replayProgress.FinalizingProgress, cancellationToken);
+                rawRecordedVideo = await RecordUntilDone(captureArea, keepRecordingPeriod, drawWatermark, replayProgress.FinalizingProgress, cancellationToken);
                 EnsureNotCanceled();
                 // Encoding is started before the foreground window metadata is fetched, so the two
                 // overlap. The metadata reflects the window in front while encoding runs, not
                 // while recording.
-                var videoTask = EncodeToMp4Async(rowRecordedVideo, replayProgress.EncodeProgress, cancellationToken);
+                var videoTask = EncodeToMp4Async(rawRecordedVideo, replayProgress.EncodeProgress, cancellationToken);
                 var metaData = await _metadataService.GetForegroundWindowMetadata();
                 video = await videoTask;
                 // Forces the encode phase to read as complete before upload progress starts,
@@ -267,7 +267,7 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
             {
                 // The raw recording is deleted entirely, video and audio. The encoded MP4 is kept
                 // because its path goes into the history entry, so only its MP3 files are removed.
-                RemoveVideoAndAudioIfExist(rowRecordedVideo);
+                RemoveVideoAndAudioIfExist(rawRecordedVideo);
                 RemoveOnlyAudioIfExist(video);
                 // Cleared so the next RecordOnce passes the single-session check, even after a
                 // failure or cancellation.
