@@ -40,7 +40,6 @@ public class ChannelConverter
             : new WaveFormat(sampleRate, channels: 2);
 
         var source = new RawSourceWaveStream(sourceStream, sourceFormat);
-        var resampledSource = new MediaFoundationResampler(source, outputFormat);
-        return resampledSource;
+        return new MediaFoundationResampler(source, outputFormat);
     }
 }
