@@ -65,8 +65,7 @@ public class LimitedDurationBufferStream<T> : IBufferStream<T>
             throw new InvalidOperationException("There are no more buffers");
         }
 
-        var buffer = _buffers[(int)Position];
-        return buffer;
+        return _buffers[(int)Position];
     }
 
     /// <summary>
