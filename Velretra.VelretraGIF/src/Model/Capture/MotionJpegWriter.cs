@@ -135,8 +135,7 @@ namespace Velretra.VelretraGIF.Model.Capture
                     // The bitmap is encoded here and not copied, so the caller must not change it
                     // until this await returns.
                     frame.Save(stream, ImageFormat.Jpeg);
-                    var b = new TimeBuffer(timestamp, stream.ToArray());
-                    _bufferStream.AddBuffer(b);
+                    _bufferStream.AddBuffer(new TimeBuffer(timestamp, stream.ToArray()));
                 }
             });
 
