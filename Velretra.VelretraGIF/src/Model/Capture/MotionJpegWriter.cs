@@ -200,14 +200,12 @@ namespace Velretra.VelretraGIF.Model.Capture
             ResetStates();
             _writing = false;
 
-            var info = new RecordingInfo
+            return new RecordingInfo
             {
                 Fps = fps,
                 ElapsedTime = elapsedTime,
                 VideoPath = videoFilePath,
             };
-
-            return info;
         }
 
         /// <summary>
