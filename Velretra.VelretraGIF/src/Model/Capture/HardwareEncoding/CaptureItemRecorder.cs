@@ -71,7 +71,7 @@ public sealed class CaptureItemRecorder : IDisposable
             if (!prepareTranscodeResult.CanTranscode)
             {
                 // Don't know why limitation occurs.
-                throw new ArgumentException($"Can not transcode due to following reason. : {prepareTranscodeResult.FailureReason}"); ;
+                throw new ArgumentException($"Can not transcode due to following reason. : {prepareTranscodeResult.FailureReason}");
             }
 
 
