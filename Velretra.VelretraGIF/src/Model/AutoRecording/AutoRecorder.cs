@@ -150,9 +150,9 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
                             };
                             systemAudioRecorder.StateUpdated += (s, e) =>
                             {
-                                if (e.State.RecordingState is RecordingState.Unavailable x)
+                                if (e.State.RecordingState is RecordingState.Unavailable unavailable)
                                 {
-                                    this.SystemSoundLevel = new SoundLevel.Unavailable(x.Error);
+                                    this.SystemSoundLevel = new SoundLevel.Unavailable(unavailable.Error);
                                 }
                             };
                             _audioRecorder.AddAudioRecorder(systemAudioRecorder);
@@ -178,9 +178,9 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
                             };
                             micRecorder.StateUpdated += (s, e) =>
                             {
-                                if (e.State.RecordingState is RecordingState.Unavailable y)
+                                if (e.State.RecordingState is RecordingState.Unavailable unavailable)
                                 {
-                                    this.MicSoundLevel = new SoundLevel.Unavailable(y.Error);
+                                    this.MicSoundLevel = new SoundLevel.Unavailable(unavailable.Error);
                                 }
                             };
                             _audioRecorder.AddAudioRecorder(micRecorder);
@@ -264,10 +264,10 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
             var expectedStartTimestamp = stopTimestamp - this._keepRecordingPeriod;
             // This peeks rather than reads, so the frame stays in the stream for FinishWriting. If
             // no frame was ever captured, this depends on what PeekNextBuffer returns when empty.
-            var bufferStream0StartTimestamp = this._bufferStream.PeekNextBuffer().Timestamp;
+            var firstBufferTimestamp = this._bufferStream.PeekNextBuffer().Timestamp;
 
-            if (expectedStartTimestamp < bufferStream0StartTimestamp)
-                return bufferStream0StartTimestamp;
+            if (expectedStartTimestamp < firstBufferTimestamp)
+                return firstBufferTimestamp;
             else
                 return expectedStartTimestamp;
         }
@@ -356,10 +356,10 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
                         var channelConverter = new ChannelConverter();
                         var waveProvider = channelConverter.CreateStereoWaveProvider(rawStream, audioBufferStream.WaveFormat);
 
-                        const int sampleRate = 1000;
+                        const int framesPerRead = 1000;
 
                         // Each read covers 1000 sample frames of the stereo output.
-                        int bufferSize = waveProvider.WaveFormat.BlockAlign * sampleRate;
+                        int bufferSize = waveProvider.WaveFormat.BlockAlign * framesPerRead;
 
                         var buf = new byte[bufferSize];
                         using (var writer = new WaveFileWriter(tempFilePath, waveProvider.WaveFormat))
@@ -431,7 +431,7 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
         /// which completes true or false; a frame that failed is not rethrown here, where nothing
         /// could catch it, but fails FinishWriting.
         /// </summary>
-        private async void RunWriteLoop(TaskCompletionSource<bool> tfs)
+        private async void RunWriteLoop(TaskCompletionSource<bool> tcs)
         {
             var area = _captureArea;
 
@@ -495,11 +495,11 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
             try
             {
                 await task;
-                tfs.SetResult(true);
+                tcs.SetResult(true);
             }
             catch (Exception)
             {
-                tfs.SetResult(false);
+                tcs.SetResult(false);
             }
         }
 

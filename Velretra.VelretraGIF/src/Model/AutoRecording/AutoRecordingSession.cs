@@ -1,4 +1,5 @@
 using Velretra.Base.Exceptions;
+using Velretra.Base.Setting;
 using Velretra.Base.Setting.Store;
 using Velretra.Base.Utils;
 using Velretra.Data.Api;
@@ -206,7 +207,7 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
             _cancellationTokenSource = new CancellationTokenSource();
             var cancellationToken = _cancellationTokenSource.Token;
 
-            RecordedVideo rowRecordedVideo = null;
+            RecordedVideo rawRecordedVideo = null;
             RecordedVideo video = null;
             try
             {
@@ -217,12 +218,12 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
                 // One reporter is split into finalize, encode and upload phases that all feed the
                 // single Progress property.
                 var replayProgress = new ReplayProgress(newProgress => Progress.Value = newProgress);
-                rowRecordedVideo = await RecordUntilDone(captureArea, keepRecordingPeriod, drawWatermark, replayProgress.FinalizingProgress, cancellationToken);
+                rawRecordedVideo = await RecordUntilDone(captureArea, keepRecordingPeriod, drawWatermark, replayProgress.FinalizingProgress, cancellationToken);
                 EnsureNotCanceled();
                 // Encoding is started before the foreground window metadata is fetched, so the two
                 // overlap. The metadata reflects the window in front while encoding runs, not
                 // while recording.
-                var videoTask = EncodeToMp4Async(rowRecordedVideo, replayProgress.EncodeProgress, cancellationToken);
+                var videoTask = EncodeToMp4Async(rawRecordedVideo, replayProgress.EncodeProgress, cancellationToken);
                 var metaData = await _metadataService.GetForegroundWindowMetadata();
                 video = await videoTask;
                 // Forces the encode phase to read as complete before upload progress starts,
@@ -267,7 +268,7 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
             {
                 // The raw recording is deleted entirely, video and audio. The encoded MP4 is kept
                 // because its path goes into the history entry, so only its MP3 files are removed.
-                RemoveVideoAndAudioIfExist(rowRecordedVideo);
+                RemoveVideoAndAudioIfExist(rawRecordedVideo);
                 RemoveOnlyAudioIfExist(video);
                 // Cleared so the next RecordOnce passes the single-session check, even after a
                 // failure or cancellation.
@@ -519,7 +520,7 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
                 // defaults to on when it has never been set.
                 var isCameraUsed = false;
                 var reduceMicNoise = false;
-                var volumeNormalization = _settingStore.LoadReplayVolumeNormalization() ?? true;
+                var volumeNormalization = _settingStore.LoadReplayVolumeNormalization() ?? DefaultSetting.ReplayVolumeNormalization;
                 var launchOrigin = _launchOrigin.ToApiValue();
                 // Progress<T> captures the current synchronization context, so reports are raised
                 // there rather than on the upload thread.

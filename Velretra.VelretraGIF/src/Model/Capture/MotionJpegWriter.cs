@@ -135,8 +135,7 @@ namespace Velretra.VelretraGIF.Model.Capture
                     // The bitmap is encoded here and not copied, so the caller must not change it
                     // until this await returns.
                     frame.Save(stream, ImageFormat.Jpeg);
-                    var b = new TimeBuffer(timestamp, stream.ToArray());
-                    _bufferStream.AddBuffer(b);
+                    _bufferStream.AddBuffer(new TimeBuffer(timestamp, stream.ToArray()));
                 }
             });
 
@@ -201,14 +200,12 @@ namespace Velretra.VelretraGIF.Model.Capture
             ResetStates();
             _writing = false;
 
-            var info = new RecordingInfo
+            return new RecordingInfo
             {
                 Fps = fps,
                 ElapsedTime = elapsedTime,
                 VideoPath = videoFilePath,
             };
-
-            return info;
         }
 
         /// <summary>

@@ -231,34 +231,34 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
             // Several frames can be drained by one earlier event, leaving later events with an
             // empty queue.
             if (discardedFrames.Count == 0)
-                // ãªã‚“ã‚‚ãªã‹ã£ãŸæ™‚ã®ä¸è¦è¡Œã‚’æ¶ˆã™ãƒ‘ãƒƒãƒ
+                // なんもなかった時の不要行を消すパッチ
                 return state;
 
-            var sumFrame = discardedFrames.Last();
+            var latestFrame = discardedFrames.Last();
             try
             {
                 discardedFrames.RemoveAt(discardedFrames.Count - 1);
                 foreach (var item in discardedFrames)
                 {
-                    // ä½¿ç”¨ã—ãªã„ãƒ•ãƒ¬ãƒ¼ãƒ ã‚’æŽƒé™¤
+                    // 使用しないフレームを掃除
                     item.Dispose();
                 }
                 // With no pending request the newest frame is dropped too (disposed in finally);
                 // the next arrival brings a fresher one.
                 if (!state.IsFrameRequested)
                 {
-                    // å–ã‚Œã‚‹ã‘ã©å˜å˜ã«æ¨ã¦ã¦ã„ã‚‹ã®ã§æ–°ã—ã„ãƒ•ãƒ¬ãƒ¼ãƒ ãŒæ¬²ã—ã„ã ã‘
+                    // 取れるけど単単に捨てているので新しいフレームが欲しいだけ
                     return state;
                 }
 
-                var sysoutput = new SurfaceWithTimestamp()
+                var outputFrame = new SurfaceWithTimestamp()
                 {
-                    SystemRelativeTime = sumFrame.SystemRelativeTime,
+                    SystemRelativeTime = latestFrame.SystemRelativeTime,
                 };
 
                 // Source texture wraps the captured frame, which is disposed in finally after the
                 // copy, so the output must not reference it.
-                using (var source = Direct3D11Helpers.CreateSharpDXTexture2D(sumFrame.Surface))
+                using (var source = Direct3D11Helpers.CreateSharpDXTexture2D(latestFrame.Surface))
                 {
                     var croppedTextureDescription = source.Description;
                     // Default usage with shader-resource and render-target binding lets Direct2D
@@ -274,7 +274,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                     outputTextureDescription.Width = outputSize.Width; // scale width
                     outputTextureDescription.Height = outputSize.Height; // scale height
 
-                    // å¤‰æ›´ãŒå…¥ã‚‹éš›ã€è¨˜æ†¶åŸŸã‚’ä½¿ç”¨ç ´æ£„ã™ã‚‹
+                    // 変更が入る際、記憶域を使用破棄する
                     if(reusableTextures.CropTexture?.Description.Width != croppedTextureDescription.Width
                         || reusableTextures.CropTexture?.Description.Height != croppedTextureDescription.Height)
                     {
@@ -288,13 +288,13 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                         reusableTextures.OutputTexture = new Texture2D(d3dDevice, outputTextureDescription);
                     }
 
-                    // æç”»åˆæœŸåŒ–
+                    // 描画初期化
                     var cropBox = new ResourceRegion(
                         cropArea.X,
                         cropArea.Y,
                         0,
-                        Clamp(cropArea.X + cropArea.Width, 0, sumFrame.Surface.Description.Width),
-                        Clamp(cropArea.Y + cropArea.Height, 0, sumFrame.Surface.Description.Height),
+                        Clamp(cropArea.X + cropArea.Width, 0, latestFrame.Surface.Description.Width),
+                        Clamp(cropArea.Y + cropArea.Height, 0, latestFrame.Surface.Description.Height),
                         1);
                     d3dDevice.ImmediateContext.CopySubresourceRegion(source, 0, cropBox, reusableTextures.CropTexture, 0, 0, 0, 0);
 
@@ -317,13 +317,13 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
                         d2dContext.EndDraw();
                         // The output texture is reused, so this surface shows new content once the
                         // next frame is drawn into it.
-                        sysoutput.Surface = Direct3D11Helpers.CreateDirect3DSurfaceFromSharpDXTexture(reusableTextures.OutputTexture);
+                        outputFrame.Surface = Direct3D11Helpers.CreateDirect3DSurfaceFromSharpDXTexture(reusableTextures.OutputTexture);
                     }
                 }
 
                 // Only one frame is added per request, so the output queue holds at most one
                 // pending frame.
-                outputFrameQueue.Add(sysoutput);
+                outputFrameQueue.Add(outputFrame);
 
                 // Clearing the request means later input frames are dropped until the consumer
                 // asks again.
@@ -334,7 +334,7 @@ namespace Velretra.VelretraGIF.Model.Capture.HardwareEncoding
             }
             finally
             {
-                sumFrame.Dispose();
+                latestFrame.Dispose();
             }
         }
 
