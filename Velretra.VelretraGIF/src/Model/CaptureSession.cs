@@ -875,7 +875,7 @@ public sealed class CaptureSession : ICaptureSession, INotifyPropertyChanged, ID
         CurrentState = new CaptureSessionState.WatingForFinish(
             url,
             pendingUpload.OpenBrowser || !isUserForDeviceIdFound,
-            _settingStore.LoadCopyURLToClipboard() ?? DefaultSetting.CopyURLToClipboard,
+            _settingStore.LoadCopyURLToClipboard() ?? true,
             format,
             pendingUpload.ProcessingContext);
     }
@@ -976,7 +976,7 @@ public sealed class CaptureSession : ICaptureSession, INotifyPropertyChanged, ID
                 Duration = video.Duration
             };
 
-            var volumeNormalization = _settingStore.LoadVideoVolumeNormalization() ?? DefaultSetting.VideoVolumeNormalization;
+            var volumeNormalization = _settingStore.LoadVideoVolumeNormalization() ?? true;
             var result = await autoProxyRetryer.InvokeAsync(
                 async useIeProxyConfig =>
                 {

@@ -1,5 +1,4 @@
 using Velretra.Base.Exceptions;
-using Velretra.Base.Setting;
 using Velretra.Base.Setting.Store;
 using Velretra.Base.Utils;
 using Velretra.Data.Api;
@@ -520,7 +519,7 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
                 // defaults to on when it has never been set.
                 var isCameraUsed = false;
                 var reduceMicNoise = false;
-                var volumeNormalization = _settingStore.LoadReplayVolumeNormalization() ?? DefaultSetting.ReplayVolumeNormalization;
+                var volumeNormalization = _settingStore.LoadReplayVolumeNormalization() ?? true;
                 var launchOrigin = _launchOrigin.ToApiValue();
                 // Progress<T> captures the current synchronization context, so reports are raised
                 // there rather than on the upload thread.
